@@ -1,0 +1,29 @@
+using System;
+
+namespace WebDKS
+{
+    public static class PeriodUtils
+    {
+        /// <summary>
+        /// Определяет номер периода по типу и дате
+        /// </summary>
+        public static int PeriodNumber(this DateTime dateTime, int periodType)
+        {
+            switch (periodType)
+            {
+                case (int)PeriodType.Year:
+                    return 1;
+                case (int)PeriodType.Month:
+                    return 1;
+                case (int)PeriodType.Quart:
+                default:
+                    return 1;
+            }
+        }
+
+        public static DateTime GetDateTime(int year, int periodType, int periodNumber)
+        {
+            return new DateTime(year, periodNumber, 1);
+        }
+    }
+}
