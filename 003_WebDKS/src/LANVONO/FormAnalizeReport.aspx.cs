@@ -9,6 +9,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Data;
 using Infragistics.WebUI.UltraWebGrid.ExcelExport;
 using Infragistics.WebUI.UltraWebGrid;
+using WebDKS;
 
 namespace PelvaVo
 {

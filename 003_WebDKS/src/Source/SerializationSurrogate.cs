@@ -23,7 +23,7 @@ namespace WebDKS
                     if (objs[i].GetType() == typeof(DataTable) || objs[i].GetType() == typeof(DataSet))
                     {
                         string addr = string.Format("{0}_{1}", fieldName, System.DateTime.Now.Ticks);
-                        Keysystems.CellConvert.SerializerData.SerializeData(addr, (object)objs[i]);
+                        WebDKS.SerializerData.SerializeData(addr, (object)objs[i]);
                         info.AddValue(fieldName, addr);
                         continue;
                     }
@@ -51,7 +51,7 @@ namespace WebDKS
                         value = info.GetValue(mems[i].Name, typeof(string));
                         if (value != null)
                         {
-                            objs[i] = Keysystems.CellConvert.SerializerData.DeserializeData(value.ToString());
+                            objs[i] = WebDKS.SerializerData.DeserializeData(value.ToString());
                         }
                     }
                     else

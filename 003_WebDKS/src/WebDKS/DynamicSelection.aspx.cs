@@ -240,7 +240,7 @@ namespace WebDKS {
             
             uwTree.ClientSideEvents.NodeChecked = "NodeChecked";
 
-            uwTree.LoadOnDemand = LoadOnDemand.ManualSmartCallbacks;
+            uwTree.LoadOnDemand = Infragistics.WebUI.UltraWebNavigator.LoadOnDemand.ManualSmartCallbacks;
             uwTree.LoadOnDemandPrompt = "<b>Идет загрузка....</b>";
             uwTree.DemandLoad += new Infragistics.WebUI.UltraWebNavigator.DemandLoadEventHandler(uwTree_DemandLoad1);
         }

@@ -16,7 +16,7 @@ using Keysystems.Repmaker;
 using Microsoft.ApplicationBlocks.Data;
 using Excel.Data;
 using System.Text;
-using ReportMaker.Lib;
+using static ReportMaker.Lib;
 using Keysystems.CellConvert;
 
 
@@ -72,7 +72,7 @@ namespace WebDKS
         }
     }
 
-    public Excel.Data.Document CurDoc
+    public Document CurDoc
     {
         set { WSCache.Set(value, m_editReportSession); }
         get { return WSCache.Get(m_editReportSession) as Document; }

@@ -15,7 +15,7 @@ namespace WebDKS
 		{
 			CONTROLS,
 			GRID,
-			TREE
+			TREE, HTML
 		}
 
 		public TYPE type;

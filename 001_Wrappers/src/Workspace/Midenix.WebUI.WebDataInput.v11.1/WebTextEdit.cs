@@ -733,7 +733,7 @@ namespace Infragistics.WebUI.WebDataInput
             if (clientSideEvents != null)
             {
                 clientSideEvents.Reset();
-                Style.UpdateDesigner(this, "ClientSideEvents");
+                Infragistics.WebUI.Shared.Style.UpdateDesigner(this, "ClientSideEvents");
             }
         }
 
@@ -766,7 +766,7 @@ namespace Infragistics.WebUI.WebDataInput
             if (buttonsAppearance != null)
             {
                 buttonsAppearance.Reset();
-                Style.UpdateDesigner(this, "ButtonsAppearance");
+                Infragistics.WebUI.Shared.Style.UpdateDesigner(this, "ButtonsAppearance");
             }
         }
 
@@ -800,7 +800,7 @@ namespace Infragistics.WebUI.WebDataInput
             if (spinButtons != null)
             {
                 spinButtons.Reset();
-                Style.UpdateDesigner(this, "SpinButtons");
+                Infragistics.WebUI.Shared.Style.UpdateDesigner(this, "SpinButtons");
             }
         }
 
@@ -1229,7 +1229,7 @@ namespace Infragistics.WebUI.WebDataInput
 
 		internal void UpdateDesigner(string propName)
 		{
-			Style.UpdateDesigner(this, propName);
+			Infragistics.WebUI.Shared.Style.UpdateDesigner(this, propName);
 		}
 
 		private Style CreateStyle(string propName)
@@ -2173,8 +2173,8 @@ namespace Infragistics.WebUI.WebDataInput
 				if ( this._hasButtons == 0 || this.IsDesign )
 				{
 					this._hasButtons =
-						this.ButtonsAppearance.CustomButtonDisplay != CustomButtonDisplay.None ||
-							this.SpinButtons.Display != SpinButtonDisplay.None ? 1 : -1;
+						this.ButtonsAppearance.CustomButtonDisplay != ButtonDisplay.None ||
+							this.SpinButtons.Display != ButtonDisplay.None ? 1 : -1;
 
 					// let the renderer figure it out
 					if ( ! this.IsDesign )

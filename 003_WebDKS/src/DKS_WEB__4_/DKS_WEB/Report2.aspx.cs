@@ -16,7 +16,7 @@ using Microsoft.ApplicationBlocks.Data;
 using Keysystems.Repmaker;
 using Keysystems.CellConvert;
 using OneZip;
-using ReportMaker.Lib;
+using static ReportMaker.Lib;
 
 
 namespace WebDKS

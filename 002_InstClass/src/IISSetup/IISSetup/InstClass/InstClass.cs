@@ -44,7 +44,7 @@ namespace InstClass
                 string reportdir = Context.Parameters["ReportDir"];
                 Assembly assem = Assembly.GetExecutingAssembly();
                 DirectoryInfo dir = new DirectoryInfo(assem.Location);
-                string filename1 = dir.Parent.Parent.FullName + @"\Settings\ProjectSettings.xml";
+                string filename1 = Path.Combine(dir.Parent.Parent.FullName, "Settings", "ProjectSettings.xml");
                 XmlDocument doc1 = new XmlDocument();
                 doc1.Load(filename1);
                 foreach (XmlNode node in doc1["UserID"])
@@ -64,7 +64,7 @@ namespace InstClass
                 }
                 doc1.Save(filename1);
                 string currdir = Context.Parameters["targetpath"];
-                int ind2 = currdir.LastIndexOf(@"\", currdir.Length - 2);
+                int ind2 = currdir.LastIndexOf(Path.DirectorySeparatorChar, currdir.Length - 2);
                 string site_dir = currdir.Substring(ind2 + 1, currdir.Length - ind2 - 2);
                 string[] dirs = { "new_rep", "logs", "temp", "eod", "dbf", "out" };
                 Process p;

@@ -1,0 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+[assembly: AssemblyVersion(Infragistics.Shared.ThisAssembly.AssemblyVersion)]
+[assembly: InternalsVisibleTo("WebDKS.Tests")]

@@ -1,0 +1,1 @@
+<%@ Application ClassName="DKSApplication" Inherits="ASP.global_asax" Language="C#" %>

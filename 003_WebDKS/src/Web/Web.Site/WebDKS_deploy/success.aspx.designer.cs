@@ -1,0 +1,7 @@
+namespace WebDKS
+{
+    public partial class success
+    {
+        protected System.Web.UI.WebControls.Button btClose;
+    }
+}

@@ -1,0 +1,7 @@
+namespace WebDKS
+{
+    public partial class CallExcl
+    {
+        protected System.Web.UI.WebControls.Label lbObj;
+    }
+}

@@ -1,0 +1,58 @@
+#!/usr/bin/env bash
+# Starts WebDKS on this machine: PostgreSQL and the SQL Server stand-in (stubs/SqlServer),
+# fastcgi-mono-server4 with the site and nginx in front of it on 127.0.0.1:$WEBDKS_PORT.
+# Stays until interrupted, then ends what it started.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+root=$(cd "$here/.." && pwd)
+site="$here/site"
+port=${WEBDKS_PORT:-8080}
+fcgi=${WEBDKS_FCGI_PORT:-9000}
+run=${WEBDKS_RUN:-/tmp/webdks-run}
+mkdir -p "$run" "$site/TEMP" "$site/LOGS"
+pids=()
+cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null || true; done; wait 2>/dev/null || true; }
+trap cleanup EXIT INT TERM
+
+[ -f "$site/bin/WebDKS.dll" ] || dotnet build "$root/003_WebDKS/WebDKS.csproj" -v q -nologo
+
+if [ -x "$root/stubs/SqlServer/run.sh" ]; then
+    "$root/stubs/SqlServer/run.sh" > "$run/sqlserver.log" 2>&1 &
+    pids+=($!)
+fi
+
+fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /loglevels=Standard > "$run/fastcgi.log" 2>&1 &
+pids+=($!)
+
+cat > "$run/nginx.conf" <<CONF
+worker_processes 1;
+pid $run/nginx.pid;
+error_log $run/nginx-error.log;
+events { worker_connections 64; }
+http {
+    include /etc/nginx/mime.types;
+    access_log $run/nginx-access.log;
+    client_body_temp_path $run/body;
+    fastcgi_temp_path $run/fastcgi;
+    proxy_temp_path $run/proxy;
+    uwsgi_temp_path $run/uwsgi;
+    scgi_temp_path $run/scgi;
+    client_max_body_size 100m;
+    server {
+        listen 127.0.0.1:$port;
+        root $site;
+        location = / { return 302 /Default.aspx; }
+        location / {
+            include /etc/nginx/fastcgi_params;
+            fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+            fastcgi_param PATH_INFO "";
+            fastcgi_pass 127.0.0.1:$fcgi;
+        }
+    }
+}
+CONF
+nginx -c "$run/nginx.conf" -g 'daemon off;' &
+pids+=($!)
+
+echo "WebDKS: http://127.0.0.1:$port/login.aspx"
+wait -n "${pids[@]}"
