@@ -16,9 +16,11 @@ trap cleanup EXIT INT TERM
 
 [ -f "$site/bin/WebDKS.dll" ] || dotnet build "$root/003_WebDKS/WebDKS.csproj" -v q -nologo
 
-if [ -x "$root/stubs/SqlServer/run.sh" ]; then
+sqlport=${WEBDKS_SQLPORT:-14330}
+if ! (echo > /dev/tcp/127.0.0.1/$sqlport) 2>/dev/null; then
     "$root/stubs/SqlServer/run.sh" > "$run/sqlserver.log" 2>&1 &
     pids+=($!)
+    for i in $(seq 1 120); do (echo > /dev/tcp/127.0.0.1/$sqlport) 2>/dev/null && break; sleep 1; done
 fi
 
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /loglevels=Standard > "$run/fastcgi.log" 2>&1 &

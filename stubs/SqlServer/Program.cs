@@ -60,7 +60,8 @@ namespace SqlServerStandIn
         TcpClient client;
         int packetSize = 4096;
         public MemoryStream Out = new MemoryStream();
-        Session session;
+        volatile Session session;
+        volatile bool attention;
 
         public Tds(TcpClient c)
         {
@@ -70,26 +71,48 @@ namespace SqlServerStandIn
 
         public void Run()
         {
+            var q = new System.Collections.Concurrent.BlockingCollection<byte[][]>();
+            new Thread(() =>
+            {
+                try
+                {
+                    byte type, status;
+                    byte[] msg;
+                    while ((msg = ReadMessage(out type, out status)) != null)
+                    {
+                        if (type == 0x06)
+                        {
+                            attention = true;
+                            Session se = session;
+                            if (se != null) se.Cancel();
+                        }
+                        q.Add(new[] { new[] { type, status }, msg });
+                    }
+                }
+                catch (Exception) { }
+                q.CompleteAdding();
+            }) { IsBackground = true }.Start();
             try
             {
-                byte type, status;
-                byte[] msg;
-                while ((msg = ReadMessage(out type, out status)) != null)
+                foreach (byte[][] m in q.GetConsumingEnumerable())
                 {
+                    byte type = m[0][0];
+                    byte[] msg = m[1];
                     if (type == 0x12) PreLogin();
                     else if (type == 0x10) { if (!Login(msg)) break; }
-                    else if (type == 0x06) { Done(0xFD, 0x20, 0, false); }
+                    else if (type == 0x06) { attention = false; Done(0xFD, 0x20, 0, false); }
                     else if (session == null) break;
                     else
                     {
-                        if ((status & 0x08) != 0) session.Reset();
+                        if ((m[0][1] & 0x08) != 0) session.Reset();
                         int pos = 0;
                         if (msg.Length >= 4 && (type == 0x01 || type == 0x03)) pos = BitConverter.ToInt32(msg, 0); // ALL_HEADERS
                         if (type == 0x01) session.Batch(Encoding.Unicode.GetString(msg, pos, msg.Length - pos), this);
                         else if (type == 0x03) Rpc(msg, pos);
                         else if (type == 0x0E) Done(0xFD, 0, 0, false); // менеджер транзакций: не поддерживается
                     }
-                    Flush();
+                    if (attention && type != 0x06) Out.SetLength(0); // ответ на прерванный запрос не нужен: клиент ждёт DONE с ATTN
+                    else Flush();
                 }
             }
             catch (Exception e)

@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Npgsql;
+using Npgsql.Schema;
 using NpgsqlTypes;
 
 namespace SqlServerStandIn
@@ -54,6 +55,7 @@ namespace SqlServerStandIn
         Tds tds;
         Dictionary<string, Var> vars;
         List<NpgsqlParameter> ps = new List<NpgsqlParameter>();
+        volatile NpgsqlCommand current;
         byte doneTok = 0xFD;
 
         public static Session Open(string user, string pass, string db)
@@ -316,6 +318,7 @@ namespace SqlServerStandIn
                 }
                 else if (t[i].K != 'w') continue;
                 else if (l == "case") cs++;
+                else if (l == "values" && d == 0) sel = true;
                 else if (l == "end" && cs > 0) cs--;
                 else if (d == 0 && cs == 0 && Starts.Contains(l))
                 {
@@ -390,7 +393,14 @@ namespace SqlServerStandIn
         {
             var cmd = new NpgsqlCommand(sql, pg) { CommandTimeout = 0 };
             cmd.Parameters.AddRange(ps.ToArray());
-            return cmd;
+            return current = cmd;
+        }
+
+        /// <summary>Attention: отмена выполняемой команды (из потока чтения)</summary>
+        public void Cancel()
+        {
+            NpgsqlCommand c = current;
+            if (c != null) try { c.Cancel(); } catch (Exception) { }
         }
 
         Var Get(Tok v)
@@ -538,7 +548,7 @@ namespace SqlServerStandIn
                     else if (!isProc && ret != "void" && ret != "refcursor") Send(r);
                 }
                 var cursors = new List<string>();
-                using (var cmd = new NpgsqlCommand("select name from pg_cursors order by name", pg))
+                using (var cmd = new NpgsqlCommand("select name from pg_cursors where name <> '' order by name", pg))
                 using (var r = cmd.ExecuteReader())
                     while (r.Read()) cursors.Add(r.GetString(0));
                 foreach (string c in cursors)

@@ -13,7 +13,7 @@ using System.Xml.Linq;
 namespace WebDKS
 {    
     [Serializable]
-    public class DocumentList
+    public partial class DocumentList
     {
         public enum CreateMode
         {

@@ -313,7 +313,7 @@ namespace WebDKS
 
 		protected void btPrev_Click(object sender, EventArgs e)
 		{
-            Response.Redirect(m_page == 0 ? "Login.aspx" : "FormNews.aspx?page=0");			
+            Response.Redirect(m_page == 0 ? "login.aspx" : "FormNews.aspx?page=0");			
 		}
 
         protected void btNext_Click(object sender, EventArgs e)

@@ -23,9 +23,9 @@ namespace Infragistics.WebUI.UltraWebGrid
     public enum AllowSizing { NotSet, Fixed, Free }
     public enum AllowSorting { NotSet, No, Yes, OnClient, OnServer }
     public enum AllowUpdate { NotSet, Yes, No }
-    public enum BorderCollapse { NotSet, Collapse, Separate }
-    public enum BrowserLevel { Auto, DownLevel, UpLevel, Xml }
-    public enum CellClickAction { NotSet, Edit, EditAndSelectText, RowSelect, CellSelect }
+    public enum BorderCollapse { NotSet, Collapse }
+    public enum BrowserLevel { Auto, Xml }
+    public enum CellClickAction { NotSet, EditAndSelectText, RowSelect, CellSelect }
     public enum ColumnType { NotSet, CheckBox, EditorControl }
     public enum DataChanged { Unchanged, Added, Modified }
     public enum HeaderClickAction { NotSet, Default, Select, SortMulti }
@@ -544,6 +544,7 @@ namespace Infragistics.WebUI.UltraWebGrid
 
         bool IPostBackDataHandler.LoadPostData(string postDataKey, System.Collections.Specialized.NameValueCollection form)
         {
+            updated.Clear();
             string[] range = (form[UniqueID] ?? "").Split('-');
             int from, to;
             if (range.Length != 2 || !int.TryParse(range[0], out from) || !int.TryParse(range[1], out to))
@@ -624,7 +625,7 @@ namespace Infragistics.WebUI.UltraWebGrid
             }
         }
 
-        // В состоянии хранятся колонки, значения и тексты ячеек, скрытые строки и номер страницы
+        // В состоянии хранятся колонки, значения и тексты ячеек, скрытые строки и страницы
         protected override object SaveViewState()
         {
             object b = base.SaveViewState();
@@ -645,7 +646,8 @@ namespace Infragistics.WebUI.UltraWebGrid
                 }
                 data[r] = new object[] { values, texts, rows[r].Hidden };
             }
-            return new object[] { b, cols, data, layout.Pager.CurrentPageIndex };
+            Pager p = layout.Pager;
+            return new object[] { b, cols, data, new Triplet(p.CurrentPageIndex, p.AllowPaging, p.PageSize) };
         }
 
         protected override void LoadViewState(object state)
@@ -677,7 +679,10 @@ namespace Infragistics.WebUI.UltraWebGrid
                         cell.Text = texts[cell.Column.Index];
                 row.Hidden = (bool)r[2];
             }
-            layout.Pager.CurrentPageIndex = (int)s[3];
+            Triplet p = (Triplet)s[3];
+            layout.Pager.CurrentPageIndex = (int)p.First;
+            layout.Pager.AllowPaging = (bool)p.Second;
+            layout.Pager.PageSize = (int)p.Third;
         }
     }
 }

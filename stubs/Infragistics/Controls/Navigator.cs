@@ -14,7 +14,7 @@ using System.Xml;
 
 namespace Infragistics.WebUI.UltraWebNavigator
 {
-    public enum LoadOnDemand { NotSet, Automatic, ManualSmartCallbacks }
+    public enum LoadOnDemand { NotSet, ManualSmartCallbacks }
     public enum WebTreeTarget { ClassicTree, HierarchicalTree }
 
     public class Style : Infragistics.WebUI.Shared.Style

@@ -3,6 +3,8 @@
 // links, a click selects the tab and raises TabClick with WebTabEvent, and only the selected tab's content
 // is shown (the others stay in the page, hidden). Written from the callers in this repository.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -23,6 +25,7 @@ namespace Infragistics.WebUI.UltraWebTab
 
     public delegate void TabClickEventHandler(object sender, WebTabEvent e);
 
+    [ParseChildren(false)]
     public class UltraWebTab : WebControl, IPostBackEventHandler
     {
         public event TabClickEventHandler TabClick;
@@ -38,33 +41,34 @@ namespace Infragistics.WebUI.UltraWebTab
             get { return HtmlTextWriterTag.Div; }
         }
 
+        private List<Tab> Tabs
+        {
+            get { return Controls.OfType<Tab>().ToList(); }
+        }
+
+        // Аргумент — номер вкладки
         void IPostBackEventHandler.RaisePostBackEvent(string argument)
         {
             int i;
-            if (!int.TryParse(argument, out i) || i < 0 || i >= Controls.Count || !(Controls[i] is Tab))
+            if (!int.TryParse(argument, out i) || i < 0 || i >= Tabs.Count)
                 return;
             SelectedTab = i;
             if (TabClick != null)
-                TabClick(this, new WebTabEvent((Tab)Controls[i]));
+                TabClick(this, new WebTabEvent(Tabs[i]));
         }
 
         protected override void RenderContents(HtmlTextWriter w)
         {
+            List<Tab> tabs = Tabs;
             w.Write("<div>");
-            for (int i = 0; i < Controls.Count; i++)
-            {
-                Tab tab = Controls[i] as Tab;
-                if (tab != null)
-                    w.Write(i == SelectedTab ? " <b>{1}</b> " : " <a href=\"{0}\">{1}</a> ",
-                        HttpUtility.HtmlAttributeEncode(Page.ClientScript.GetPostBackClientHyperlink(this, i.ToString())), tab.Text);
-            }
+            for (int i = 0; i < tabs.Count; i++)
+                w.Write(i == SelectedTab ? " <b>{1}</b> " : " <a href=\"{0}\">{1}</a> ",
+                    HttpUtility.HtmlAttributeEncode(Page.ClientScript.GetPostBackClientHyperlink(this, i.ToString())), tabs[i].Text);
             w.Write("</div>");
-            for (int i = 0; i < Controls.Count; i++)
+            for (int i = 0; i < tabs.Count; i++)
             {
-                if (!(Controls[i] is Tab))
-                    continue;
                 w.Write(i == SelectedTab ? "<div id=\"{0}_{1}\">" : "<div id=\"{0}_{1}\" style=\"display:none\">", ClientID, i);
-                Controls[i].RenderControl(w);
+                tabs[i].RenderControl(w);
                 w.Write("</div>");
             }
         }

@@ -17,7 +17,7 @@ namespace Infragistics.WebUI.WebSchedule
         public string JavaScriptFileName { get; set; }
         public string JavaScriptFileNameCommon { get; set; }
 
-        // Дата (DateTime) или "" если не задана; строка разбирается как дата
+        // Дата (DateTime) или "" если не задана; строка разбирается как дата dd.MM.yyyy или в формате текущей культуры
         public object Value
         {
             get { return ViewState["Value"] ?? ""; }
@@ -25,8 +25,8 @@ namespace Infragistics.WebUI.WebSchedule
             {
                 DateTime d;
                 if (value is string)
-                    value = DateTime.TryParse((string)value, CultureInfo.CurrentCulture, DateTimeStyles.None, out d)
-                        || DateTime.TryParse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.None, out d) ? (object)d : null;
+                    value = DateTime.TryParseExact((string)value, "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out d)
+                        || DateTime.TryParse((string)value, out d) ? (object)d : null;
                 ViewState["Value"] = value;
             }
         }

@@ -12,10 +12,10 @@ namespace Infragistics.Documents.Excel
 {
     public enum ExcelDefaultableBoolean { Default, True, False }
     public enum FillPatternStyle { Default, None, Solid }
-    public enum HorizontalCellAlignment { Default, Left, Center, Right }
-    public enum VerticalCellAlignment { Default, Top, Center, Bottom }
-    public enum CellBorderLineStyle { Default, None, Thin }
-    public enum WorkbookPaletteMode { CustomPalette, StandardPalette }
+    public enum HorizontalCellAlignment { Default, Left, Center }
+    public enum VerticalCellAlignment { Default, Center }
+    public enum CellBorderLineStyle { Default, Thin }
+    public enum WorkbookPaletteMode { StandardPalette }
 
     public interface IWorkbookFont
     {
@@ -124,9 +124,9 @@ namespace Infragistics.Documents.Excel
             if (!string.IsNullOrEmpty(FormatString))
                 s.DataFormat = wb.CreateDataFormat().GetFormat(FormatString);
             if (Alignment != HorizontalCellAlignment.Default)
-                s.Alignment = Alignment == HorizontalCellAlignment.Left ? HorizontalAlignment.Left : Alignment == HorizontalCellAlignment.Center ? HorizontalAlignment.Center : HorizontalAlignment.Right;
-            if (VerticalAlignment != VerticalCellAlignment.Default)
-                s.VerticalAlignment = VerticalAlignment == VerticalCellAlignment.Top ? NPOI.SS.UserModel.VerticalAlignment.Top : VerticalAlignment == VerticalCellAlignment.Center ? NPOI.SS.UserModel.VerticalAlignment.Center : NPOI.SS.UserModel.VerticalAlignment.Bottom;
+                s.Alignment = Alignment == HorizontalCellAlignment.Left ? HorizontalAlignment.Left : HorizontalAlignment.Center;
+            if (VerticalAlignment == VerticalCellAlignment.Center)
+                s.VerticalAlignment = NPOI.SS.UserModel.VerticalAlignment.Center;
             if (FillPattern == FillPatternStyle.Solid)
             {
                 s.FillPattern = NPOI.SS.UserModel.FillPattern.SolidForeground;
