@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Npgsql;
 
 namespace SqlServerStandIn
 {
@@ -208,8 +207,8 @@ namespace SqlServerStandIn
             }
             catch (TdsError e)
             {
-                Error(e.Number, e.Class, e.Message, "");
-                if (e.Number == 4060) Error(18456, 14, string.Format("Login failed for user '{0}'.", user), "");
+                Error(e.Number, e.Class, e.Message);
+                if (e.Number == 4060) Error(18456, 14, string.Format("Login failed for user '{0}'.", user));
                 Done(0xFD, 2, 0, false);
                 Flush();
                 return false;
@@ -271,12 +270,12 @@ namespace SqlServerStandIn
             Out.WriteByte(token); W16(status | (hasCount ? 0x10 : 0)); W16(curCmd); W64(count);
         }
 
-        public void Error(int number, int cls, string msg, string proc)
+        public void Error(int number, int cls, string msg)
         {
             var save = Out;
             Out = new MemoryStream();
             W32(number); Out.WriteByte(1); Out.WriteByte((byte)cls);
-            USVarChar(msg); BVarChar("WEBDKS"); BVarChar(proc); W32(1);
+            USVarChar(msg); BVarChar("WEBDKS"); BVarChar(""); W32(1);
             byte[] body = Out.ToArray();
             Out = save;
             Out.WriteByte(0xAA); W16(body.Length); Bytes(body);
@@ -313,8 +312,8 @@ namespace SqlServerStandIn
             Out.WriteByte(t.Type);
             switch (t.Type)
             {
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24: case 0x2A: case 0x29:
-                    Out.WriteByte((byte)(t.Type == 0x2A || t.Type == 0x29 ? t.Scale : t.MaxLen)); break;
+                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24:
+                    Out.WriteByte((byte)t.MaxLen); break;
                 case 0x6A: case 0x6C:
                     Out.WriteByte(17); Out.WriteByte(t.Prec); Out.WriteByte(t.Scale); break;
                 case 0xA7: case 0xAF: case 0xE7: case 0xEF:
@@ -371,11 +370,6 @@ namespace SqlServerStandIn
                     Out.WriteByte((byte)t.MaxLen);
                     Bytes(t.MaxLen == 4 ? BitConverter.GetBytes(Convert.ToSingle(v)) : BitConverter.GetBytes(Convert.ToDouble(v)));
                     break;
-                case 0x6E:
-                    Out.WriteByte(8);
-                    long money = (long)Math.Round(Convert.ToDecimal(v) * 10000m);
-                    W32(money >> 32); W32(money & 0xFFFFFFFFL);
-                    break;
                 case 0x6A: case 0x6C:
                     decimal d = Math.Round(Convert.ToDecimal(v), t.Scale);
                     int[] bits = decimal.GetBits(d);
@@ -409,10 +403,7 @@ namespace SqlServerStandIn
                 case 0x3B: t.Type = 0x6D; t.MaxLen = 4; break;
                 case 0x3E: t.Type = 0x6D; t.MaxLen = 8; break;
                 case 0x3D: t.Type = 0x6F; t.MaxLen = 8; break;
-                case 0x3C: t.Type = 0x6E; t.MaxLen = 8; break;
-                case 0x28: break;
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24: t.MaxLen = r.ReadByte(); break;
-                case 0x2A: case 0x29: t.Scale = r.ReadByte(); break;
+                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24: t.MaxLen = r.ReadByte(); break;
                 case 0x6A: case 0x6C: t.MaxLen = r.ReadByte(); t.Prec = r.ReadByte(); t.Scale = r.ReadByte(); break;
                 case 0xA7: case 0xAF: case 0xE7: case 0xEF: t.MaxLen = r.ReadUInt16(); t.Collation = r.ReadBytes(5); break;
                 case 0xA5: case 0xAD: t.MaxLen = r.ReadUInt16(); break;
@@ -457,22 +448,13 @@ namespace SqlServerStandIn
                     case 0x26: return n == 1 ? (object)b[0] : n == 2 ? (object)BitConverter.ToInt16(b, 0) : n == 4 ? (object)BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
                     case 0x68: return b[0] != 0;
                     case 0x6D: return n == 4 ? (object)BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
-                    case 0x6E: return (n == 4 ? BitConverter.ToInt32(b, 0) : ((long)BitConverter.ToInt32(b, 0) << 32 | BitConverter.ToUInt32(b, 4))) / 10000m;
-                    case 0x6F:
-                        return n == 4 ? Base.AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                            : Base.AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) / 0.3));
+                    case 0x6F: return Base.AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) / 0.3));
                     case 0x24: return new Guid(b);
                     case 0x6A: case 0x6C:
                         Array.Resize(ref b, n + 1);
                         var mant = new System.Numerics.BigInteger(new ReadOnlySpan<byte>(b, 1, n));
                         decimal d = (decimal)mant / (decimal)System.Numerics.BigInteger.Pow(10, t.Scale);
                         return b[0] == 0 ? -d : d;
-                    case 0x28: case 0x2A:
-                        int days = b[n - 3] | b[n - 2] << 8 | b[n - 1] << 16;
-                        long ticks = 0;
-                        for (int i = n - 4; i >= 0 && t.Type == 0x2A; i--) ticks = ticks << 8 | b[i];
-                        for (int i = t.Scale; i < 7; i++) ticks *= 10;
-                        return new DateTime(1, 1, 1).AddDays(days).AddTicks(ticks);
                 }
                 throw new TdsError(50000, 16, "Тип параметра TDS не поддерживается: " + t.Type);
             }

@@ -182,9 +182,9 @@ namespace SqlServerStandIn
             var te = e as TdsError;
             var pe = e as PostgresException;
             int n;
-            if (te != null) tds.Error(te.Number, te.Class, te.Message, "");
-            else if (pe != null) tds.Error(Numbers.TryGetValue(pe.SqlState, out n) ? n : 50000, 16, pe.MessageText, "");
-            else tds.Error(50000, 16, e.Message, "");
+            if (te != null) tds.Error(te.Number, te.Class, te.Message);
+            else if (pe != null) tds.Error(Numbers.TryGetValue(pe.SqlState, out n) ? n : 50000, 16, pe.MessageText);
+            else tds.Error(50000, 16, e.Message);
             if (!(e is TdsError) && !(e is PostgresException)) Console.Error.WriteLine(e);
         }
         #endregion
@@ -351,6 +351,7 @@ namespace SqlServerStandIn
         void Exec(Stmt s)
         {
             if (s.Body != null) { foreach (Stmt x in s.Body) Exec(x); return; }
+            ps = new List<NpgsqlParameter>();
             if (s.Cond != null)
             {
                 if (Convert.ToInt32(Eval(s.Cond, 0, s.Cond.Count, null, "case when (", ") then 1 else 0 end")) == 1) Exec(s.Then);
@@ -359,7 +360,6 @@ namespace SqlServerStandIn
             }
             List<Tok> t = s.T;
             string w = s.Implicit ? "exec" : t[0].L;
-            ps = new List<NpgsqlParameter>();
             if (w == "declare") Declare(t, vars);
             else if (w == "set" && t.Count > 2 && t[1].K == 'v' && t[2].T == "=")
             {
@@ -369,7 +369,7 @@ namespace SqlServerStandIn
             else if (w == "set")
             {
                 // SET-параметры сеанса: DATEFORMAT влияет на разбор дат, прочие (NOCOUNT, ANSI_*, ...) здесь без действия
-                if (t.Count > 2 && t[1].L == "dateformat") Run("set datestyle = 'ISO, " + t[2].T.ToUpperInvariant() + "'");
+                if (t.Count > 2 && t[1].L == "dateformat") Run("set datestyle = 'ISO, " + new string(t[2].T.Where(char.IsLetter).ToArray()) + "'");
             }
             else if (w == "exec" || w == "execute") ExecProc(t, s.Implicit ? 0 : 1);
             else if (w == "select" && t.Count > 2 && t[1].K == 'v' && t[2].T == "=") SelectAssign(t);
@@ -616,9 +616,8 @@ namespace SqlServerStandIn
                 case 0x26: return t.MaxLen <= 2 ? "smallint" : t.MaxLen == 4 ? "integer" : "bigint";
                 case 0x68: return "boolean";
                 case 0x6D: return t.MaxLen == 4 ? "real" : "double precision";
-                case 0x6A: case 0x6C: case 0x6E: return "numeric";
-                case 0x6F: case 0x2A: return "timestamp";
-                case 0x28: return "date";
+                case 0x6A: case 0x6C: return "numeric";
+                case 0x6F: return "timestamp";
                 case 0x24: return "uuid";
                 case 0xA5: case 0xAD: case 0x22: return "bytea";
                 case 0xF1: return "xml";

@@ -8,7 +8,7 @@ data=${WEBDKS_PGDATA:-/tmp/webdks-pg}
 pgport=${WEBDKS_PGPORT:-5433}
 port=${1:-${WEBDKS_SQLPORT:-14330}}
 bin=/usr/lib/postgresql/15/bin
-pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
+pg() { if [ "$(id -u)" = 0 ]; then (cd / && runuser -u postgres -- "$@"); else "$@"; fi; }
 if [ ! -f "$data/PG_VERSION" ]; then
     mkdir -p "$data"
     [ "$(id -u)" = 0 ] && chown postgres "$data"
