@@ -10,7 +10,7 @@ using Xunit;
 // Сайт, запущенный как у пользователя: 003_WebDKS/start.sh на своих портах
 public class Site : IDisposable
 {
-    public const int Port = 18080;
+    public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("WEBDKS_TEST_PORT") ?? "18080");
     public static readonly string Root = FindRoot();
     public static readonly string Dir = Path.Combine(Root, "003_WebDKS", "site");
     readonly Process start;
@@ -27,8 +27,8 @@ public class Site : IDisposable
     {
         var si = new ProcessStartInfo(Path.Combine(Root, "003_WebDKS", "start.sh")) { UseShellExecute = false, RedirectStandardOutput = true };
         si.EnvironmentVariables["WEBDKS_PORT"] = Port.ToString();
-        si.EnvironmentVariables["WEBDKS_FCGI_PORT"] = "19000";
-        si.EnvironmentVariables["WEBDKS_RUN"] = Path.Combine(Path.GetTempPath(), "webdks-test-run");
+        si.EnvironmentVariables["WEBDKS_FCGI_PORT"] = (Port + 1000).ToString();
+        si.EnvironmentVariables["WEBDKS_RUN"] = Path.Combine(Path.GetTempPath(), "webdks-test-run-" + Port);
         start = Process.Start(si);
         start.StandardOutput.ReadLine();
         for (int i = 0; i < 120; i++)
