@@ -58,3 +58,19 @@ create table if not exists dks.db_users (login varchar(128) primary key, uid int
 create table if not exists dks.dictionary_department (link int primary key, main_link int, name varchar(255));
 create table if not exists dks.dictionary_accounts (link int primary key, code varchar(50));
 create or replace function dks.getowndeplink() returns int language sql stable as 'select dep_link from dks.db_users where login = suser_sname()';
+
+-- Objects of the DKS database that every page reads: s_objects (object and class codes), s_navigator
+-- (navigator nodes pointing at objects), the objects' properties get_val(object code, field, user):
+-- with user 0 the current login's own value comes first (a user's override), with null only the
+-- system value. Page sections add their columns with alter table ... add column if not exists.
+create table if not exists dks.s_objects (link int primary key, code varchar(255) unique, link_class int, name varchar(255));
+create table if not exists dks.s_navigator (link int primary key, parent int, object int, name varchar(255));
+create table if not exists dks.s_object_values (object varchar(255) not null, field varchar(255) not null, value text,
+    login varchar(128));
+create or replace function dks.get_val(obj varchar, field varchar, usr int) returns text language sql stable as $$
+    select value from dks.s_object_values v
+    where upper(v.object) = upper(obj) and upper(v.field) = upper(get_val.field)
+      and (v.login is null or (usr is not null and v.login = suser_sname()))
+    order by v.login is null limit 1$$;
+create or replace function dks.obj_id(code varchar) returns int language sql stable as
+    'select link from dks.s_objects where upper(s_objects.code) = upper(obj_id.code)';
