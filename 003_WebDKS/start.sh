@@ -9,7 +9,8 @@ site="$here/site"
 port=${WEBDKS_PORT:-8080}
 fcgi=${WEBDKS_FCGI_PORT:-9000}
 run=${WEBDKS_RUN:-/tmp/webdks-run}
-mkdir -p "$run" "$site/TEMP" "$site/LOGS"
+mkdir -p "$run/tmp" "$site/TEMP" "$site/LOGS"
+export TMPDIR="$run/tmp"    # ASP.NET's compiled pages of this run
 pids=()
 cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null || true; done; wait 2>/dev/null || true; }
 trap cleanup EXIT INT TERM

@@ -5,8 +5,8 @@ namespace WebDKS
     /// </summary>
     public enum EnumColumnsType
     {
-        DOUBLE = 1,
-        STRING = 2
+        DOUBLE = 0,
+        STRING = 1
     }
 
     /// <summary>

@@ -393,6 +393,15 @@ namespace WebDKS
                 foreach (DataColumn col in info.Data.Tables[i].Columns)
                     columnTypes[col.ColumnName + "_" + i] = info.FieldTypes[col.ColumnName + i];
             }
+            // колонки, которые добавляет Report.CorrectRGBtables: маска измененных ячеек и dop_* (из таблиц типа 21)
+            for (int i = 0; i < info.Data.Tables.Count; i++)
+            {
+                columnTypes["upd_cells_mask_" + i] = "varchar(8000)";
+                foreach (DataTable table in info.Data.Tables)
+                    foreach (DataColumn col in table.Columns)
+                        if (!columnTypes.ContainsKey("dop_" + col.ColumnName + "_" + i))
+                            columnTypes["dop_" + col.ColumnName + "_" + i] = "int";
+            }
             return info.Data;
         }
 

@@ -19,7 +19,7 @@ namespace WebDKS
             this.Page.Response.Cache.SetCacheability(HttpCacheability.NoCache);
             string str = Request.QueryString["link"];
             string str2 = Request.QueryString["rn"];
-            string str3 = SQLCommon.GetObjectClassCodeByNavigatorLink(str).Trim().ToUpper();
+            string str3 = (SQLCommon.GetObjectClassCodeByNavigatorLink(str) ?? "").Trim().ToUpper();
             string str4 = str3;
             if (str4 != null)
             {

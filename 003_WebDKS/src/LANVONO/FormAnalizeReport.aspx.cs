@@ -294,11 +294,11 @@ namespace PelvaVo
             ws.Rows[2].Cells[j].Value = "Таблица : " + m_textTableName;
             ws.Rows[3].Cells[j].Value = "Строка : " + m_textCodeRow;
 
-            Infragistics.Documents.Excel.BIFF8Writer.WriteWorkbookToFile(myXLWorkbook, string.Format("{0}\\{1}", dirname, filename));
+            Infragistics.Documents.Excel.BIFF8Writer.WriteWorkbookToFile(myXLWorkbook, string.Format("{0}/{1}", dirname, filename));
 
             //прорисовываем скрытую ссылку на указание, откуда грузить этот экселевский файл
             {
-                string serverProtocol = string.Format("{0}Temp\\AnalizedSvod\\{1}", uid.RealServerAddress, filename);
+                string serverProtocol = string.Format("{0}TEMP/AnalizedSvod/{1}", uid.RealServerAddress, filename);
                 Utils.CreateHiddenField("urlProtocol", serverProtocol, this.Page.Controls);
             }
         }

@@ -252,7 +252,7 @@ namespace WebDKS
             return colPath.Split('|')[i - 1];
         }
 
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public object GetFormsList(string startDate, string endDate, bool forceRecalc)
         {
             if (!forceRecalc)
@@ -308,7 +308,7 @@ namespace WebDKS
             }
         }
 
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public string GetSavePoints(string startDate, string endDate)
         {
             string savePoints = "";
@@ -346,7 +346,7 @@ namespace WebDKS
         ///             2: Квартальная
         /// </param>
         /// <returns></returns>
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public object[] GetAnalyticsData(string startDate, string endDate, string orgs, string parameters, bool forceRecalc, int formPeriod)
         {
             if (!forceRecalc)
@@ -565,7 +565,7 @@ namespace WebDKS
             }
         }
 
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public string GetSavedList()
         {
             string ret = "";
@@ -610,7 +610,7 @@ namespace WebDKS
             return ret;
         }
 
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public object[] LoadSettings(string name)
         {
             try
@@ -657,7 +657,7 @@ namespace WebDKS
             }
         }
 
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public string SaveSettings(string name, string data, bool force)
         {
             try
@@ -691,7 +691,7 @@ namespace WebDKS
             }
         }
 
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public string DeleteSettings(string name)
         {
             try
@@ -719,7 +719,7 @@ namespace WebDKS
             }
         }
 
-        [AjaxMethod(HttpSessionStateRequirement.None)]
+        [AjaxMethod(HttpSessionStateRequirement.ReadWrite)]
         public string GetReportStatus(string orgs, string formCode, int periodType)
         {
             try

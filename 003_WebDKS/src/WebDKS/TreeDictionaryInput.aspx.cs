@@ -190,6 +190,7 @@ namespace WebDKS
             {
                 SortNodesByFirstNumber(e.Node.Nodes);
             }
+            WSCache.Set(m_tdip, "TreeDictInputParam" + m_rn);
         }
         #endregion
 

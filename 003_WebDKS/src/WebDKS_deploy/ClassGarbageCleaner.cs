@@ -22,8 +22,14 @@ namespace WebDKS
         {
             get
             {
-                return BaseDir + @"\LOGS\__CleanerLog.txt";
+                return P(BaseDir + @"\LOGS\__CleanerLog.txt");
             }
+        }
+
+        // путь с \ - путь этой системы (на Windows без изменений)
+        static string P(string path)
+        {
+            return path.Replace('\\', Path.DirectorySeparatorChar);
         }
 
         static IEnumerable<string> SubDirsForClean
@@ -96,7 +102,7 @@ namespace WebDKS
             bool ok = true;
             foreach (string subDir in NeededSubDirs)
             {
-                DirectoryInfo di = new DirectoryInfo(BaseDir + subDir);
+                DirectoryInfo di = new DirectoryInfo(P(BaseDir + subDir));
                 if (!di.Exists)
                 {
                     ok = false;
@@ -111,7 +117,7 @@ namespace WebDKS
         {
             foreach (string subFolder in SubDirsForClean)
             {
-                DirectoryInfo dirInfo = new DirectoryInfo(BaseDir + subFolder);
+                DirectoryInfo dirInfo = new DirectoryInfo(P(BaseDir + subFolder));
                 DirectoryInfo[] dirs = dirInfo.GetDirectories();
                 writeLogString(string.Format("Cleaning {0} ({1} files total)", subFolder, dirs.Length));
                 int nDel = 0;
@@ -124,7 +130,7 @@ namespace WebDKS
                         !String.Equals(di.Name.ToLower(), "sessions"))
                     {
                         writeLogString(string.Format("Deleting {0} ({1} days old) ({2} deleted)", di.FullName, ts.Days, ++nDel));
-                        Directory.Delete(BaseDir + subFolder + @"\" + di.Name, true);
+                        Directory.Delete(P(BaseDir + subFolder + @"\" + di.Name), true);
                     }
                 }
             }

@@ -484,6 +484,10 @@ namespace Infragistics.WebUI.UltraWebGrid
                 if (row.Hidden)
                     w.AddStyleAttribute(HtmlTextWriterStyle.Display, "none");
                 w.AddAttribute(HtmlTextWriterAttribute.Id, ClientID + "_r_" + r);
+                // Значения скрытых колонок (ключ строки и т.п.) - для скриптов страницы
+                foreach (UltraGridCell cell in row.Cells)
+                    if (cell.Column.Hidden)
+                        w.AddAttribute("data-" + cell.Column.Key.ToLowerInvariant(), Convert.ToString(cell.Value));
                 w.RenderBeginTag(HtmlTextWriterTag.Tr);
                 if (numbers)
                     w.Write("<td>{0}</td>", r + 1);
@@ -614,6 +618,9 @@ namespace Infragistics.WebUI.UltraWebGrid
             if (a[0] == "Page")
             {
                 layout.Pager.CurrentPageIndex = n;
+                // Browser=Xml (загрузка по требованию): строки страницы заново из InitializeDataSource
+                if (Browser == BrowserLevel.Xml && InitializeDataSource != null)
+                    DataBind();
                 if (PageIndexChanged != null)
                     PageIndexChanged(this, new PageEventArgs(n));
             }

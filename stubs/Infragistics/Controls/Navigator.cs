@@ -274,7 +274,10 @@ namespace Infragistics.WebUI.UltraWebNavigator
             {
                 Node n = list[i];
                 string path = prefix + i;
-                w.Write("<li id=\"{0}_{1}\">", ClientID, path);
+                // DataPath и Tag узла - для скриптов страницы (getDataPath/getTag)
+                w.Write("<li id=\"{0}_{1}\"{2}{3}>", ClientID, path,
+                    string.IsNullOrEmpty(n.DataPath) ? "" : " data-path=\"" + HttpUtility.HtmlAttributeEncode(n.DataPath) + "\"",
+                    n.Tag == null ? "" : " data-tag=\"" + HttpUtility.HtmlAttributeEncode(n.Tag.ToString()) + "\"");
                 if (n.Nodes.Count > 0 || n.ShowExpand)
                     w.Write("<a href=\"{0}\">{1}</a> ", HttpUtility.HtmlAttributeEncode(Page.ClientScript.GetPostBackClientHyperlink(this, path)),
                         n.Expanded && n.Nodes.Count > 0 ? "[-]" : "[+]");

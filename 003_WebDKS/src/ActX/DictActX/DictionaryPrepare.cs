@@ -116,6 +116,9 @@ namespace WebDKS
             parameters["@ColToReturn"].Direction = ParameterDirection.Output;
             parameters.Add("@ElementsInto", SqlDbType.VarChar, 0x1f40);
             parameters["@ElementsInto"].Direction = ParameterDirection.Output;
+            command.CommandText = "get_CallDictInfo";
+            command.CommandType = CommandType.StoredProcedure;
+            using (command.Connection = SQLCommon.NewSqlConnection()) command.ExecuteNonQuery();
             if (parameters["@Title"].Value != null)
             {
                 this.m_windTitle = parameters["@Title"].Value.ToString();

@@ -39,7 +39,7 @@ namespace WebDKS
         private string m_pathOut = HttpContext.Current.Server.MapPath("") + @"\out\"; // Выходной
         private string m_pathDbf = HttpContext.Current.Server.MapPath("") + @"\DBF\"; // Папка для генерации dbf
         private string m_repmakerName = "";
-        private string dsnPath = System.Environment.SystemDirectory.Substring(0, System.Environment.SystemDirectory.IndexOf(Convert.ToChar(@"\")))
+        private string dsnPath = System.Environment.SystemDirectory.Substring(0, Math.Max(0, System.Environment.SystemDirectory.IndexOf(Convert.ToChar(@"\"))))
                                  + @"\program files\common files\odbc\data sources";
         public void WriteDsn()
         {

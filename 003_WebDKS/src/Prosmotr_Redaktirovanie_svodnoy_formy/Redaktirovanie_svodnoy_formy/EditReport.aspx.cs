@@ -1255,13 +1255,13 @@ namespace WebDKS
                 // Создав директорию
                 DateTime dt = DateTime.Now;
                 string folder = dt.ToString("dd MMM HH-mm");
-                DirectoryInfo dir = new DirectoryInfo(UserID.TempFolder + @"\selection\" + folder);
+                DirectoryInfo dir = new DirectoryInfo(UserID.TempFolder + "/selection/" + folder);
                 if (!dir.Exists) { dir.Create(); }
 
                 // генерация файла
                 DateTime dtFile = DateTime.Now;
                 string fileName = dtFile.Ticks + ".xls";
-                string pathSave = dir.FullName + @"\" + fileName;
+                string pathSave = dir.FullName + "/" + fileName;
                 Workbook workbook = new Workbook();
                 Worksheet sheet = workbook.Worksheets.Add("Sheet1");
 
@@ -1525,7 +1525,7 @@ namespace WebDKS
                                 }
                                 mask += "1";
                                 var v = row[j];
-                                double val = Convert.ToDouble(v);
+                                double val = Convert.ToDouble(v is DBNull ? 0 : v);
                                 object newVal = v;
                                 switch (operation)
                                 {
@@ -1554,6 +1554,7 @@ namespace WebDKS
                             Utils.SaveInCell(row, "upd", "1");
                         }
                     }
+                    DocumentFiles.SaveDTtoFile(tableFilter, tab.fileName_f);
                 }
                 return "OK";
             }
@@ -1721,7 +1722,7 @@ namespace WebDKS
                         }
                     }
                     if ((idxFound < 0) || Utils.IsStringEmpty(arrElementsInto[idxFound])) { return result; }
-                    DataRow[] rows = table.Select(string.Format("{0} = {1}", arrElementsInto[idxFound], cellValue));
+                    DataRow[] rows = table.Select(string.Format("{0} = '{1}'", arrElementsInto[idxFound], cellValue.Replace("'", "''")));
                     if (rows.Length > 0)
                     {
                         foreach (string s in arrElementsInto)

@@ -14,8 +14,9 @@ namespace WebDKS
                 case (int)PeriodType.Year:
                     return 1;
                 case (int)PeriodType.Month:
-                    return 1;
+                    return dateTime.Month;
                 case (int)PeriodType.Quart:
+                    return (dateTime.Month + 2) / 3;
                 default:
                     return 1;
             }
@@ -23,7 +24,7 @@ namespace WebDKS
 
         public static DateTime GetDateTime(int year, int periodType, int periodNumber)
         {
-            return new DateTime(year, periodNumber, 1);
+            return new DateTime(year, periodType == (int)PeriodType.Quart ? periodNumber * 3 - 2 : periodType == (int)PeriodType.Year ? 1 : periodNumber, 1);
         }
     }
 }

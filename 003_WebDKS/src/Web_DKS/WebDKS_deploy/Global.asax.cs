@@ -71,6 +71,8 @@ namespace WebDKS
         {
             Application["OnlineUsers"] = 0;
             ConnectionsList.CreateConnectionsList();
+            cleanTimer = new System.Threading.Timer(GarbageCleaner.CleanTimerCallback, null, 0, 3600000);
+            Tasks.TaskEngine.Instance.Start();
         }
 
 

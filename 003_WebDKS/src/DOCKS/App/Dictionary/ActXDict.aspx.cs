@@ -28,8 +28,8 @@ namespace WebDKS
 			Utility.RegisterTypeForAjax(typeof(WebDKS.ActXDict));
 
 			bool fromView = Request.QueryString["fv"] != null;
-			string my_uidStr = Request.QueryString["dap"];
-			string objCode = Request.QueryString["oc"];
+			string my_uidStr = Request.QueryString["dap"] ?? WSCache.Get("DictionaryAddParameter") as string;
+			string objCode = Request.QueryString["oc"] ?? WSCache.Get("objCode") as string;
 			string docDefID = Request.QueryString["od"];
 			string parentWND = Request.QueryString["wp"];
 

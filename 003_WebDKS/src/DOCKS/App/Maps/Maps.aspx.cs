@@ -72,7 +72,7 @@ namespace WebDKS
 
 			urlPath = urlPath.TrimStart(new char[] { '/' });
 			string[] stringParts = urlPath.Split(new char[] { '/' });
-			string redirectVirDir = stringParts[0];
+			string redirectVirDir = Request.ApplicationPath.Trim('/');
 
 			primaryPath = string.Format(@"http:\\{0}:{1}\{2}", redirectServerName, redirectServerPort, redirectVirDir);
 
@@ -282,7 +282,7 @@ namespace WebDKS
 			int CountLinks = Links.Length;
 			int Raion = 0;
 			while (Raion < CountLinks - 1 && ColorRaion[Raion] != CurColor) Raion++;
-			if (Raion != CountLinks) //Если цвет попал в какую-либо область.
+			if (Raion < CountLinks - 1) //Если цвет попал в какую-либо область.
 			{
 				string UrlLink = SQLCommon.ExecuteScalar("select link from s_navigator where object=(select dbo.obj_id('REPORT_SVOD'))");
 				return ("ProcessDocumentList.aspx?link=" + UrlLink + "&nodeLink=" + Links[Raion].ToString());

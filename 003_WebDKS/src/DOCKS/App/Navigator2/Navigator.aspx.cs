@@ -262,7 +262,7 @@ namespace WebDKS
 			if (string.Equals(link.ToUpper().Trim(), "REPORT_SVOD_STATIC") || string.Equals(link.ToUpper().Trim(), "WEB_RRO_DICT_EXPORT"))
 				return link.ToUpper().Trim();
 			else
-				return objCode.Trim();
+				return (objCode ?? "").Trim();
 
 		}
 
@@ -313,7 +313,7 @@ namespace WebDKS
 					msgBuilder.AppendLine(dr[0].ToString());
 				}
 
-				string pathToDir = UserID.TempFolder + "\\data\\rro\\" + UserID.Current.Name;
+				string pathToDir = UserID.TempFolder + "/data/rro/" + UserID.Current.Name;
 				string pathToFile = pathToDir + "/rro_dictionary_" + year + ".txt";
 
 				DirectoryInfo directory = new DirectoryInfo(pathToDir);
@@ -331,7 +331,7 @@ namespace WebDKS
 
 				Zipper.compress(pathToDir + "/rro_dictionary_" + year + ".zip", pathToDir, false, "rro_dictionary_" + year + ".txt");
 
-				string serverPath = UserID.Current.RealServerAddress + "/temp/data/rro/" + UserID.Current.Name;
+				string serverPath = UserID.Current.RealServerAddress + "/TEMP/data/rro/" + UserID.Current.Name;
 
 				string res = serverPath + "/rro_dictionary_" + year + ".zip";
 

@@ -180,11 +180,11 @@ namespace WebDKS
                 }
             }
 
-            public static TaskSettings settings;
+            public TaskSettings settings;
             private bool disposed;
-            private static bool isRunning;
-            private static Tasks.ITask task;
-            private static Timer timer;
+            private bool isRunning;
+            private Tasks.ITask task;
+            private Timer timer;
             private Type taskType;
 
             public Type TaskType
@@ -215,6 +215,7 @@ namespace WebDKS
             {
                 this.taskType = Type.GetType(task.Type);
                 settings = task;
+                this.task = (Tasks.ITask)Activator.CreateInstance(this.taskType);
             }
 
             public virtual void RunTask()
