@@ -19,6 +19,16 @@
 <script type="text/javascript">
 function DocEodLoad_DoAnalyze() { document.getElementById('btnHihAnalyze').click(); }
 function DocEodLoad_DoDownLoad() { document.getElementById('btnHihSave').click(); }
+// Колонки активной строки uwgTables (AfterRowActivateHandler): строки uwgColumns той же LINK_TABLE
+function ShowTableColumns(gridName, rowId) {
+    var link = document.getElementById(rowId).getAttribute('data-link_table'), rows = document.querySelectorAll('#uwgColumns_main tr[data-link_table]');
+    for (var i = 0; i < rows.length; i++) rows[i].style.display = rows[i].getAttribute('data-link_table') == link ? '' : 'none';
+}
+var tables = document.getElementById('uwgTables_main');
+if (tables) tables.onclick = function (e) {
+    var tr = e.target.closest('tr[data-link_table]');
+    if (tr && e.target.tagName != 'INPUT') ShowTableColumns('uwgTables', tr.id);
+};
 </script>
 </body>
 </html>

@@ -202,8 +202,8 @@ create or replace function dks.web_navigator(link int, version varchar) returns 
     and exists (select 1 from dks.s_navigator_users u where u.link = n.link and u.login = suser_sname())$$;
 -- the login's view period (RN_GET_VIEW_PERIOD @iYear out, @iPeriod out: 0 year, 1-4 quarter, 5-16 month, @bAllPeriod out)
 create table if not exists dks.user_view_period (login varchar(128) primary key, yr int, period int, all_periods boolean);
-create or replace procedure dks.rn_get_view_period(inout iYear int, inout iPeriod int, inout bAllPeriod boolean) language sql as
-    'select yr, period, all_periods from dks.user_view_period where login = suser_sname()';
+create or replace procedure dks.rn_get_view_period(inout iYear int, inout iPeriod int, inout bAllPeriod boolean) language plpgsql as
+    'begin select yr, period, all_periods into iYear, iPeriod, bAllPeriod from dks.user_view_period where login = suser_sname(); end';
 -- RRO dictionary (RT_EXPORT_RRO_ALL 'yyyymmdd'): one text line "code;name" per entry in force on the date
 create table if not exists dks.rro_dictionary (code varchar(50) primary key, name varchar(255), date_beg date, date_end date);
 create or replace function dks.rt_export_rro_all(dDate varchar) returns table (line text) language sql stable as $$
@@ -928,3 +928,76 @@ returns table ("LINK_Saved_Form" int, name varchar, image_id varchar, "HasChildr
     from dks.ro_svod_tree r where coalesce(r.link_self, 0) = nLink and (AllReports = 1 or exists (select 1 from dks.user_form_access u
         where u.sid = suser_sid() and coalesce(u.dep_link, 0) = coalesce(r.link_report_org, 0) and coalesce(u.budg_link, 0) = coalesce(r.link_report_budg, 0)))
     order by r.name$$;
+-- DynamicSelection: saved analytic selections, their settings (SIMPLE_NASTR), columns, attributes (AP) and filters; the AP list
+create table if not exists dks.report_analitics (link int primary key, name varchar(254), comments varchar(1000), period_type int,
+    start_period_number int, start_period_date varchar(254), end_period_number int, end_period_date varchar(254), start_period_type int,
+    end_period_type int, owner_login varchar(128), status int);
+create table if not exists dks.report_analitics_nastr (link_up int, code varchar(50), str_val varchar(250), int_val int);
+create table if not exists dks.report_analitics_forms (link_up int, link_f int, link_t int, link_c int, col_type int);
+create table if not exists dks.report_analitics_ap_list (link int primary key, name varchar(255), code varchar(50));
+create table if not exists dks.report_analitics_ap (link_up int, nn int, code varchar(50), type int, row_col int, orders int, itog int,
+    formula int, visible int, condition varchar(8000), link_list int, link_alias int, atr_code varchar(50));
+create table if not exists dks.report_analitics_filters (link_up int, code_ap varchar(50), type_ap int, outcode varchar(50), value varchar(1000),
+    code varchar(50), period_type int, period_number int, period_date varchar(254));
+create or replace function dks.rt_analitics_init_filter_grid(link int) returns table (code_ap varchar, type_ap int, outcode varchar, value varchar,
+    code varchar, period_type int, period_number int, period_date varchar) language sql stable as $$
+    select f.code_ap, f.type_ap, f.outcode, f.value, f.code, f.period_type, f.period_number, f.period_date from dks.report_analitics_filters f
+    where f.link_up = link$$;
+-- save points (the W13 section's web_save_points, its view): the saved selections of the login, with their names
+alter table dks.web_save_points add column if not exists name varchar(254);
+create or replace view dks.rt_view_web_save_point_by_user as select link, name from dks.web_save_points where login = suser_sname();
+-- the login's work date in its task (a new selection starts from it)
+create table if not exists dks.user_date (sid bytea, link_task int, begindate timestamp);
+-- the tree of a dynamic selection: the selection tree with the column type and the attributes (AP codes, names) of a column
+create or replace function dks.rt_analitics_tree(varKSnLINK_SELF int, varKSnPLink int, varKSnPERIODIC int, varKSnPeriodBegindate timestamp,
+    varKSnBPeriodNumeric int, varKSnPeriodEnddate timestamp, varKSnEPeriodNumeric int, varKSnSvod int, varKSnStatus int)
+    returns table (link int, name varchar, imageindex int, col_type int, atr_code varchar, atr_name varchar, childrens int, link_f int, link_t int,
+    link_c int) language sql stable as $$
+    select t.link, t.name, t.imageindex, case when t.link_c is null then 0 else 1 end, ''::varchar, ''::varchar, t.childrens, t.link_f, t.link_t, t.link_c
+    from dks.rm_report_tree(varKSnLINK_SELF, varKSnPERIODIC, extract(year from varKSnPeriodBegindate)::int, varKSnBPeriodNumeric, varKSnSvod, varKSnStatus) t$$;
+-- RT_SAVE_REPORT_ANALITICS: the selection (new: @link_sel 0) from #analitics_links, #analitics_ap, #analitics_filters, #selectedNAS
+create or replace procedure dks.rt_save_report_analitics(inout new_link int, link_sel int, selname varchar, pType int, p_s_date varchar, p_s_num int,
+    p_s_type int, p_e_date varchar, p_e_num int, p_e_type int, Status int, comments varchar) language plpgsql as $$
+begin
+    new_link := (select link from dks.report_analitics where link = link_sel);
+    if new_link is null then
+        new_link := (select coalesce(max(link), 0) + 1 from dks.report_analitics);
+        insert into dks.report_analitics (link, owner_login) values (new_link, suser_sname());
+        insert into dks.web_save_points (link, login) values (new_link, suser_sname());
+    end if;
+    update dks.web_save_points set name = selname where link = new_link;
+    update dks.report_analitics set name = selname, comments = rt_save_report_analitics.comments, period_type = pType, start_period_date = p_s_date,
+        start_period_number = p_s_num, start_period_type = p_s_type, end_period_date = p_e_date, end_period_number = p_e_num,
+        end_period_type = p_e_type, status = rt_save_report_analitics.status where link = new_link;
+    delete from dks.report_analitics_forms where link_up = new_link;
+    insert into dks.report_analitics_forms select new_link, link_f, link_t, link_c, col_type from pg_temp."#analitics_links";
+    delete from dks.report_analitics_ap where link_up = new_link;
+    insert into dks.report_analitics_ap (link_up, nn, code, type, row_col, orders, itog, formula, visible, condition, atr_code)
+        select new_link, nn, code, type, row_col, orders, itog, formula, visibility, condition, code from pg_temp."#analitics_ap";
+    delete from dks.report_analitics_filters where link_up = new_link;
+    insert into dks.report_analitics_filters (link_up, code_ap, type_ap, value, period_type, period_number, period_date)
+        select new_link, code, type, value, period_type, period_number, period_date from pg_temp."#analitics_filters";
+    delete from dks.report_analitics_nastr where link_up = new_link;
+    insert into dks.report_analitics_nastr select new_link, 'SIMPLE_NASTR', str_val, int_val from pg_temp."#selectednas";
+end$$;
+create or replace function dks.rt_analitics_get_info_by_link(link int) returns table (caption varchar, author varchar, "DTime" timestamp) language sql stable as
+    $$select a.name, a.owner_login, localtimestamp from dks.report_analitics a where a.link = rt_analitics_get_info_by_link.link$$;
+-- RT_ANALITICS_FILTER_DATA: the values of an attribute for the filter over the chosen columns (#analitics_links): NAME_DEP - the organisations
+-- (link, checked, name, code), PERIOD - the periods; then the dictionary's columns (colToShow, colHeaderShow, colToReturn); another code - none
+create or replace function dks.rt_analitics_filter_data(cCode varchar, iType int, iPeriodType int, cBeginDate varchar, iBeginNumber int,
+    cEndDate varchar, iEndNumber int, iStatus int, cLinkPoints varchar) returns refcursor language plpgsql as $$
+declare a refcursor := 'a'; b refcursor := 'b';
+begin
+    if cCode = 'NAME_DEP' then
+        open a for select row_number() over (order by dep_code)::int link, 0 checked, name_dep name, dep_code code from dks.report_selection_data
+            where link_col in (select link_c from pg_temp."#analitics_links") group by dep_code, name_dep;
+        open b for select 'code,name'::varchar "colToShow", 'Код,Учреждение'::varchar "colHeaderShow", 'code,name'::varchar "colToReturn";
+    elsif cCode = 'PERIOD' then
+        open a for select row_number() over (order by period_year, period_number)::int link, 0 checked,
+            (period_number || ' / ' || period_year)::varchar name, period_type, period_number, ('01.01.' || period_year)::varchar period_date
+            from dks.report_selection_data where link_col in (select link_c from pg_temp."#analitics_links") group by period_type, period_year, period_number;
+    else
+        open a for select null::int link, 0 checked, null::varchar name, null::varchar code where false;
+    end if;
+    return a;
+end$$;

@@ -12,15 +12,16 @@ using Xunit;
 // W1, W20: очистка по таймеру, планировщик задач; открытые классы без вызовов (GetFormData, GetSvodTree, PeriodUtils,
 // SqlParameters, OutFormsContext)
 [Collection("site")]
-public class BackgroundTests
+public class BackgroundTests : IDisposable
 {
-    static BackgroundTests()
-    {
-        Db.Exec(@"delete from report_values where link_saved_form = 93731 delete from report_saved_forms where link_saved_form = 93731
+    const string Delete = @"delete from report_values where link_saved_form = 93731 delete from report_saved_forms where link_saved_form = 93731
             delete from report_forms where link_form = 93701 delete from report_tables where link_form = 93701
             delete from report_coloumns where link_table in (93711, 93712) delete from departments where link = 93741
-            delete from kl_budg_type where link = 93761 delete from ro_svod_tree where link = 93751 delete from user_form_access where dep_link = 93741
-            insert report_forms values (93701, '0503317M', 'Отчет об исполнении бюджета')
+            delete from kl_budg_type where link = 93761 delete from ro_svod_tree where link = 93751 delete from user_form_access where dep_link = 93741 ";
+
+    public BackgroundTests()
+    {
+        Db.Exec(Delete + @"insert report_forms values (93701, '0503317M', 'Отчет об исполнении бюджета')
             insert report_tables (link_table, link_form, name, orders) values (93711, 93701, 'Доходы', 1)
             insert report_tables (link_table, link_form, name, orders) values (93712, 93701, 'Расходы', 2)
             insert report_coloumns (link_col, link_table, orders) values (93721, 93711, 5)
@@ -32,11 +33,16 @@ public class BackgroundTests
             insert ro_svod_tree values (93751, null, 'Район T20', 93741, 93761)
             insert user_form_access values (suser_sid(), 93741, 93761)
             insert report_saved_forms (link_saved_form, link_form, link_organization, link_type_svod, begin_date, period_type, period_number, isro, del)
-                values (93731, 93701, 93741, 93761, '01.04.2024', 4, 4, 2, 0)
+                values (93731, 93701, 93741, 93761, '2024-04-01', 4, 4, 2, 0)
             insert report_values values (93731, 93711, '00085000000000000000', 5, '1000')
             insert report_values values (93731, 93711, '00085000000000000000', 15, '900')
             insert report_values values (93731, 93712, '00096000000000000000', 9, '800')
             insert report_values values (93731, 93712, '00096000000000000000', 19, '700')");
+    }
+
+    public void Dispose()
+    {
+        Db.Exec(Delete);
     }
 
     [Fact]

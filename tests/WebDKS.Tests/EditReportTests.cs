@@ -135,7 +135,7 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         // закрытие окна: форма снята с блокировки
         Assert.Contains("\"error\":null", Ajax(a, "EraseCacheEditReport", "{\"rn\":\"801\"}"));
         Assert.Equal("", Scalar("select login from report_locks where link_saved_form = 10020"));
-        Assert.DoesNotContain("hihBlockedUsers", b.Get("EditReport.aspx?rn=802&" + Open));
+        Assert.DoesNotContain("id=\"hihBlockedUsers\"", b.Get("EditReport.aspx?rn=802&" + Open));
     }
 
     [Fact]
@@ -183,7 +183,7 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         var c = User();
         c.Get("EditReport.aspx?rn=807&" + Open);
         string url = Ajax(c, "ExcelExport", "{\"idxTab\":1,\"rn\":\"807\"}").Split('"')[3];
-        var xls = new HSSFWorkbook(new WebClient().OpenRead("http://127.0.0.1:" + Site.Port + "/" + url)).GetSheetAt(0);
+        var xls = new HSSFWorkbook(new MemoryStream(new WebClient().DownloadData("http://127.0.0.1:" + Site.Port + "/" + url))).GetSheetAt(0);
         Assert.Equal("Форма: W10F Отчет W10", xls.GetRow(0).GetCell(0).StringCellValue);
         Assert.Equal("Графа col1|Графа col2|Графа col3", string.Join("|", xls.GetRow(3).Cells.Select(x => x.StringCellValue)));
         Assert.Equal(2000, xls.GetRow(5).GetCell(1).NumericCellValue);

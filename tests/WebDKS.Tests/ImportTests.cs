@@ -10,18 +10,19 @@ using Xunit;
 
 // W17: загрузка отчета из файла (DocEodLoad), импорт процедурой объекта (ImportFile), загрузка порциями (FormUplFSO)
 [Collection("site")]
-public class ImportTests
+public class ImportTests : IDisposable
 {
     const string Object = "92790";
-
-    static ImportTests()
-    {
-        Db.Exec(@"delete from report_values where link_saved_form in (select link_saved_form from report_saved_forms where link_form = 92701)
+    const string Delete = @"delete from report_values where link_saved_form in (select link_saved_form from report_saved_forms where link_form = 92701)
             delete from report_saved_forms where link_form = 92701 delete from report_forms where link_form = 92701
             delete from report_tables where link_form = 92701 delete from report_coloumns where link_table in (92711, 92712)
             delete from departments where link in (92731, 92732) delete from ro_svod_tree where link in (92741, 92742)
             delete from user_form_access where dep_link in (92731, 92732) delete from s_object_values where object = '92790'
-            insert report_forms values (92701, 'T17F', 'Форма T17')
+            delete from ra_import_parcels where parcel in (select parcel from ra_import_parcels where txt = 'ФОРМА=T17F') ";
+
+    public ImportTests()
+    {
+        Db.Exec(Delete + @"insert report_forms values (92701, 'T17F', 'Форма T17')
             insert report_tables (link_table, link_form, name, orders) values (92711, 92701, 'Доходы', 1)
             insert report_tables (link_table, link_form, name, orders) values (92712, 92701, 'Расходы', 2)
             insert report_coloumns (link_col, link_table, name, orders) values (92721, 92711, 'План', 1)
@@ -34,6 +35,11 @@ public class ImportTests
             insert user_form_access values (suser_sid(), 92731, null)
             insert user_form_access values (suser_sid(), 92732, null)
             insert s_object_values (object, field, value) values ('92790', 'WEB_IMPORT_PROC', 'RA_IMPORT_REPORT_WEB')");
+    }
+
+    public void Dispose()
+    {
+        Db.Exec(Delete);
     }
 
     // Отчет: в 866, а с первой строкой #% - в 1251
@@ -53,8 +59,8 @@ public class ImportTests
         return c;
     }
 
-    // Отправка формы страницы, как браузер: ее скрытые поля и отмеченные флажки (кроме unchecked), поля fields, файл
-    static string Post(Client c, string page, string html, Dictionary<string, string> fields, string fileName = null, byte[] file = null, string unchecked = null)
+    // Отправка формы страницы, как браузер: ее скрытые поля и отмеченные флажки (кроме cleared), поля fields, файл
+    static string Post(Client c, string page, string html, Dictionary<string, string> fields, string fileName = null, byte[] file = null, string cleared = null)
     {
         var form = new Dictionary<string, string>();
         foreach (Match m in Regex.Matches(html, "<input([^>]*)>"))
@@ -62,7 +68,7 @@ public class ImportTests
             var a = new Dictionary<string, string>();
             foreach (Match x in Regex.Matches(m.Groups[1].Value, "(\\w+)=\"([^\"]*)\""))
                 a[x.Groups[1].Value] = WebUtility.HtmlDecode(x.Groups[2].Value);
-            if (a.ContainsKey("name") && (a["type"] == "hidden" || a["type"] == "checkbox" && a.ContainsKey("checked") && a["name"] != unchecked))
+            if (a.ContainsKey("name") && (a["type"] == "hidden" || a["type"] == "checkbox" && a.ContainsKey("checked") && a["name"] != cleared))
                 form[a["name"]] = a.ContainsKey("value") ? a["value"] : "on";
         }
         foreach (var f in fields)
@@ -120,14 +126,13 @@ public class ImportTests
         Assert.Contains("Форма: T17F Форма T17<br>Организация: Школа T17<br>Дата: 01.04.2024<br>Строк: 1", page);
         Assert.Contains("selected=\"selected\" value=\"OEM(866)\"", page);
         Assert.Matches("data-link_col=\"92722\" data-link_table=\"92711\">\\s*<td[^>]*><input type=\"checkbox\" name=\"uwgColumns\\$1_0\"", page);
-        Post(c, "DocEodLoad.aspx", page, new Dictionary<string, string> { { "btnHihSave", "Загрузить" }, { "exTotal", "on" } }, unchecked: "uwgColumns$1_0");
+        Post(c, "DocEodLoad.aspx", page, new Dictionary<string, string> { { "btnHihSave", "Загрузить" }, { "exTotal", "on" } }, cleared: "uwgColumns$1_0");
         Assert.EndsWith("ImportFile.aspx?exT=1&et=&ec=92722&cp=866", c.Location);
     }
 
     [Fact]
     public void ImportFileRunsProcedureThenItsButtonsAndOrganisationTree()
     {
-        Db.Exec("delete from report_saved_forms where link_form = 92701 and link_organization = 92731");
         var c = SignedIn();
         Post(c, "DocEodLoad.aspx", c.Get("DocEodLoad.aspx"), F("btnHihAnalyze", "Анализ"), "b.txt", Report("T17A", "01.05.2024", "ТАБЛИЦА=1\r\n010|100|90\r\n020|5|4\r\n"));
         string page = c.Get("ImportFile.aspx?exT=1&et=&ec=92722&cp=866");
@@ -150,13 +155,11 @@ public class ImportTests
         Assert.Contains("data-path=\"92742\" data-tag=\"92742\"><span>Гимназия T17</span>", page);
         Assert.Contains("<td>Расходы</td><td>1</td><td>1</td>", c.Get("ImportFile.aspx?treeLink=92742&rr=" + rr + "&exT=0"));
         Assert.Equal("92712:200:1=7", Values("92732"));
-        Db.Exec("delete from report_saved_forms where link_form = 92701 and link_organization = 92732");
     }
 
     [Fact]
     public void FormUplFsoImportsChunksAndAsksForChoice()
     {
-        Db.Exec("delete from report_saved_forms where link_form = 92701 and link_organization = 92732");
         var c = SignedIn();
         string folder = Regex.Match(c.Get("FormUplFSO.aspx"), "name=\"wsFolderName\" id=\"wsFolderName\" value=\"([^\"]+)\"").Groups[1].Value;
         string data = Convert.ToBase64String(Report("T17B", "01.06.2024", "ТАБЛИЦА=2\r\n200|33\r\n"));
@@ -169,6 +172,5 @@ public class ImportTests
         string cancel = Regex.Match(res, "\"(\\d+)#Отменить\"").Groups[1].Value;
         Assert.Contains("[\"PROTOKOL\",2,", res);
         Assert.Contains("Импорт отменен", c.Ajax(typeof(FormUplFSO), "ImportDoc", "{\"filePath\":\"" + folder + "/f.txt\",\"fileName\":\"f.txt\",\"repeatValue\":\"" + cancel + "\",\"doCalc\":0}"));
-        Db.Exec("delete from report_saved_forms where link_form = 92701 and link_organization = 92732");
     }
 }

@@ -14,7 +14,7 @@ namespace WebDKS
         {
             get
             {
-                return AppDomain.CurrentDomain.BaseDirectory;
+                return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/') + @"\";
             }
         }
         

@@ -86,7 +86,7 @@ namespace WebDKS
 				string urlsite = Request.ServerVariables["URL"];
 				string appName = urlsite.TrimStart('/').Split('/')[0];
                 
-				bool bSubWeb = Request.ServerVariables["APPL_MD_PATH"].ToLower().EndsWith("/root");
+				bool bSubWeb = Request.ApplicationPath == "/" || Request.ServerVariables["APPL_MD_PATH"].ToLower().EndsWith("/root");
 				siteURL = (bSubWeb) ? 
 					string.Format("http://{0}:{1}", host, port) :
 					string.Format("http://{0}:{1}/{2}", host, port, appName);
