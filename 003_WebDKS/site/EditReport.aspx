@@ -1,6 +1,6 @@
 <%@ Page Language="C#" Inherits="WebDKS.EditReport" AutoEventWireup="true" %>
 <html>
-<head><title>Свод-WEB: редактирование отчета</title></head>
+<head><meta charset="utf-8" /><title>Свод-WEB: редактирование отчета</title></head>
 <body onbeforeunload="Close()">
 <form id="Form1" runat="server">
 <b><asp:Literal id="pageTitle" runat="server" /></b>
@@ -25,6 +25,7 @@ function call(m) {
 function tabs(id) { return val(id).split(',').filter(function (s) { return s != ''; }); }
 function ActivateTab(i) {
     if (i === undefined) i = (window.event.target || window.event.srcElement).id.split('_')[1];
+    cur = i;
     tabs('allTabIDXs').forEach(function (t) { byId('panel_' + t).style.visibility = t == i ? 'visible' : 'hidden'; });
 }
 // страница данных вкладки: как ее просит грид Ext (?action=getDataPage), или с сохранением правок (GetExtPageDataTable)
@@ -64,9 +65,9 @@ function Draw(i) {
 }
 function Sort(i, c) { var p = pages[i]; p.dir = p.sort == c && p.dir == 'ASC' ? 'DESC' : 'ASC'; p.sort = c; Load(i); }
 function Selected(i) { return [].slice.call(document.getElementsByName('sel_' + i)).filter(function (e) { return e.checked; }).map(function (e) { return e.value; }); }
-// кнопки вкладки, которые назначил сервер (ExtButtons_i)
-function Buttons(i, box) {
-    var acts = {
+// действия вкладки i: кнопки, которые назначил сервер (ExtButtons_i), и функции его кнопок-картинок (btnAdd_OnClick, Go(n), ...)
+function Actions(i) {
+    return {
         btAdd: ['Добавить', function () { var n = 0; data[i].rows.forEach(function (r) { n = Math.max(n, +r.link_close_code + 1); });
             var name = prompt('Наименование новой строки', ''); if (name == null) return;
             call('SavePageGrid', i, 'link_close_code?name|' + Math.max(n, data[i].total) + '?' + name, '', rn); Load(i); }],
@@ -77,8 +78,34 @@ function Buttons(i, box) {
         btSaveGridSettings: ['Сохранить настройки', function () { call('SaveGridSettings', i, JSON.stringify(pages[i]), rn); }],
         btItogi: ['Итоги', function () { SaveReport('itogi'); }],
         btSkelet: ['Скелет', function () { if (call('BuildSkelet', i, rn, '', '') != null) Load(i, 0); }],
-        btExcel: ['Excel', function () { var u = call('ExcelExport', i, rn); if (u && u != 'ERR') { show(u); window.open(u); } else show('Ошибка экспорта'); }]
+        btExcel: ['Excel', function () { var u = call('ExcelExport', i, rn); if (u && u != 'ERR') { show(u); window.open(u); } else show('Ошибка экспорта'); }],
+        btCopy: ['Копировать', function () {
+            var n = data[i].total + 100, rows = data[i].rows.filter(function (r) { return Selected(i).indexOf(r.link_close_code) >= 0; }), v = '';
+            if (!rows.length) return;
+            var keys = Object.keys(rows[0]).filter(function (k) { return ['link_close_code', 'row_no', 'upd_cells_mask'].indexOf(k) < 0; });
+            rows.forEach(function (r) { v += '|' + [n++].concat(keys.map(function (k) { return r[k]; })).join('?'); });
+            call('SavePageGrid', i, ['link_close_code'].concat(keys).join('?') + v, '', rn); Load(i); }]
     };
+}
+var cur;
+function Do(b) { return function () { Actions(cur)[b][1](); return false; }; }
+var btnAdd_OnClick = Do('btAdd'), btnDel_OnClick = Do('btDel'), btnCopy_OnClick = Do('btCopy'), btnClearData_OnClick = Do('btClear'),
+    FilterEditReportPagg = Do('btFilter'), SaveGridSettingsER = Do('btSaveGridSettings'), BuildSkelet = Do('btSkelet'), ExcelExport = Do('btExcel');
+function btnClearSelection() { if (call('ClearSelection', cur, rn)) Load(cur); }
+// страницы грида сервера: 1 - следующая, 2 - предыдущая, 3 - первая, 4 - последняя (GetPageDataTable)
+function Go(n, page) {
+    var all = +val('countPages_' + cur) || 1, p = +val('currentPage_' + cur) || 1;
+    p = page || (n == 1 ? Math.min(p + 1, all) : n == 2 ? Math.max(p - 1, 1) : n == 3 ? 1 : all);
+    var r = call('GetPageDataTable', cur, p, rn, '', '');
+    if (!r) return;
+    byId('currentPage_' + cur).value = p;
+    data[cur] = { total: all * limit, rows: r[1].map(function (x) { for (var k in x) x[k] = x[k] == null ? '' : String(x[k]); return x; }) };
+    pages[cur].start = (p - 1) * limit;
+    Draw(cur);
+}
+function GoPageKeyPressed() { var e = window.event; if (e.keyCode != 13) return true; Go(0, +e.target.value); return false; }
+function Buttons(i, box) {
+    var acts = Actions(i);
     val('ExtButtons_' + i).split(',').forEach(function (b) {
         var a = acts[b.trim()];
         if (a) box.appendChild(Button(a[0], a[1]));

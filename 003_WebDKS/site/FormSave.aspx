@@ -1,6 +1,6 @@
 <%@ Page Language="C#" Inherits="WebDKS.FormSave" AutoEventWireup="true" %>
 <html>
-<head><title>Свод-WEB: сохранение</title></head>
+<head><meta charset="utf-8" /><title>Свод-WEB: сохранение</title></head>
 <body>
 <form id="Form1" runat="server">
 <asp:Label id="lbStatus" runat="server" /><br />

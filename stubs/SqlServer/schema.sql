@@ -706,17 +706,7 @@ create or replace function dks.web_tree_dictionary(nLink varchar, cDap varchar d
     returns table (link int, name varchar, code varchar, "OBJ_CODE" varchar, "HasChildren" int) language sql stable as $$
     select t.link, t.name, t.code, t.obj_code, (select count(*) from dks.dictionary_tree c where c.parent = t.link)::int
     from dks.dictionary_tree t where coalesce(t.parent, 0)::text = trim(nLink) order by t.code$$;
--- selections: buffers of links (BufferClear ['name'] - all without a name, BufferPush link, 'name') in a temp table of the connection
-do $$begin
-    if not exists (select 1 from pg_proc where proname = 'bufferclear') then
-        create procedure dks.bufferclear(name varchar default null) language plpgsql as $p$begin
-            create temp table if not exists buffer_values (name varchar(100), value int);
-            delete from buffer_values b where bufferclear.name is null or b.name = bufferclear.name; end$p$;
-        create procedure dks.bufferpush(value int, name varchar default '') language plpgsql as $p$begin
-            create temp table if not exists buffer_values (name varchar(100), value int);
-            insert into buffer_values values (bufferpush.name, bufferpush.value); end$p$;
-    end if;
-end$$;
+-- selections: link buffers BufferClear/BufferPush are the W17 section's (dks.buffer of the connection)
 -- report columns' names; data of the filled reports by column, organisation and period (status: 2 entered .. 16 approved)
 alter table dks.report_coloumns add column if not exists name varchar(255);
 create table if not exists dks.report_selection_data (link_col int, dep_code varchar(50), name_dep varchar(255), period_year int,
@@ -738,7 +728,6 @@ create or replace function dks.rm_report_tree(varKSnLINK_SELF int, varKSnPERIODI
 create or replace procedure dks.rm_save_report_tree(inout new_link int, selname varchar, link_sel int, varKSnYEAR int, varKSnPERIODIC int,
     varKSnPeriodNumeric int, varKSnStatus int, cListCol varchar, cListRow varchar) language plpgsql as $$
 begin
-    create temp table if not exists buffer_values (name varchar(100), value int);
     new_link := (select link from dks.report_selection where link = link_sel);
     if new_link is null then
         new_link := (select coalesce(max(link), 0) + 1 from dks.report_selection);
@@ -747,18 +736,17 @@ begin
     update dks.report_selection set name = selname, period_type = varKSnPERIODIC, period_year = varKSnYEAR, period_number = varKSnPeriodNumeric,
         status = varKSnStatus where link = new_link;
     delete from dks.report_selection_links where link_up = new_link;
-    insert into dks.report_selection_links select distinct new_link, value from buffer_values where name = 'REPORT_COL_LINK_CHECKED_SAVE';
+    insert into dks.report_selection_links select distinct new_link, link from dks.buffer where spid = pg_backend_pid() and name = 'REPORT_COL_LINK_CHECKED_SAVE';
 end$$;
 -- prints the selection: a row per organisation, a column _<link_col> per column of the buffer REPORT_COL_LINK_CHECKED, their sum
 create or replace function dks.rm_report_selection(varKSnYEAR int, varKSnPERIODIC int, varKSnPeriod_Numeric int, varKSnStatus int, varKSnSvod int)
     returns refcursor language plpgsql as $$
 declare c refcursor := 'selection'; cols text;
 begin
-    create temp table if not exists buffer_values (name varchar(100), value int);
     select string_agg(format('sum(case when d.link_col = %s then d.value end) as %I', v, '_' || v), ', ' order by v) into cols
-        from (select distinct value v from buffer_values where name = 'REPORT_COL_LINK_CHECKED') b;
+        from (select distinct link v from dks.buffer where spid = pg_backend_pid() and name = 'REPORT_COL_LINK_CHECKED') b;
     open c for execute format('select d.name_dep, %s, sum(d.value) as summa from dks.report_selection_data d where d.link_col in '
-        || '(select value from buffer_values where name = ''REPORT_COL_LINK_CHECKED'') and d.period_year = %s and d.period_type = %s '
+        || '(select link from dks.buffer where spid = pg_backend_pid() and name = ''REPORT_COL_LINK_CHECKED'') and d.period_year = %s and d.period_type = %s '
         || 'and d.period_number = %s and d.status & %s <> 0 and d.svod = %s group by d.name_dep order by d.name_dep',
         cols, varKSnYEAR, varKSnPERIODIC, varKSnPeriod_Numeric, varKSnStatus, varKSnSvod);
     return c;
@@ -943,9 +931,8 @@ create or replace function dks.rt_analitics_init_filter_grid(link int) returns t
     code varchar, period_type int, period_number int, period_date varchar) language sql stable as $$
     select f.code_ap, f.type_ap, f.outcode, f.value, f.code, f.period_type, f.period_number, f.period_date from dks.report_analitics_filters f
     where f.link_up = link$$;
--- save points (the W13 section's web_save_points, its view): the saved selections of the login, with their names
+-- save points (the W13 section's web_save_points): the saved selections of the login, with their names
 alter table dks.web_save_points add column if not exists name varchar(254);
-create or replace view dks.rt_view_web_save_point_by_user as select link, name from dks.web_save_points where login = suser_sname();
 -- the login's work date in its task (a new selection starts from it)
 create table if not exists dks.user_date (sid bytea, link_task int, begindate timestamp);
 -- the tree of a dynamic selection: the selection tree with the column type and the attributes (AP codes, names) of a column

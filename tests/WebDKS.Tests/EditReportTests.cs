@@ -9,15 +9,13 @@ using Xunit;
 
 // W10, W11: редактор отчета EditReport (открытие и просмотр, правка и сохранение) и FormSave
 [Collection("site")]
-public class EditReportTests
+public class EditReportTests : IDisposable
 {
     const string Open = "code=FORMRRO_EDIT&link=10020&nodelink=10102&fc=W10F&orglink=10030";
 
     // Форма 10010 (заголовок - контролы, таблица 1, организации), сохраненная форма 10020 с двумя строками;
     // консолидируемая форма 10012 (10022); настройка W10_XNASTR (класс XNASTR_CLASS), поля объектов
-    static void Seed()
-    {
-        var sql = new StringBuilder(@"delete from s_object_values where object like 'w10%' or object like 'FORMRRO_EDIT%'
+    const string Clean = @"delete from s_object_values where object like 'w10%' or object like 'FORMRRO_EDIT%'
 delete from s_objects where link between 10000 and 10999
 delete from report_tables where link_table between 10000 and 10999
 delete from report_forms where link_form between 10000 and 10999
@@ -31,7 +29,17 @@ delete from report_itog where link_saved_form between 10000 and 10999
 delete from dictionary_department where link between 10000 and 10999
 delete from ro_news_oper where link = 10901
 delete from ro_news_oper_shown where link = 10901
-insert into s_objects (link, code, link_class, name) values (10001, 'FORMRRO_EDIT', 10002, 'Форма'), (10002, 'W10_REPORT_CLASS', 10002, 'Отчеты'),
+delete from s_object_values where object = 'DICTIONARY_DEPARTMENT' and login = 'webdks_test'
+";
+
+    public void Dispose()
+    {
+        Db.Exec(Clean);
+    }
+
+    static void Seed()
+    {
+        var sql = new StringBuilder(Clean + @"insert into s_objects (link, code, link_class, name) values (10001, 'FORMRRO_EDIT', 10002, 'Форма'), (10002, 'W10_REPORT_CLASS', 10002, 'Отчеты'),
   (10005, 'RN_WEB_KONS', 10002, 'Консолидация'), (10050, 'FORMRRO_EDIT 10102', 10002, 'Колонки'), (10051, 'RN_WEB_KONS 10121', 10002, 'Колонки')
 if not exists (select 1 from s_objects where code = 'XNASTR_CLASS') insert into s_objects (link, code, link_class, name) values (10004, 'XNASTR_CLASS', 10004, 'Настройки')
 insert into s_objects (link, code, link_class, name) select 10003, 'W10_XNASTR', link, 'Настройка' from s_objects where code = 'XNASTR_CLASS'
@@ -193,8 +201,7 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         Db.Exec("insert into ro_news_oper values (10901, 'Админ W10', '20240201', 'Срок продлен')");
         Assert.Contains("Админ W10|", Ajax(c, "CheckNewMessages", "{}"));
         Assert.DoesNotContain("Админ W10", Ajax(c, "CheckNewMessages", "{}"));
-        Db.Exec("delete from s_object_values where object = 'DICTIONARY_DEPARTMENT' and login = 'webdks_test' " +
-            "insert into s_object_values (object, field, value, login) values ('DICTIONARY_DEPARTMENT', 'DICTIONARY_COLUMNS_SHOW', 'link,name', 'webdks_test'), " +
+        Db.Exec("insert into s_object_values (object, field, value, login) values ('DICTIONARY_DEPARTMENT', 'DICTIONARY_COLUMNS_SHOW', 'link,name', 'webdks_test'), " +
             "('DICTIONARY_DEPARTMENT', 'DICTIONARY_HEADERS_SHOW', 'Код,Имя', 'webdks_test'), ('DICTIONARY_DEPARTMENT', 'DICTIONARY_COLUMNS_LIST', 'col1,name', 'webdks_test'), " +
             "('DICTIONARY_DEPARTMENT', 'DICTIONARY_FIELDS_LIST', 'link,name', 'webdks_test')");
         string dict = "{\"cellValue\":\"10031\",\"dictInfo\":\"W10F.DICTIONARY_DEPARTMENT\",\"rn\":\"807\",\"colKey\":\"col1\"}";

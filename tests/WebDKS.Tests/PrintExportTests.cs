@@ -18,13 +18,14 @@ public class PrintExportTests
 
     static PrintExportTests()
     {
-        Db.Exec("delete from s_objects where link = 8106101 delete from s_object_values where object = 'W14T'" +
+        Db.Exec("delete from s_objects where link in (8106101, 8106102) delete from s_object_values where object = 'W14T'" +
             " delete from report_forms where link_form in (8106101, 8106102) delete from report_tables where link_table in (8106101, 8106102)" +
             " delete from report_rows where link_table = 8106101 delete from report_saved_forms where link_form in (8106101, 8106102)" +
             " delete from report_values where link_table in (8106101, 8106102) delete from report_documents where link_saved_form = 8106103" +
             " delete from dictionary_department where link = 8106101 delete from departments where link = 8106101" +
             " delete from report_send_log where dep_code = 'ORG8106T' delete from doc_signatures where doc_code = 'W16T'" +
-            " insert into s_objects (link, code, name) values (8106101, 'W14T', 'Свод W14')" +
+            " insert into s_objects (link, code, name) values (8106102, 'W14T_CLASS', 'Класс W14')" +
+            " insert into s_objects (link, code, name, link_class) values (8106101, 'W14T', 'Свод W14', 8106102)" +
             " insert into s_object_values (object, field, value) values ('W14T', 'WEB_EXPORT_PROC', 'web_export_docs')" +
             " insert into report_forms (link_form, code, name, print_generator, print_template) values (8106101, 'W14T', 'Форма W14', 3, 'w14t.xls')" +
             " insert into report_forms (link_form, code, name) values (8106102, 'W16T(86н)001', 'Сведения 86н')" +

@@ -180,11 +180,11 @@ namespace WebDKS
                 }
             }
 
-            public TaskSettings settings;
+            public static TaskSettings settings;
             private bool disposed;
-            private bool isRunning;
-            private Tasks.ITask task;
-            private Timer timer;
+            private static bool isRunning;
+            private static Tasks.ITask task;
+            private static Timer timer;
             private Type taskType;
 
             public Type TaskType
@@ -215,7 +215,7 @@ namespace WebDKS
             {
                 this.taskType = Type.GetType(task.Type);
                 settings = task;
-                this.task = (Tasks.ITask)Activator.CreateInstance(this.taskType);
+                TaskLauncher.task = (Tasks.ITask)Activator.CreateInstance(this.taskType);
             }
 
             public virtual void RunTask()
