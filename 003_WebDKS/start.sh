@@ -24,6 +24,10 @@ if ! (echo > /dev/tcp/127.0.0.1/$sqlport) 2>/dev/null; then
     for i in $(seq 1 120); do (echo > /dev/tcp/127.0.0.1/$sqlport) 2>/dev/null && break; sleep 1; done
 fi
 
+# Windows programs the pages start (arj32) come from stubs/Windows; Mono's OleDbConnection throws from its
+# finalizer ("not implemented"), which must not end the server: the legacy unhandled-exception policy
+sed 's|</configuration>|<legacyUnhandledExceptionPolicy enabled="1"/></configuration>|' /etc/mono/config > "$run/mono.config"
+PATH="$root/stubs/Windows:$PATH" MONO_CONFIG="$run/mono.config" \
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /loglevels=Standard > "$run/fastcgi.log" 2>&1 &
 pids+=($!)
 
