@@ -970,13 +970,13 @@ end$$;
 create or replace function dks.rt_analitics_get_info_by_link(link int) returns table (caption varchar, author varchar, "DTime" timestamp) language sql stable as
     $$select a.name, a.owner_login, localtimestamp from dks.report_analitics a where a.link = rt_analitics_get_info_by_link.link$$;
 -- RT_ANALITICS_FILTER_DATA: the values of an attribute for the filter over the chosen columns (#analitics_links): NAME_DEP - the organisations
--- (link, checked, name, code), PERIOD - the periods; then the dictionary's columns (colToShow, colHeaderShow, colToReturn); another code - none
+-- (link, checked, name, code, outcode), PERIOD - the periods; then the dictionary's columns (colToShow, colHeaderShow, colToReturn); another code - none
 create or replace function dks.rt_analitics_filter_data(cCode varchar, iType int, iPeriodType int, cBeginDate varchar, iBeginNumber int,
     cEndDate varchar, iEndNumber int, iStatus int, cLinkPoints varchar) returns refcursor language plpgsql as $$
 declare a refcursor := 'a'; b refcursor := 'b';
 begin
     if cCode = 'NAME_DEP' then
-        open a for select row_number() over (order by dep_code)::int link, 0 checked, name_dep name, dep_code code from dks.report_selection_data
+        open a for select row_number() over (order by dep_code)::int link, 0 checked, name_dep name, dep_code code, dep_code outcode from dks.report_selection_data
             where link_col in (select link_c from pg_temp."#analitics_links") group by dep_code, name_dep;
         open b for select 'code,name'::varchar "colToShow", 'Код,Учреждение'::varchar "colHeaderShow", 'code,name'::varchar "colToReturn";
     elsif cCode = 'PERIOD' then
