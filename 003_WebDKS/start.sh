@@ -48,6 +48,7 @@ http {
     server {
         listen 127.0.0.1:$port;
         root $site;
+        charset utf-8;
         location = / { return 302 /Default.aspx; }
         location / {
             include /etc/nginx/fastcgi_params;

@@ -7,6 +7,7 @@ server {
     listen 127.0.0.1:${WEBDKS_PORT:-8080};
     server_name $1;
     root $PWD;
+    charset utf-8;
     location / {
         include /etc/nginx/fastcgi_params;
         fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;

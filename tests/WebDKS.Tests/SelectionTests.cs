@@ -97,6 +97,9 @@ public class SelectionTests
         StopsAtLicence(c, "DynamicSelection.aspx?link=1341");
         PutInSession(c, "DynamicSelection", NewDynSelection);
         Assert.Contains("\"OK\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12\"," + Period + Ajax));
+        // повторное сохранение - в ту же выборку (ссылка из @new_link)
+        c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12 б\"," + Period + Ajax);
+        Assert.Equal("Анализ W12 б", Scalar("select name from report_analitics where link = 1341"));
         Assert.Equal("1321|NAME_DEP", Scalar("select cast(link_c as varchar) + '|' + (select code from report_analitics_ap where link_up = 1341) from report_analitics_forms where link_up = 1341"));
         Assert.Contains("\"ERR\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"x\"," + Period + "\"links\":\"\",\"ap\":\"\"}"));
         // фильтр признака через справочник dict=dynsel: отмеченная строка - в фильтры выборки
