@@ -118,6 +118,21 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
             return new StreamReader(resp.GetResponseStream(), Encoding.UTF8).ReadToEnd();
     }
 
+    // L1: редактируемая числовая графа - WebNumericEdit, он останавливается на проверке лицензии,
+    // исключение доходит до Application_Error и показывается на Error.aspx
+    [Fact]
+    public void EditableNumericColumnStopsAtLicenceCheck()
+    {
+        Seed();
+        Db.Exec("update s_object_values set value = '1' where object = 'w10_10050col2' and field = 'EDITABLE'");
+        var a = User();
+        a.Get("EditReport.aspx?rn=805&" + Open);
+        Assert.Contains("Error.aspx?number=", a.Location);
+        string error = a.Get(a.Location.Substring(a.Location.IndexOf("Error.aspx")));
+        Assert.Contains("System.ComponentModel.LicenseException", error);
+        Assert.Contains("WebNumericEdit", error);
+    }
+
     [Fact]
     public void OpenDrawsTabsFromDocEditAndLocksTheForm()
     {
