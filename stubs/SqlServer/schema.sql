@@ -264,6 +264,7 @@ create or replace function dks.doc_edit(iCode int, biLink bigint, iNodeTag int, 
 declare f int; t record; c refcursor; i int := 0;
 begin
     if bNavLink <> 0 then iCode := (select object from dks.s_navigator where link = iCode); end if;
+    if to_regclass('pg_temp."#print_options"') is not null then perform dks.doc_print(iCode, biLink); return; end if;
     f := coalesce((select link_form from dks.report_saved_forms where link_saved_form = biLink),
         (select r.link_form from dks.report_forms r join dks.s_objects o on upper(o.code) = upper(r.code) where o.link = iCode));
     create temp table if not exists doc_edit_tabs (n int, table_type int, tab_name varchar(255), link_table int, alias varchar(50));
@@ -577,6 +578,56 @@ begin
         group by t.name, v.col) x, lateral (select case when x.itogo is not distinct from x.summa then 'Верно' else 'Ошибка' end as result) y
         where itog = 0 or y.result = 'Ошибка' order by x.name, x.col;
 end$$;
+-- printing through the Excel client (generator 0; Report.TIP.PRINT): DOC_EDIT, called with the #PRINT_OPTIONS of the print
+-- dialog, gives REP_HEAD (the object, period, organisation, the form's xlt template, its Repmaker xls and add-in module),
+-- REP_TABLE_<n> (orders, code, name, del, col1..col3 of each table of the form) and REP_NASTR (one row: a column per print option)
+alter table dks.report_forms add column if not exists print_xlt varchar(255);
+alter table dks.report_forms add column if not exists print_module varchar(255);
+create or replace function dks.doc_print(iCode int, biLink bigint) returns void language plpgsql as $$
+declare tb record; c refcursor; i int := 0; o text;
+begin
+    create temp table if not exists doc_print_tabs (n int, table_type int, tab_name varchar(255), link_table int, alias varchar(50));
+    truncate doc_print_tabs;
+    insert into doc_print_tabs select 0, 2, 'Заголовок', 0, 'REP_HEAD';
+    insert into doc_print_tabs select row_number() over (order by t.link_table), 1, t.name, t.link_table, 'REP_TABLE_' || row_number() over (order by t.link_table)
+        from dks.report_tables t join dks.report_saved_forms s on s.link_form = t.link_form where s.link_saved_form = biLink;
+    insert into doc_print_tabs select 1000, 4, 'Настройки', 0, 'REP_NASTR';
+    c := 'doc_edit_00';
+    open c for select table_type, tab_name, link_table, alias from doc_print_tabs order by n;
+    for tb in select * from doc_print_tabs order by n loop
+        i := i + 1;
+        c := format('doc_edit_%s', lpad(i::text, 2, '0'));
+        if tb.table_type = 2 then
+            open c for select (select code from dks.s_objects where link = iCode) as "Object", coalesce(s.begin_date, date_trunc('year', localtimestamp)) as begin_date,
+                coalesce(s.period_type, 1) as period_type, coalesce(s.period_number, 0) as period, d.name as dep_name, f.print_xlt as "Query_Report",
+                f.print_template as "Query_RepMaker", coalesce(f.print_module, '') as "Query_Add_Module"
+            from dks.report_saved_forms s join dks.report_forms f on f.link_form = s.link_form left join dks.dictionary_department d on d.link = s.link_organization
+            where s.link_saved_form = biLink;
+        elsif tb.table_type = 1 then
+            open c for select r.orders, r.row_code as code, r.name, 0 as del, max(case when v.col = 1 then v.value end) as col1,
+                max(case when v.col = 2 then v.value end) as col2, max(case when v.col = 3 then v.value end) as col3
+            from dks.report_rows r left join dks.report_values v on v.link_saved_form = biLink and v.link_table = r.link_table and v.row_code = r.row_code
+            where r.link_table = tb.link_table group by r.orders, r.row_code, r.name order by r.orders;
+        else
+            execute 'select string_agg(format(''%L::varchar as %I'', "value", lower(code)), '', '') from "#print_options"' into o;
+            open c for execute 'select ' || coalesce(o, '''''::varchar as nastr');
+        end if;
+    end loop;
+end$$;
+-- the print's organisation data (the login's department), its officials, the order heading, declensions; the work date
+create table if not exists dks.dictionary_sklon (word varchar(100), rod varchar(100), dat varchar(100), vin varchar(100));
+create table if not exists dks.dictionary_otv_face (dep_link int, name varchar(100), face_name varchar(255));
+create or replace view dks.user_info as select u.dep_link, to_char(localtimestamp, 'dd.mm.yyyy') as workdate from dks.db_users u where u.login = suser_sname();
+create or replace function dks.printdoc_getdepdata() returns table ("LONGNAME" varchar, "ORGNAME" varchar, "GLBUH" varchar, chief varchar,
+    "CHIEF_POST" varchar, "OKPO" varchar, "SONO" varchar, "REGION" varchar, "USER_POST" varchar, "CURR_USER" varchar, "PPP_CODE" varchar,
+    "PPP_NAME" varchar) language sql stable as $$
+    select d.name, m.name, (select face_name from dks.dictionary_otv_face where dep_link = d.link and name = 'Главный бухгалтер'),
+        (select face_name from dks.dictionary_otv_face where dep_link = d.link and name = 'Руководитель'), 'Руководитель'::varchar,
+        null::varchar, null::varchar, null::varchar, null::varchar, suser_sname()::varchar, p.code, d.name
+    from dks.user_info u join dks.dictionary_department d on d.link = u.dep_link left join dks.dictionary_department m on m.link = d.main_link
+    left join dks.departments p on p.link = d.link$$;
+create or replace function dks.get_kadr_order_header_data() returns table ("ORD_HEAD" varchar, "TOWN" varchar) language sql stable as $$
+    select (select value from dks.r_options where code = 'ORD_HEAD'), (select value from dks.r_options where code = 'TOWN')$$;
 
 -- W13, W18, W19: Maps, Maps2 (and the mcub database), FormAnalizeReport, Maintenance, SettingsWorkPeriod
 -- DropTempTable '#x': drops the connection's temp table #x if there is one
@@ -611,12 +662,13 @@ create or replace function dks.rt_armruk_get_status(cOrgs varchar, cFormCode var
     $$select s.status from dks.armruk_status s where position(s.dep in cOrgs) > 0 and s.form_code = cFormCode and s.period_type = iPeriodType order by s.dep$$;
 -- RT_REPORT_ANALITICS over #analitics_links (forms), #analitics_filters (DEP - organisations, type 1 - rows) in the dates: the counts
 -- (row_lists, col_lists), the header (rows PERIOD, DEP, NAME_DEP, ORD_COL, COL; a column each), the sidewall (tab, kbk), the data
--- (a row per sidewall row, a column per header column), the periods
+-- (a row per sidewall row, a column per header column), the periods; with iPrint 1 (DynamicSelection) the W12 section's print shape
 create or replace function dks.rt_report_analitics(iPeriodType int, cBeginDate varchar, iBeginNumber int, cEndDate varchar, iEndNumber int,
     iStatus int, cLinkPoints varchar, iFlag int, iMode int, iPrint int default null) returns refcursor language plpgsql as $$
 declare a refcursor := 'analitics_1'; h refcursor := 'analitics_2'; s refcursor := 'analitics_3'; d refcursor := 'analitics_4';
     p refcursor := 'analitics_5'; w text; hv text[] := array['', '', '', '', '']; dv text := ''; r record; n int := 0;
 begin
+    if iPrint = 1 then return dks.rt_report_analitics_print(iPeriodType, cBeginDate, iBeginNumber, cEndDate, iEndNumber, iStatus); end if;
     w := format(' from dks.analitics_data where period_date between %L::date and %L::date', cBeginDate, cEndDate)
         || ' and (not exists (select 1 from "#analitics_links") or link_form in (select link_f from "#analitics_links"))'
         || ' and (not exists (select 1 from "#analitics_filters" where code = ''DEP'') or dep in (select value from "#analitics_filters" where code = ''DEP''))'
@@ -986,5 +1038,78 @@ begin
     else
         open a for select null::int link, 0 checked, null::varchar name, null::varchar code where false;
     end if;
+    return a;
+end$$;
+
+-- W12 (issue 13): DynamicSelection Print - RT_REPORT_ANALITICS with the 10th argument 1 (the W13 section's function hands it here): the values
+-- of the chosen columns (#analitics_links) of the period type between the dates' years and numbers (only #analitics_periods if any) and the
+-- statuses, filtered (#analitics_filters: an attribute's values; DEP, NAME_DEP by code or name), laid out by the attributes (#analitics_ap:
+-- row_col 0 - rows, 1 - columns, in their order; PERIOD, DEP, NAME_DEP, TAB, COL, ORD_COL; hidden ones only filter), with totals ('Итого')
+-- over each attribute marked itog. Result sets: the sizes (col_num, col_set, col_lists, row_num, row_set, row_lists; one list each), the header
+-- (a row per column attribute; if any), the sidewall (a column per row attribute; not if there are column attributes only), the values, the
+-- totals' cells to colour (BR, ER, BC, EC: sheet rows and columns from 1); no data - the sizes only
+-- ra_keys: a cell's keys over the attributes k: the first n attributes' columns (sfx '_s': their sort keys), then the total, then ''; none - null
+create or replace function dks.ra_keys(k text[], n int, sfx text) returns text language sql immutable as $$
+    select string_agg(case when i <= n then quote_ident(k[i] || sfx) when i > n + 1 then '''''' when sfx = '' then '''Итого'''
+        else 'chr(1114109)' end, ', ' order by i) from generate_subscripts(k, 1) i$$;
+create or replace function dks.rt_report_analitics_print(iPeriodType int, cBeginDate varchar, iBeginNumber int, cEndDate varchar, iEndNumber int,
+    iStatus int) returns refcursor language plpgsql as $$
+declare a refcursor := 'analitics_1'; h refcursor := 'analitics_2'; s refcursor := 'analitics_3'; d refcursor := 'analitics_4';
+    k refcursor := 'analitics_5'; aps text[] := array['period', 'dep', 'name_dep', 'tab', 'col', 'ord_col']; rk text[]; ri boolean[];
+    ck text[]; ci boolean[]; f record; lr int; lc int; nr int; nc int;
+    y1 int := substring(cBeginDate from '\d{4}')::int; y2 int := substring(cEndDate from '\d{4}')::int;
+begin
+    drop table if exists pg_temp.ra_data, pg_temp.ra_cells, pg_temp.ra_rows, pg_temp.ra_cols;
+    create temp table ra_data on commit drop as select x.value v, (x.period_number || ' / ' || x.period_year)::text period,
+        lpad((x.period_year * 100 + x.period_number)::text, 8, '0') period_s, coalesce(x.dep_code, '')::text dep, coalesce(x.dep_code, '')::text dep_s,
+        coalesce(x.name_dep, '')::text name_dep, coalesce(x.name_dep, '')::text name_dep_s, coalesce(t.name, '')::text tab,
+        lpad(t.link_table::text, 12, '0') tab_s, coalesce(c.name, '')::text col, lpad(c.link_col::text, 12, '0') col_s, c.link_col::text ord_col,
+        lpad(c.link_col::text, 12, '0') ord_col_s
+    from dks.report_selection_data x join dks.report_coloumns c on c.link_col = x.link_col left join dks.report_tables t on t.link_table = c.link_table
+    where x.link_col in (select link_c from "#analitics_links") and x.status & iStatus <> 0
+        and (iPeriodType = 8 and x.period_year between y1 and y2 or x.period_type = iPeriodType
+            and x.period_year * 100 + x.period_number between y1 * 100 + iBeginNumber and y2 * 100 + iEndNumber)
+        and (not exists (select 1 from "#analitics_periods") or exists (select 1 from "#analitics_periods" p where p.period_type = x.period_type
+            and p.period_number = x.period_number and substring(p.period_date from '\d{4}')::int = x.period_year));
+    for f in select lower(code) c, array_agg(value::text) v from "#analitics_filters" where lower(code) = any(aps) group by 1 loop
+        execute format('delete from ra_data where not (%I = any($1)%s)', f.c,
+            case when f.c in ('dep', 'name_dep') then ' or dep = any($1) or name_dep = any($1)' else '' end) using f.v;
+    end loop;
+    select coalesce(array_agg(lower(code) order by orders, nn), '{}'), array_agg(itog = 1 order by orders, nn) into rk, ri
+        from "#analitics_ap" where row_col = 0 and visibility = 1 and lower(code) = any(aps);
+    select coalesce(array_agg(lower(code) order by orders, nn), '{}'), array_agg(itog = 1 order by orders, nn) into ck, ci
+        from "#analitics_ap" where row_col = 1 and visibility = 1 and lower(code) = any(aps);
+    nr := cardinality(rk); nc := cardinality(ck);
+    if not exists (select 1 from ra_data) then
+        open a for select nc col_num, 0 col_set, 0 col_lists, nr row_num, 0 row_set, 0 row_lists;
+        return a;
+    end if;
+    -- the cells: for each level of rows (all attributes, or the ones before a total) and of columns, the sums
+    create temp table ra_cells (r text[], rs text[], c text[], cs text[], v numeric) on commit drop;
+    for lr in select nr union select i - 1 from generate_subscripts(rk, 1) i where ri[i] loop
+        for lc in select nc union select i - 1 from generate_subscripts(ck, 1) i where ci[i] loop
+            execute format('insert into ra_cells select array[%s]::text[], array[%s]::text[], array[%s]::text[], array[%s]::text[], sum(v) from ra_data group by %s',
+                dks.ra_keys(rk, lr, ''), dks.ra_keys(rk, lr, '_s'), dks.ra_keys(ck, lc, ''), dks.ra_keys(ck, lc, '_s'),
+                coalesce(nullif(concat_ws(', ', dks.ra_keys(rk[1:lr], lr, ''), dks.ra_keys(rk[1:lr], lr, '_s'), dks.ra_keys(ck[1:lc], lc, ''),
+                    dks.ra_keys(ck[1:lc], lc, '_s')), ''), '()'));
+        end loop;
+    end loop;
+    create temp table ra_rows on commit drop as select row_number() over (order by rs collate "C")::int n, r, rs from (select distinct r, rs from ra_cells) x;
+    create temp table ra_cols on commit drop as select row_number() over (order by cs collate "C")::int n, c, cs from (select distinct c, cs from ra_cells) x;
+    select count(*) into lr from ra_rows;
+    select count(*) into lc from ra_cols;
+    open a for select nc col_num, lc col_set, 1 col_lists, nr row_num, lr row_set, 1 row_lists;
+    if nc > 0 then
+        open h for execute 'select ' || (select string_agg(format('max(case when k.n = %s then k.c[g.i] end) c%s', j, j), ', ' order by j)
+            from generate_series(1, lc) j) || format(' from ra_cols k, generate_series(1, %s) g(i) group by g.i order by g.i', nc);
+    end if;
+    if nr > 0 or nc = 0 then
+        open s for execute 'select ' || coalesce((select string_agg(format('r[%s] c%s', i, i), ', ' order by i) from generate_series(1, nr) i), '''''::text c0')
+            || ' from ra_rows order by n';
+    end if;
+    open d for execute 'select ' || (select string_agg(format('sum(case when k.n = %s then x.v end) c%s', j, j), ', ' order by j) from generate_series(1, lc) j)
+        || ' from ra_rows r left join ra_cells x on x.r = r.r left join ra_cols k on k.c = x.c group by r.n order by r.n';
+    open k for select nc + r.n "BR", nc + r.n "ER", 1 "BC", nr + lc "EC" from ra_rows r where chr(1114109) = any(r.rs)
+        union all select 1, nc + lr, nr + c.n, nr + c.n from ra_cols c where chr(1114109) = any(c.cs) order by 1, 3;
     return a;
 end$$;

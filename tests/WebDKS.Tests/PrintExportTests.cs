@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -39,7 +40,18 @@ public class PrintExportTests
             " insert into report_saved_forms (link_saved_form, link_form, link_organization, atr) values (8106103, 8106102, 8106101, 'A86')" +
             " insert into report_values values (8106101, 8106101, '010', 1, '100') insert into report_values values (8106101, 8106101, 'ИТОГО', 1, '100')" +
             " insert into report_values values (8106103, 8106102, '010', 1, '42')" +
-            " insert into report_documents values (8106103, 'BUS_1_F_Q1.txt', '2026-10-12', 'F', 'aGVsbG8=')");
+            " insert into report_documents values (8106103, 'BUS_1_F_Q1.txt', '2026-10-12', 'F', 'aGVsbG8=')" +
+            // печать через Excel-клиент (генератор 0): узел навигатора объекта W14T, форма W14X с шаблоном xlt, параметр печати
+            " delete from s_navigator where link = 8106101 delete from report_forms where link_form = 8106104 delete from report_tables where link_table = 8106104" +
+            " delete from report_rows where link_table = 8106104 delete from report_saved_forms where link_saved_form = 8106104" +
+            " delete from report_values where link_saved_form = 8106104 delete from report_print_options where link_form = 8106104" +
+            " insert into s_navigator (link, object, name) values (8106101, 8106101, 'Свод W14')" +
+            " insert into report_forms (link_form, code, name, print_xlt, print_template) values (8106104, 'W14X', 'Форма W14X', 'w14x.xlt', 'w14x.xls')" +
+            " insert into report_tables (link_table, link_form, name) values (8106104, 8106104, 'Таблица X')" +
+            " insert into report_rows values (8106104, 1, '010', 'Доходы') insert into report_rows values (8106104, 2, '020', 'Расходы')" +
+            " insert into report_saved_forms (link_saved_form, link_form, link_organization) values (8106104, 8106104, 8106101)" +
+            " insert into report_values values (8106104, 8106104, '010', 2, '55')" +
+            " insert into report_print_options values (8106104, 'PODP', 'Подписал', 'Иванов')");
         Directory.CreateDirectory(Reports);
         var wb = new NPOI.HSSF.UserModel.HSSFWorkbook();
         var sh = wb.CreateSheet("Свод");
@@ -130,6 +142,37 @@ public class PrintExportTests
         Assert.DoesNotContain("Доходы", report);
     }
 
+    // страница ошибки, на которую Global.asax перенаправляет при исключении
+    static string Fail(Client c, string page)
+    {
+        c.Get(page);
+        Assert.StartsWith("/Error.aspx?number=", c.Location);
+        return c.Get(c.Location.Substring(1));
+    }
+
+    [Fact]
+    public void ExcelPrintGathersDataUpToDbfDriver()
+    {
+        var c = User("code", "8106101", "link", "8106104", "delEmptyRow", "0", "nodeLink", "-1000", "printOptions", "PODP^Петров,");
+        Assert.Contains("Иванов", c.Ajax(typeof(ProcessDocumentList), "GetPrintOptions", "{\"link\":\"8106104\"}"));
+        // Report1: документ печати (DOC_EDIT с #PRINT_OPTIONS) собран, выгрузка в DBF - провайдер VFP OLE DB, которого здесь нет
+        string err = Fail(c, "Report1.aspx");
+        Assert.Contains("OleDb is not implemented", err);
+        Assert.Contains("Report1.exportDataDbf", err);
+        DataSet ds;
+        using (var f = File.OpenRead(Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId, "ds_8106101_8106104_-1000")))
+            ds = SerializerData.DeserializeDataSet(f);
+        DataRow head = ds.Tables["REP_HEAD"].Rows[0];
+        Assert.Equal("W14T|w14x.xlt|w14x.xls|Организация W14", string.Join("|", head["Object"], head["Query_Report"], head["Query_RepMaker"], head["dep_name"]));
+        Assert.Equal("010 Доходы 55;020 Расходы ;", string.Join("", Array.ConvertAll(ds.Tables["REP_TABLE_1"].Select(),
+            r => r["code"] + " " + r["name"] + " " + r["col2"] + ";")));
+        Assert.Equal("Петров", ds.Tables["REP_NASTR"].Rows[0]["podp"]);
+        // Report2: данные, настройки (c_nastr) и склонения собраны; ExportDBF останавливается на том же провайдере
+        err = Fail(c, "Report2.aspx");
+        Assert.Contains("OleDb is not implemented", err);
+        Assert.Contains("ExportDBF.exportDataDbf", err);
+    }
+
     [Fact]
     public void CallExclPlacesXcryptObject()
     {
@@ -185,6 +228,26 @@ public class PrintExportTests
     }
 
     [Fact]
+    public void DownloadDocsAddsAndDeletesAttachment()
+    {
+        var c = User("Links_8106", "8106103");
+        const string page = "DownloadDocs.aspx?type=1&link=W14T&dep=0&sf=0&random=8106";
+        string html = c.Get(page);
+        var add = new Dictionary<string, string> { { "btnAdd", "Добавить" } };
+        Assert.Contains("Расширение exe не допустимо", Post(c, page, html, add, "BUS_2_E_Q2.exe", "x"));
+        html = Post(c, page, html, add, "BUS_2_E_Q2.txt", "примечание");
+        Assert.Contains("Файл добавлен", html);
+        // вложение - в кеше пользователя (base64 содержимого), строка - в таблице вложений
+        string dir = Path.Combine(Site.Dir, "TEMP", "86n", "Attachments", Db.Login);
+        Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("примечание")), Array.ConvertAll(Directory.GetFiles(dir),
+            f => { using (var s = File.OpenRead(f)) return (string)new BinaryFormatter().Deserialize(s); }));
+        string target = Regex.Match(html, @"__doPostBack\(&#39;([^&]+)&#39;,&#39;&#39;\)"">Удалить</a></td><td>BUS_2_E_Q2\.txt<").Groups[1].Value;
+        html = Post(c, page, html, new Dictionary<string, string> { { "__EVENTTARGET", target } });
+        Assert.DoesNotContain("BUS_2_E_Q2.txt", html);
+        Assert.Contains("BUS_1_F_Q1.txt", html);
+    }
+
+    [Fact]
     public void DocEodSaveWritesTextFileAndSavesSignatures()
     {
         var c = User();
@@ -194,6 +257,9 @@ public class PrintExportTests
             File.ReadAllText(Path.Combine(Site.Dir, "eod", c.SessionId, "W16T.txt"), Encoding.GetEncoding(1251)));
         html = c.Get("doc_eod_save.aspx?nMode=3&stDocument=W16T&stLink=8106101,8106103");
         Assert.Contains("name='link8106103'", html);
+        // тексты к подписи (.dat), которые XCrypt берет по адресу из CPGetSignature
+        string dat = Regex.Match(html, @"CPGetSignature\('(http://[^']+\.dat)'").Groups[1].Value;
+        Assert.Equal("8106101;010;1;100\r\n8106101;ИТОГО;1;100", new WebClient { Encoding = Encoding.GetEncoding(1251) }.DownloadString(dat));
         string res = Post(c, "doc_eod_save.aspx?nMode=3&stDocument=W16T&stLink=8106101,8106103", html,
             new Dictionary<string, string> { { "passw", "x" }, { "link8106101", "SIG" }, { "link8106103", "" } });
         Assert.Contains("Подписано документов: 1", res);

@@ -4,6 +4,8 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
 using WebDKS;
 using Xunit;
 
@@ -109,6 +111,23 @@ public class SelectionTests
         Assert.Contains("\"D1\"", c.Ajax(typeof(FormDictionary), "GetCheckedRows", "{\"strLinks\":\",0,\",\"rn\":\"1342\"}"));
         Assert.Contains("\"D1, \"", c.Ajax(typeof(DynamicSelection), "UpdateFilters", "{\"apCode\":\"NAME_DEP\",\"type\":\"2\",\"rn\":1342}"));
         Assert.Contains("\"OK\"", c.Ajax(typeof(DynamicSelection), "ClearFilter", "{\"apCode\":\"NAME_DEP\"}"));
+    }
+
+    [Fact]
+    public void DynamicSelectionPrintsRowsColumnsAndTotalsToExcel()
+    {
+        Client c = DictionaryTests.SignIn();
+        PutInSession(c, "DynamicSelection", NewDynSelection);
+        string print = "{\"name\":\"Анализ\"," + Period + "\"links\":\"" + Links + "1301,1311,1322,1|\",\"ap\":\"'NAME_DEP',0,0,0,1,0,1:@'COL',0,1,0,0,0,1:@\"}";
+        string url = c.Ajax(typeof(DynamicSelection), "PrintSelection", print);
+        ISheet xls = new HSSFWorkbook(new MemoryStream(DictionaryTests.Download(url.Substring(url.IndexOf("TEMP/selection/")).Split('"')[0]))).GetSheetAt(0);
+        // шапка - колонки, боковик - учреждения и итог по ним (выделен), значения - числа
+        Assert.Equal("|Гр. 3 План|Гр. 4 Факт", string.Join("|", xls.GetRow(0).Cells));
+        Assert.Equal("Школа №1|100.00|80.00", string.Join("|", xls.GetRow(1).Cells));
+        Assert.Equal("Итого|150.00|80.00", string.Join("|", xls.GetRow(3).Cells));
+        Assert.Equal(FillPattern.SolidForeground, xls.GetRow(3).GetCell(2).CellStyle.FillPattern);
+        Assert.NotEqual(FillPattern.SolidForeground, xls.GetRow(1).GetCell(2).CellStyle.FillPattern);
+        Assert.Contains("\"NODATA\"", c.Ajax(typeof(DynamicSelection), "PrintSelection", print.Replace(Links + "1301,1311,1322,1|", "")));
     }
 
     [Fact]

@@ -891,7 +891,7 @@ namespace WebDKS {
                     string tmps = Convert.ToString(dtValues.Rows[i][j]);
                     tmps = tmps.Replace('.', ',');
                     double tmpd;
-                    bool isdouble = double.TryParse(tmps, out tmpd);
+                    bool isdouble = double.TryParse(tmps, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, new System.Globalization.CultureInfo("ru-RU"), out tmpd);
                     if (isdouble) {
                         ws.Rows[i + colNum + jsd].Cells[j+rowNum].Value = tmpd;
                         ws.Rows[i + colNum + jsd].Cells[j+rowNum].CellFormat.FormatString = "#,##0.00";
