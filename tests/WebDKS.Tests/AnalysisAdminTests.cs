@@ -29,28 +29,11 @@ public class AnalysisAdminTests
         return c;
     }
 
-    static string Scalar(string sql)
-    {
-        using (var cn = new SqlConnection(Db.User().ConnectionString))
-        {
-            cn.Open();
-            return Convert.ToString(new SqlCommand(sql, cn).ExecuteScalar());
-        }
-    }
-
     // Отправка формы страницы (postback) с ее __VIEWSTATE
     static string Post(Client c, string page, string fields)
     {
         string state = Regex.Match(c.Get(page), "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-        var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Site.Port + "/" + page);
-        req.CookieContainer = c.Cookies;
-        req.Method = "POST";
-        req.ContentType = "application/x-www-form-urlencoded";
-        byte[] body = Encoding.UTF8.GetBytes("__VIEWSTATE=" + Uri.EscapeDataString(state) + "&" + fields);
-        using (var s = req.GetRequestStream())
-            s.Write(body, 0, body.Length);
-        using (var r = new StreamReader(req.GetResponse().GetResponseStream()))
-            return r.ReadToEnd();
+        return c.Post(page, "__VIEWSTATE=" + Uri.EscapeDataString(state) + "&" + fields);
     }
 
     [Fact]
@@ -65,7 +48,7 @@ public class AnalysisAdminTests
         Assert.Matches("style=\"background-color:#FF0000;\">60.00</td>", page);
         string url = Regex.Match(page, "id=\"urlProtocol\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value;
         Assert.StartsWith("TEMP/AnalizedSvod/" + Login + "_", url);
-        var book = new NPOI.HSSF.UserModel.HSSFWorkbook(new MemoryStream(new WebClient().DownloadData("http://127.0.0.1:" + Site.Port + "/" + url)));
+        var book = new NPOI.HSSF.UserModel.HSSFWorkbook(new MemoryStream(Site.Download(url)));
         Assert.Equal("Таблица : Доходы", book.GetSheetAt(0).GetRow(2).GetCell(1).StringCellValue);
         Assert.Equal("Юг", book.GetSheetAt(0).GetRow(7).GetCell(0).StringCellValue);
         page = c.Get("FormAnalizeReport.aspx?link=T18&rn=1&tb=1802&rw=200&redirect=1");
@@ -91,7 +74,7 @@ public class AnalysisAdminTests
         Assert.Contains("\"UserName\":\"petrov18\",\"IP\":\"10.0.0.5\",\"TagName\":\"Длительность\",\"TagValue\":\"00:00:02.5\",\"Action\":\"Выполнено КС\"", counters);
         Assert.Contains("\"TagName\":\"Текст\",\"TagValue\":\"Ошибка при расчете итогов\",\"Action\":\"Ошибка\"", counters);
         string link = Regex.Match(c.Ajax(typeof(Maintenance), "SendOperMessage", "{\"userNames\":\"petrov18, sidorova18,\",\"msgText\":\"Сдайте отчет\"}"), "\"value\":\"(\\d+)\"").Groups[1].Value;
-        Assert.Equal("91801,91802|Сдайте отчет", Scalar("select users + '|' + text from ro_news_oper where link = " + link));
+        Assert.Equal("91801,91802|Сдайте отчет", Db.Scalar("select users + '|' + text from ro_news_oper where link = " + link));
         Assert.Contains("\"Result\":\"2\"", c.Ajax(typeof(Maintenance), "SendCustomSQLQuery",
             "{\"query\":\"select count(*) from db_users where login in ('petrov18', 'sidorova18')\",\"uid\":\"" + Login + "\",\"pwd\":\"" + Password + "\"}"));
         Assert.Contains("\"StartTimeStamp\":null", c.Ajax(typeof(Maintenance), "SendCustomSQLQuery", "{\"query\":\"\",\"uid\":\"" + Login + "\",\"pwd\":\"" + Password + "\"}"));

@@ -29,6 +29,15 @@ public static class Db
             ConnectionTimeout = 15, CommandTimeout = 600, FlagScripts = "set dateformat dmy", MaxUsers = 10 };
     }
 
+    public static string Scalar(string sql, string connectionString = null)
+    {
+        using (var cn = new SqlConnection(connectionString ?? User().ConnectionString))
+        {
+            cn.Open();
+            return Convert.ToString(new SqlCommand(sql, cn).ExecuteScalar());
+        }
+    }
+
     public static void Exec(string sql)
     {
         using (var cn = new SqlConnection(User().ConnectionString))

@@ -56,7 +56,7 @@ public class DictionaryTests
         File.WriteAllText(Path.Combine(Site.Dir, "TEMP", "UserSettings_" + Login + ".nst"), "50|2|50");
         c = SignIn();
         Assert.Contains("1 из 2", c.Get(page));
-        html = Post(c, page, "__EVENTTARGET=uwg&__EVENTARGUMENT=Page:2&__VIEWSTATE=&uwg=0-2");
+        html = c.Post(page, "__EVENTTARGET=uwg&__EVENTARGUMENT=Page:2&__VIEWSTATE=&uwg=0-2");
         Assert.Contains("Газпромбанк", html);
         Assert.DoesNotContain("ВТБ", html);
     }
@@ -78,7 +78,7 @@ public class DictionaryTests
         string html = c.Get(page);
         Assert.Contains("Расходы", html);
         Assert.DoesNotContain("Налоговые доходы", html);
-        Assert.Contains("Налоговые доходы", Post(c, page, "__EVENTTARGET=uwTree&__EVENTARGUMENT=0&__VIEWSTATE="));
+        Assert.Contains("Налоговые доходы", c.Post(page, "__EVENTTARGET=uwTree&__EVENTARGUMENT=0&__VIEWSTATE="));
         Assert.Contains("[\"link@1222@kbk_link\",\"name@Налоговые доходы@kbk_name\"],[\"link@1224@kbk_link\",\"name@Расходы@kbk_name\"]",
             c.Ajax(typeof(TreeDictionaryInput), "GetRetArgs", "{\"strtags\":\",1222,1224,\",\"rn\":\"1202\"}"));
         Assert.Contains("\"value\":[null]", c.Ajax(typeof(TreeDictionaryInput), "GetRetArgs", "{\"strtags\":\",,\",\"rn\":\"1202\"}"));
@@ -106,28 +106,8 @@ public class DictionaryTests
 
     static string Csv(Client c)
     {
-        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(new MemoryStream(Download("TEMP/" + Login + "_DICTIONARY_BANKS.zip"))))
+        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(new MemoryStream(Site.Download("TEMP/" + Login + "_DICTIONARY_BANKS.zip"))))
         using (var r = new StreamReader(zip.GetInputStream(zip[0]), Encoding.GetEncoding(1251)))
-            return r.ReadToEnd();
-    }
-
-    public static byte[] Download(string url)
-    {
-        return new WebClient().DownloadData("http://127.0.0.1:" + Site.Port + "/" + url);
-    }
-
-    // отправка формы страницы (postback) с cookie клиента
-    public static string Post(Client c, string page, string form)
-    {
-        var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Site.Port + "/" + page);
-        req.CookieContainer = c.Cookies;
-        req.Method = "POST";
-        req.ContentType = "application/x-www-form-urlencoded";
-        byte[] body = Encoding.UTF8.GetBytes(form);
-        using (var s = req.GetRequestStream())
-            s.Write(body, 0, body.Length);
-        using (var resp = (HttpWebResponse)req.GetResponse())
-        using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
             return r.ReadToEnd();
     }
 }

@@ -64,30 +64,6 @@ public class DocumentListTests : IDisposable
         return c;
     }
 
-    public static string Scalar(string sql)
-    {
-        using (var cn = new SqlConnection(Db.User().ConnectionString))
-        {
-            cn.Open();
-            return Convert.ToString(new SqlCommand(sql, cn).ExecuteScalar());
-        }
-    }
-
-    // Обратная отправка формы страницы, как её делает скрипт страницы (__EVENTTARGET/__EVENTARGUMENT)
-    public static string Post(Client c, string page, string target, string argument)
-    {
-        var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Site.Port + "/" + page);
-        req.CookieContainer = c.Cookies;
-        req.Method = "POST";
-        req.ContentType = "application/x-www-form-urlencoded";
-        byte[] body = Encoding.UTF8.GetBytes("__VIEWSTATE=&__EVENTTARGET=" + target + "&__EVENTARGUMENT=" + Uri.EscapeDataString(argument));
-        using (var s = req.GetRequestStream())
-            s.Write(body, 0, body.Length);
-        using (var resp = req.GetResponse())
-        using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-            return r.ReadToEnd();
-    }
-
     static string Ajax(Client c, string method, string json)
     {
         return c.Ajax(typeof(ProcessDocumentList), method, json);
@@ -122,7 +98,7 @@ public class DocumentListTests : IDisposable
             Assert.Contains("data-link=\"8112\"", first);
             Assert.DoesNotContain("data-link=\"8113\"", first);
             // DocList_GoPage(1): грид запрашивает страницу 2, строки заново из списка в сессии
-            string second = Post(c, Page, "uwg", "Page:2");
+            string second = c.PostBack(Page, "uwg", "Page:2");
             Assert.Matches("data-link=\"8113\" data-accessrights=\"1\" style=\"color:Gray", second);
             Assert.DoesNotContain("data-link=\"8111\"", second);
         }
@@ -169,12 +145,12 @@ public class DocumentListTests : IDisposable
         Client c = Open();
         c.Get(Page);
         Assert.Contains("{\"value\":\"OK\"", Ajax(c, "DeleteRecords", "{\"links\":\"8111,8113\",\"rn\":\"81\"}"));
-        Assert.Equal("2", Scalar("select sum(del) from report_saved_forms where link_saved_form in (8111, 8113)"));
-        Assert.Equal("0", Scalar("select del from report_saved_forms where link_saved_form = 8112"));
+        Assert.Equal("2", Db.Scalar("select sum(del) from report_saved_forms where link_saved_form in (8111, 8113)"));
+        Assert.Equal("0", Db.Scalar("select del from report_saved_forms where link_saved_form = 8112"));
         Assert.Contains("Не определены линки", Ajax(c, "DeleteRecords", "{\"links\":\"\",\"rn\":\"81\"}"));
         Db.Exec("insert report_saved_forms (link_saved_form, link_form, link_organization) values (8114, 8102, 8101)");
         Assert.Equal("{\"value\":\"\",\"error\":null}", Ajax(c, "RefreshDocumentList", "{\"rn\":\"81\"}"));
-        string page = Post(c, Page, "uwg", "Page:1");
+        string page = c.PostBack(Page, "uwg", "Page:1");
         Assert.Contains("data-link=\"8114\"", page);
         Assert.Contains("data-link=\"8112\"", page);
         Assert.DoesNotContain("data-link=\"8111\"", page);
@@ -188,7 +164,7 @@ public class DocumentListTests : IDisposable
         c.Get(Page);
         string res = Ajax(c, "SaveLinksInSession", "{\"stLinks\":\"8111,8112,\"}");
         string key = res.Substring(10, res.IndexOf('"', 10) - 10);
-        using (var f = File.OpenRead(Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId, "Links_" + key)))
+        using (var f = File.OpenRead(Path.Combine(c.SessionDir, "Links_" + key)))
             Assert.Equal("8111,8112", new BinaryFormatter().Deserialize(f));
         Assert.Equal("{\"value\":0,\"error\":null}", Ajax(c, "SaveToSession", "{\"varName\":\"printOptions\",\"varVal\":\"ORIENT^2\"}"));
         Ajax(c, "SaveGridSettings", "{\"layColumns\":\"org#0;name#150;\",\"rn\":\"81\"}");
@@ -203,11 +179,11 @@ public class DocumentListTests : IDisposable
         Client c = Open();
         c.Get(Page);
         Assert.Equal("{\"value\":null,\"error\":null}", Ajax(c, "ComputeTotal", "{\"link\":\"8111\"}"));
-        Assert.Equal("3", Scalar("select count(*) from report_itog where link_saved_form = 8111 and mask is null"));
+        Assert.Equal("3", Db.Scalar("select count(*) from report_itog where link_saved_form = 8111 and mask is null"));
         Assert.Contains("RI_REPORT_FORMULA_CALCULATE_ITOG < 0", Ajax(c, "ComputeTotal", "{\"link\":\"8199\"}"));
         Assert.Equal("{\"value\":[\"8141_Раздел 1\",\"8142_Раздел 2\"],\"error\":null}", Ajax(c, "GetTablesList", "{\"linkSavedForm\":8111}"));
         Assert.Contains("\"error\":null", Ajax(c, "ComputeTotalMask", "{\"linkSavedForm\":8111,\"tableLinks\":[8141,8142],\"masks\":[\"1%\",\"\"]}"));
-        Assert.Equal("8141 1%", Scalar("select cast(link_table as varchar) + ' ' + mask from report_itog where link_saved_form = 8111 and mask is not null"));
+        Assert.Equal("8141 1%", Db.Scalar("select cast(link_table as varchar) + ' ' + mask from report_itog where link_saved_form = 8111 and mask is not null"));
     }
 
     [Fact]

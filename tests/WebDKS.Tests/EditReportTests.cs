@@ -83,15 +83,6 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         return s.ToString();
     }
 
-    static string Scalar(string sql)
-    {
-        using (var cn = new System.Data.SqlClient.SqlConnection(Db.User().ConnectionString))
-        {
-            cn.Open();
-            return Convert.ToString(new System.Data.SqlClient.SqlCommand(sql, cn).ExecuteScalar());
-        }
-    }
-
     static Client User(string name = Db.Login)
     {
         var c = new Client();
@@ -151,13 +142,13 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         Assert.Contains("id=\"allGridIDXs\" value=\"1,\"", page);
         Assert.Contains("id=\"ExtButtons_1\" type=\"hidden\" value=\"btAdd, btDel, btCopy,btClear,btFilter,btSaveGridSettings,btItogi,btSkelet,btUnlock,btExcel\"", page);
         Assert.Contains("data-path=\"10030\" data-tag=\"10030\"><a href=\"javascript:__doPostBack(&#39;Tree&#39;,&#39;0&#39;)\">[+]</a> <input type=\"checkbox\" name=\"Tree$0\" checked=\"checked\"", page);
-        Assert.Equal("webdks_test", Scalar("select login from report_locks where link_saved_form = 10020 and link_table = 10102"));
+        Assert.Equal("webdks_test", Db.Scalar("select login from report_locks where link_saved_form = 10020 and link_table = 10102"));
         // другой пользователь видит, кто держит форму, и дальше не идет
         var b = User("w10_other");
         Assert.Contains("id=\"hihBlockedUsers\" value=\"webdks_test\"", b.Get("EditReport.aspx?rn=802&" + Open));
         // закрытие окна: форма снята с блокировки
         Assert.Contains("\"error\":null", Ajax(a, "EraseCacheEditReport", "{\"rn\":\"801\"}"));
-        Assert.Equal("", Scalar("select login from report_locks where link_saved_form = 10020"));
+        Assert.Equal("", Db.Scalar("select login from report_locks where link_saved_form = 10020"));
         Assert.DoesNotContain("id=\"hihBlockedUsers\"", b.Get("EditReport.aspx?rn=802&" + Open));
     }
 
@@ -206,12 +197,12 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         var c = User();
         c.Get("EditReport.aspx?rn=807&" + Open);
         string url = Ajax(c, "ExcelExport", "{\"idxTab\":1,\"rn\":\"807\"}").Split('"')[3];
-        var xls = new HSSFWorkbook(new MemoryStream(new WebClient().DownloadData("http://127.0.0.1:" + Site.Port + "/" + url))).GetSheetAt(0);
+        var xls = new HSSFWorkbook(new MemoryStream(Site.Download(url))).GetSheetAt(0);
         Assert.Equal("Форма: W10F Отчет W10", xls.GetRow(0).GetCell(0).StringCellValue);
         Assert.Equal("Графа col1|Графа col2|Графа col3", string.Join("|", xls.GetRow(3).Cells.Select(x => x.StringCellValue)));
         Assert.Equal(2000, xls.GetRow(5).GetCell(1).NumericCellValue);
         Assert.Equal("null", Ajax(c, "AddNote", "{\"linkSavedForm\":\"10020\",\"note\":\"O'Brien\"}").Split(':')[1].Split(',')[0]);
-        Assert.Equal("O'Brien", Scalar("select note from report_notes where link_saved_form = 10020"));
+        Assert.Equal("O'Brien", Db.Scalar("select note from report_notes where link_saved_form = 10020"));
         Assert.Contains("Input string was not in a correct format", Ajax(c, "AddNote", "{\"linkSavedForm\":\"x\",\"note\":\"n\"}"));
         Db.Exec("insert into ro_news_oper values (10901, 'Админ W10', '20240201', 'Срок продлен')");
         Assert.Contains("Админ W10|", Ajax(c, "CheckNewMessages", "{}"));
@@ -280,6 +271,6 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         Ajax(c, "SaveReport", save);
         Assert.Contains("id=\"linkForItog\" value=\"10020\"", c.Get("FormSave.aspx?rn=810&fi=1"));
         Assert.Contains("\"OK\"", c.Ajax(typeof(EditTree), "ComputeTotal", "{\"stLinks\":\"\",\"formLink\":\"10020\"}"));
-        Assert.Equal("3", Scalar("select count(*) from report_itog where link_saved_form = 10020"));
+        Assert.Equal("3", Db.Scalar("select count(*) from report_itog where link_saved_form = 10020"));
     }
 }

@@ -54,7 +54,7 @@ public class ImportTests : IDisposable
     {
         var c = new Client();
         c.SignIn(Db.User());
-        using (var f = File.Create(Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId, "Properties")))
+        using (var f = File.Create(Path.Combine(c.SessionDir, "Properties")))
             new BinaryFormatter().Serialize(f, new ObjectProperties { Link = Object, Code = "T17_IMPORT" });
         return c;
     }

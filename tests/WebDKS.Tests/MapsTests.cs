@@ -54,15 +54,6 @@ public class MapsTests : IDisposable
         File.Delete(Json);
     }
 
-    static string Scalar(string sql, string connectionString = null)
-    {
-        using (var cn = new SqlConnection(connectionString ?? Db.User().ConnectionString))
-        {
-            cn.Open();
-            return Convert.ToString(new SqlCommand(sql, cn).ExecuteScalar());
-        }
-    }
-
     static Client SignedIn()
     {
         var c = new Client();
@@ -80,7 +71,7 @@ public class MapsTests : IDisposable
         Assert.Contains("CellClick(&#39;1302&#39;, &#39;77&#39;)\">Юг</a>", page);
         Assert.Contains("\"value\":\"Север|Север: 12 учреждений|\"", c.Ajax(typeof(Maps), "GetRaionName", "{\"X\":3,\"Y\":4}"));
         Assert.Contains("\"value\":null", c.Ajax(typeof(Maps), "GetRaionName", "{\"X\":19,\"Y\":4}"));
-        string doclist = "ProcessDocumentList.aspx?link=" + Scalar("select link from s_navigator where object=(select dbo.obj_id('REPORT_SVOD'))");
+        string doclist = "ProcessDocumentList.aspx?link=" + Db.Scalar("select link from s_navigator where object=(select dbo.obj_id('REPORT_SVOD'))");
         Assert.Contains("\"value\":\"" + doclist + "&nodeLink=1302\"", c.Ajax(typeof(Maps), "ClickMouseButton", "{\"X\":12,\"Y\":4}"));
         Assert.Contains("\"value\":null", c.Ajax(typeof(Maps), "ClickMouseButton", "{\"X\":19,\"Y\":4}"));
     }
@@ -123,10 +114,10 @@ public class MapsTests : IDisposable
         Assert.Contains("[\"2024-01\",\"Январь\"]", c.Ajax(typeof(Maps2), "LoadSettings", "{\"name\":\"" + id + "\"}"));
         string mcub = "server=127.0.0.1," + Db.Port + ";uid=mcub;pwd=mcub-1;database=mcub";
         string item = "select count(*) from armReportsFromCP where TopItem = 13 and Value = 'Maps2.aspx?name=" + id + "' and Note = 'Январь'";
-        Assert.Equal("1", Scalar(item, mcub));
+        Assert.Equal("1", Db.Scalar(item, mcub));
         Assert.Contains("\"value\":\"OK\"", c.Ajax(typeof(Maps2), "DeleteSettings", "{\"name\":\"" + id + "\"}"));
         Assert.Contains("\"value\":\"ERR\"", c.Ajax(typeof(Maps2), "DeleteSettings", "{\"name\":\"" + id + "\"}"));
-        Assert.Equal("0", Scalar(item, mcub));
+        Assert.Equal("0", Db.Scalar(item, mcub));
         Assert.Contains("[\"ERR\",\"ERR\"]", c.Ajax(typeof(Maps2), "LoadSettings", "{\"name\":\"" + id + "\"}"));
     }
 }

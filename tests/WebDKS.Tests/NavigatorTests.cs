@@ -57,30 +57,6 @@ public class NavigatorTests
         return c;
     }
 
-    public static string SessionDir(Client c)
-    {
-        return Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId);
-    }
-
-    // Отправка формы (обратная отправка или кнопка): ответ без перехода по Location
-    public static string Post(Client c, string page, string form)
-    {
-        var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Site.Port + "/" + page);
-        req.CookieContainer = c.Cookies;
-        req.AllowAutoRedirect = false;
-        req.Method = "POST";
-        req.ContentType = "application/x-www-form-urlencoded";
-        byte[] body = Encoding.UTF8.GetBytes("__VIEWSTATE=&" + form);
-        using (var s = req.GetRequestStream())
-            s.Write(body, 0, body.Length);
-        using (var resp = (HttpWebResponse)req.GetResponse())
-        using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-        {
-            c.Location = resp.Headers["Location"];
-            return r.ReadToEnd();
-        }
-    }
-
     [Fact]
     public void TreeShowsRootsWithPeriodLoadsChildrenAndSingleRootOpensDocTypeChooser()
     {
@@ -90,10 +66,10 @@ public class NavigatorTests
         Assert.Contains("<img src=\"ks_images/nodes/folder.gif\" alt=\"\" /> <a href=\"javascript:OpenNode(&#39;81011&#39;)\">Отчетность W5</a>", page);
         Assert.Contains("javascript:OpenNode(&#39;81018&#39;)", page);
         Assert.DoesNotContain("Формы", page);
-        page = Post(c, "Navigator.aspx", "__EVENTTARGET=uwTree&__EVENTARGUMENT=1");
+        page = c.Post("Navigator.aspx", "__VIEWSTATE=&__EVENTTARGET=uwTree&__EVENTARGUMENT=1");
         Assert.Contains("<li id=\"uwTree_1_0\" data-path=\"WEB_RRO_DICT_EXPORT\" data-tag=\"WEB_RRO_DICT_EXPORT\"><img src=\"ks_images/nodes/dict.gif\" alt=\"\" /> "
             + "<a href=\"javascript:OpenNode(&#39;WEB_RRO_DICT_EXPORT&#39;)\">Справочник РРО</a>", page);
-        Assert.Contains("javascript:OpenNode(&#39;81016&#39;)\">Без класса", Post(c, "Navigator.aspx", "__EVENTTARGET=uwTree&__EVENTARGUMENT=0"));
+        Assert.Contains("javascript:OpenNode(&#39;81016&#39;)\">Без класса", c.Post("Navigator.aspx", "__VIEWSTATE=&__EVENTTARGET=uwTree&__EVENTARGUMENT=0"));
 
         Db.AddLogin("nav_w5_one", Password);
         Db.Exec("delete from s_navigator_users where login = 'nav_w5_one' insert s_navigator_users values (81011, 'nav_w5_one')");
@@ -133,7 +109,7 @@ public class NavigatorTests
         ConnectionsList.EncryptTextToFile(ConnectionsList.DecryptTextFromFile(list) + "nav_w5,", list);
         Assert.Contains("\"OK\"", c.Ajax(typeof(Navigator), "Logout", "{}"));
         Assert.DoesNotContain("nav_w5,", ConnectionsList.DecryptTextFromFile(list));
-        Assert.False(File.Exists(Path.Combine(SessionDir(c), "uid")));
+        Assert.False(File.Exists(Path.Combine(c.SessionDir, "uid")));
         c.Get("Navigator.aspx");
         Assert.EndsWith("/login.aspx", c.Location);
     }
@@ -150,7 +126,7 @@ public class NavigatorTests
             c.Get("DocTypeChooser.aspx?link=" + n[0] + q);
             Assert.EndsWith(n[1], c.Location);
         }
-        using (var f = File.OpenRead(Path.Combine(SessionDir(c), "Properties_81014")))
+        using (var f = File.OpenRead(Path.Combine(c.SessionDir, "Properties_81014")))
         {
             var p = (ObjectProperties)new BinaryFormatter().Deserialize(f);
             Assert.Equal("W5_NASTR|81014", p.Code + "|" + p.NavLink);
@@ -165,7 +141,7 @@ public class NavigatorTests
         Assert.EndsWith("/TreeDictionaryInput.aspx?objCode=W5_FLD&FilterValue=12&objCodeDictionary=D1&WhatPress=1&objLink=81041&DictionaryAddParameter=p1", c.Location);
         c.Get("DictionaryChooser.aspx?objcode=W5_FLD2&value=7&whatpress=2&dict=D2");
         Assert.EndsWith("/DictionaryInput.aspx", c.Location);
-        using (var f = File.OpenRead(Path.Combine(SessionDir(c), "objCodeDictionary")))
+        using (var f = File.OpenRead(Path.Combine(c.SessionDir, "objCodeDictionary")))
             Assert.Equal("D2", new BinaryFormatter().Deserialize(f));
     }
 }

@@ -60,7 +60,7 @@ public class NewsTests
         Assert.Contains("id=\"W7_BT_CAL\" onclick=\"window.open(&#39;Calendar.aspx&#39;); return false;\"", page);
         Assert.Contains("<td id=\"uwg_rc_0_2\">Сдача годового отчета</td>", page);
         Assert.Contains("window.open('http://127.0.0.1:" + Site.Port + "/new_rep/form1.xls')", page);
-        NavigatorTests.Post(c, "FormNews.aspx", "page=0&btNext=1");
+        c.Post("FormNews.aspx", "__VIEWSTATE=&page=0&btNext=1");
         Assert.EndsWith("/FormNews.aspx?page=1", c.Location);
         page = c.Get("FormNews.aspx?page=1");
         Assert.Contains("<a href=\"javascript:OpenNewWindow(&#39;DocTypeChooser.aspx?link=report_forms_tables&amp;LinkSF=81011&amp;code=81012&amp;fc=0503127", page);
@@ -88,7 +88,7 @@ public class NewsTests
 
     static void Put(Client c, string key, object value)
     {
-        using (var f = File.Create(Path.Combine(NavigatorTests.SessionDir(c), key)))
+        using (var f = File.Create(Path.Combine(c.SessionDir, key)))
             new BinaryFormatter().Serialize(f, value);
     }
 
@@ -118,7 +118,7 @@ public class NewsTests
     public void OperNewsHintAndSuccessPages()
     {
         Client c = NavigatorTests.Open();
-        string page = NavigatorTests.Post(c, "OperNews.aspx", "rn=1&auth=" + WebUtility.UrlEncode("Минфин") + "&date=10.12.2026&text=" + WebUtility.UrlEncode("<p>Остановка в 18:00</p>"));
+        string page = c.Post("OperNews.aspx", "__VIEWSTATE=&rn=1&auth=" + WebUtility.UrlEncode("Минфин") + "&date=10.12.2026&text=" + WebUtility.UrlEncode("<p>Остановка в 18:00</p>"));
         Assert.Contains("<span id=\"lbAuthor\"><h1>Минфин</h1></span>", page);
         Assert.Contains("<p>Остановка в 18:00</p>", page);
 

@@ -73,7 +73,7 @@ public class PrintExportTests
         uid.ReportDir = Reports;
         c.SignIn(uid);
         for (int i = 0; i < keys.Length; i += 2)
-            using (var f = File.Create(Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId, keys[i])))
+            using (var f = File.Create(Path.Combine(c.SessionDir, keys[i])))
                 new BinaryFormatter().Serialize(f, keys[i + 1]);
         return c;
     }
@@ -115,15 +115,6 @@ public class PrintExportTests
             return r.ReadToEnd();
     }
 
-    static string Scalar(string sql)
-    {
-        using (var cn = new SqlConnection(Db.User().ConnectionString))
-        {
-            cn.Open();
-            return Convert.ToString(new SqlCommand(sql, cn).ExecuteScalar());
-        }
-    }
-
     [Fact]
     public void Report1WritesHtmlReportWithoutEmptyRows()
     {
@@ -160,7 +151,7 @@ public class PrintExportTests
         Assert.Contains("OleDb is not implemented", err);
         Assert.Contains("Report1.exportDataDbf", err);
         DataSet ds;
-        using (var f = File.OpenRead(Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId, "ds_8106101_8106104_-1000")))
+        using (var f = File.OpenRead(Path.Combine(c.SessionDir, "ds_8106101_8106104_-1000")))
             ds = SerializerData.DeserializeDataSet(f);
         DataRow head = ds.Tables["REP_HEAD"].Rows[0];
         Assert.Equal("W14T|w14x.xlt|w14x.xls|Организация W14", string.Join("|", head["Object"], head["Query_Report"], head["Query_RepMaker"], head["dep_name"]));
@@ -193,7 +184,7 @@ public class PrintExportTests
         string res = Send(c, "FormExcelClientRecive.aspx", "application/x-www-form-urlencoded; charset=windows-1251", Encoding.UTF8.GetBytes(
             Db.Login + "\r\n" + Db.Password + "\r\n1\r\n#KS#1\r\n8106101\t8106101\t020\t1\t70\r\n8106101\t9\t010\t1\t5\r\n"));
         Assert.EndsWith("#KS#Сохранено значений: 1. Отклонены строки не своих таблицENDMESSAGEEXCELCLIENT", res);
-        Assert.Equal("70", Scalar("select value from report_values where link_saved_form = 8106101 and row_code = '020'"));
+        Assert.Equal("70", Db.Scalar("select value from report_values where link_saved_form = 8106101 and row_code = '020'"));
         Db.Exec("delete from report_values where link_saved_form = 8106101 and row_code = '020'");
         Assert.EndsWith("Нет данных для сохраненияENDMESSAGEEXCELCLIENT", new Client().Get("FormExcelClientRecive.aspx"));
     }
@@ -219,7 +210,7 @@ public class PrintExportTests
             string got = minfin.StandardOutput.ReadLine();
             Assert.StartsWith("w16 W16T(86н)001_8106103.xml ", got);
             Assert.EndsWith(" документов 1 нарушений 0", got);
-            Assert.Equal("2", Scalar("select count(*) from report_send_log where dep_code = 'ORG8106T' and atr = 'A86'"));
+            Assert.Equal("2", Db.Scalar("select count(*) from report_send_log where dep_code = 'ORG8106T' and atr = 'A86'"));
         }
         finally
         {
@@ -263,7 +254,7 @@ public class PrintExportTests
         string res = Post(c, "doc_eod_save.aspx?nMode=3&stDocument=W16T&stLink=8106101,8106103", html,
             new Dictionary<string, string> { { "passw", "x" }, { "link8106101", "SIG" }, { "link8106103", "" } });
         Assert.Contains("Подписано документов: 1", res);
-        Assert.Equal("SIG", Scalar("select signature from doc_signatures where doc_code = 'W16T' and link = 8106101"));
+        Assert.Equal("SIG", Db.Scalar("select signature from doc_signatures where doc_code = 'W16T' and link = 8106101"));
     }
 
     [Fact]

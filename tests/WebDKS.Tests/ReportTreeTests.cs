@@ -77,9 +77,9 @@ public class ReportTreeTests : IDisposable
     {
         Client c = Open();
         c.Get(Page);
-        string page = DocumentListTests.Post(c, Page, "uwTree", "0_0");
+        string page = c.PostBack(Page, "uwTree", "0_0");
         Assert.Contains("<li id=\"uwTree_0_0_0\" data-path=\"9103\" data-tag=\"9103@1\"><span>Поселение W9</span></li>", page);
-        page = DocumentListTests.Post(c, Page, "uwTree", "0_0_0");
+        page = c.PostBack(Page, "uwTree", "0_0_0");
         Assert.Contains("<li id=\"uwTree_0_0_0_0\"><span><i>Скрытый список. Нет прав для просмотра", page);
         // форма организации без подчиненных: один корень без раскрытия
         page = c.Get("EditTree.aspx?link=W9_ORGTREE&LinkSF=9112&rn=92");
@@ -111,7 +111,7 @@ public class ReportTreeTests : IDisposable
         Client c = Open();
         c.Get(Page);
         Assert.Equal("{\"value\":\"OK\",\"error\":null}", Ajax(c, "ExecuteServiceModules", "{\"nameStoredProcedure\":\"RO_CLEAR_ITOG\",\"strLinks\":\"9141,\",\"formLink\":9111}"));
-        Assert.Equal("9142", DocumentListTests.Scalar("select link_table from report_itog where link_saved_form = 9111"));
+        Assert.Equal("9142", Db.Scalar("select link_table from report_itog where link_saved_form = 9111"));
         Assert.Contains("Недопустимое наименование", Ajax(c, "ExecuteServiceModules", "{\"nameStoredProcedure\":\"RO_CLEAR_ITOG;drop\",\"strLinks\":\"\",\"formLink\":9111}"));
         Assert.Contains("Could not find stored procedure", Ajax(c, "ExecuteServiceModules", "{\"nameStoredProcedure\":\"NO_SUCH_MODULE\",\"strLinks\":\"\",\"formLink\":9111}"));
     }
@@ -122,11 +122,11 @@ public class ReportTreeTests : IDisposable
         Client c = Open();
         c.Get(Page);
         Assert.Equal("{\"value\":\"OK\",\"error\":null}", Ajax(c, "ComputeTotal", "{\"stLinks\":\"9141,\",\"formLink\":\"9111\"}"));
-        Assert.Equal("4", DocumentListTests.Scalar("select count(*) from report_itog where link_saved_form = 9111"));
+        Assert.Equal("4", Db.Scalar("select count(*) from report_itog where link_saved_form = 9111"));
         Assert.Equal("{\"value\":\"ERR\",\"error\":null}", Ajax(c, "ComputeTotal", "{\"stLinks\":\"\",\"formLink\":\"9199\"}"));
         Assert.Equal("{\"value\":\"1|Внутриформенные W9|9151@\",\"error\":null}", Ajax(c, "GetKsTypes", "{\"formLink\":\"9111\"}"));
         string key = Ajax(c, "SaveLinksInSession", "{\"stLinks\":\"9101,9102,\"}").Substring(10).Split('"')[0];
-        Assert.True(File.Exists(Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId, "Links_" + key)));
+        Assert.True(File.Exists(Path.Combine(c.SessionDir, "Links_" + key)));
         // подсказка: файл .mht; "больше не показывать" - запись пользователя, затем подсказки нет
         Assert.Equal("{\"value\":\"9111\",\"error\":null}", Ajax(c, "GetHint", "{\"linkSf\":\"9111\",\"show\":0}"));
         string hint = Path.Combine(Site.Dir, "TEMP", "HINTS", "9111.mht");

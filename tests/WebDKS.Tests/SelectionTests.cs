@@ -36,25 +36,11 @@ public class SelectionTests
             + "delete from web_save_points where link = 1341 insert into web_save_points (link, login, name) values (1341, 'w1213', 'Анализ')");
     }
 
-    static string Scalar(string sql)
-    {
-        using (var cn = new SqlConnection(Db.User().ConnectionString))
-        {
-            cn.Open();
-            return Convert.ToString(new SqlCommand(sql, cn).ExecuteScalar());
-        }
-    }
-
     // объект страницы, созданный кодом проекта в процессе, - в файловый кеш сессии пользователя (его Page_Load не доходит из-за лицензии)
     static void PutInSession(Client c, string key, Func<string> build)
     {
         byte[] data = Convert.FromBase64String(InProcess.Run(build, uid: Db.User(DictionaryTests.Login, DictionaryTests.Password)));
-        File.WriteAllBytes(Path.Combine(SessionDir(c), key), data);
-    }
-
-    static string SessionDir(Client c)
-    {
-        return Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + c.SessionId);
+        File.WriteAllBytes(Path.Combine(c.SessionDir, key), data);
     }
 
     static string Serialized(object obj)
@@ -83,10 +69,10 @@ public class SelectionTests
         PutInSession(c, "Selection", NewSelection);
         const string args = "{\"name\":\"Выборка W12\",\"period_type\":1,\"year\":2026,\"period_number\":1,\"svod\":0,\"mask\":2,\"links\":";
         Assert.Contains("\"OK\"", c.Ajax(typeof(FormSelection), "SaveSelection", args + "\"1301,1311,1321|1301,1311,1322|@1311,@1301,@@\"}"));
-        Assert.Equal("Выборка W12|2", Scalar("select name + '|' + cast((select count(*) from report_selection_links where link_up = 1331) as varchar) from report_selection where link = 1331"));
+        Assert.Equal("Выборка W12|2", Db.Scalar("select name + '|' + cast((select count(*) from report_selection_links where link_up = 1331) as varchar) from report_selection where link = 1331"));
         string url = c.Ajax(typeof(FormSelection), "PrintSelection", args + "\"1301,1311,1321|1301,1311,1322|@1311,@1301,@@\"}");
         url = url.Substring(url.IndexOf("TEMP/selection/")).Split('"')[0];
-        string csv = Encoding.GetEncoding(1251).GetString(DictionaryTests.Download(url));
+        string csv = Encoding.GetEncoding(1251).GetString(Site.Download(url));
         Assert.StartsWith("Учреждение;Гр. 3 План;Гр. 4 Факт;Сумма", csv);
         Assert.Contains("Школа №1;100.00;80.00;180.00", csv);
         Assert.Contains("\"ERR1\"", c.Ajax(typeof(FormSelection), "PrintSelection", args + "\"\"}"));
@@ -101,8 +87,8 @@ public class SelectionTests
         Assert.Contains("\"OK\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12\"," + Period + Ajax));
         // повторное сохранение - в ту же выборку (ссылка из @new_link)
         c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12 б\"," + Period + Ajax);
-        Assert.Equal("Анализ W12 б", Scalar("select name from report_analitics where link = 1341"));
-        Assert.Equal("1321|NAME_DEP", Scalar("select cast(link_c as varchar) + '|' + (select code from report_analitics_ap where link_up = 1341) from report_analitics_forms where link_up = 1341"));
+        Assert.Equal("Анализ W12 б", Db.Scalar("select name from report_analitics where link = 1341"));
+        Assert.Equal("1321|NAME_DEP", Db.Scalar("select cast(link_c as varchar) + '|' + (select code from report_analitics_ap where link_up = 1341) from report_analitics_forms where link_up = 1341"));
         Assert.Contains("\"ERR\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"x\"," + Period + "\"links\":\"\",\"ap\":\"\"}"));
         // фильтр признака через справочник dict=dynsel: отмеченная строка - в фильтры выборки
         string html = c.Get("FormDictionary.aspx?dict=dynsel&rn=1342&code=NAME_DEP&type=2&links=" + Uri.EscapeDataString(Links)
@@ -120,7 +106,7 @@ public class SelectionTests
         PutInSession(c, "DynamicSelection", NewDynSelection);
         string print = "{\"name\":\"Анализ\"," + Period + "\"links\":\"" + Links + "1301,1311,1322,1|\",\"ap\":\"'NAME_DEP',0,0,0,1,0,1:@'COL',0,1,0,0,0,1:@\"}";
         string url = c.Ajax(typeof(DynamicSelection), "PrintSelection", print);
-        ISheet xls = new HSSFWorkbook(new MemoryStream(DictionaryTests.Download(url.Substring(url.IndexOf("TEMP/selection/")).Split('"')[0]))).GetSheetAt(0);
+        ISheet xls = new HSSFWorkbook(new MemoryStream(Site.Download(url.Substring(url.IndexOf("TEMP/selection/")).Split('"')[0]))).GetSheetAt(0);
         // шапка - колонки, боковик - учреждения и итог по ним (выделен), значения - числа
         Assert.Equal("|Гр. 3 План|Гр. 4 Факт", string.Join("|", xls.GetRow(0).Cells));
         Assert.Equal("Школа №1|100.00|80.00", string.Join("|", xls.GetRow(1).Cells));
@@ -136,12 +122,12 @@ public class SelectionTests
         Client c = DictionaryTests.SignIn();
         PutInSession(c, "DynamicSelection", NewDynSelection);
         string form = "type=2&links=" + Uri.EscapeDataString(Links) + "&period_type=1&start_period_number=1&end_period_number=1&status=255&code=";
-        Assert.Contains("Для данного признака фильтр недоступен", DictionaryTests.Post(c, "FilterList.aspx", form + "NO_SUCH"));
-        string html = DictionaryTests.Post(c, "FilterList.aspx", form + "NAME_DEP");
+        Assert.Contains("Для данного признака фильтр недоступен", c.Post("FilterList.aspx", form + "NO_SUCH"));
+        string html = c.Post("FilterList.aspx", form + "NAME_DEP");
         Assert.Contains("Школа №1", html);
         string state = html.Substring(html.IndexOf("id=\"__VIEWSTATE\" value=\"") + 24).Split('"')[0];
-        DictionaryTests.Post(c, "FilterList.aspx", "__EVENTTARGET=btOk&__EVENTARGUMENT=&uwg=0-2&uwg%240_1=on&__VIEWSTATE=" + Uri.EscapeDataString(state));
-        using (var f = File.OpenRead(Path.Combine(SessionDir(c), "DynamicSelection")))
+        c.Post("FilterList.aspx", "__EVENTTARGET=btOk&__EVENTARGUMENT=&uwg=0-2&uwg%240_1=on&__VIEWSTATE=" + Uri.EscapeDataString(state));
+        using (var f = File.OpenRead(Path.Combine(c.SessionDir, "DynamicSelection")))
         {
             DataRow[] rows = ((DynSelection)new BinaryFormatter().Deserialize(f)).Filters.Select("code_ap = 'NAME_DEP'");
             Assert.Equal("Школа №1|D1", rows[0]["value"] + "|" + rows[0]["code"]);

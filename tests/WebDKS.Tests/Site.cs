@@ -45,6 +45,11 @@ public class Site : IDisposable
         }
     }
 
+    public static byte[] Download(string url)
+    {
+        return new WebClient().DownloadData("http://127.0.0.1:" + Port + "/" + url);
+    }
+
     public void Dispose()
     {
         Process.Start("kill", "-TERM " + start.Id).WaitForExit();
@@ -73,19 +78,34 @@ public class Client
         return Send("ajaxpro/" + type.FullName + "," + type.Assembly.GetName().Name + ".ashx", method, json);
     }
 
-    string Send(string page, string method, string json)
+    // отправка формы страницы
+    public string Post(string page, string form)
+    {
+        return Send(page, null, form);
+    }
+
+    // обратная отправка от элемента страницы (__doPostBack)
+    public string PostBack(string page, string target, string argument)
+    {
+        return Post(page, "__VIEWSTATE=&__EVENTTARGET=" + target + "&__EVENTARGUMENT=" + Uri.EscapeDataString(argument));
+    }
+
+    string Send(string page, string method, string body)
     {
         var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Site.Port + "/" + page);
         req.CookieContainer = Cookies;
         req.AllowAutoRedirect = false;
         req.UserAgent = "Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1)";
-        if (json != null)
+        if (body != null)
         {
             req.Method = "POST";
-            req.Headers["X-AjaxPro-Method"] = method;
-            byte[] body = Encoding.UTF8.GetBytes(json);
+            if (method != null)
+                req.Headers["X-AjaxPro-Method"] = method;
+            else
+                req.ContentType = "application/x-www-form-urlencoded";
+            byte[] data = Encoding.UTF8.GetBytes(body);
             using (var s = req.GetRequestStream())
-                s.Write(body, 0, body.Length);
+                s.Write(data, 0, data.Length);
         }
         using (var resp = (HttpWebResponse)req.GetResponse())
         using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -100,13 +120,18 @@ public class Client
         get { return Cookies.GetCookies(new Uri("http://127.0.0.1:" + Site.Port + "/"))["ASP.NET_SessionId"].Value; }
     }
 
+    // файловый кеш сессии (CACHE_MODE 1, WSCache.Path)
+    public string SessionDir
+    {
+        get { return Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + SessionId); }
+    }
+
     // Пользователь за проверкой регистрации: UserID в файловом кеше сессии (CACHE_MODE 1, WSCache.Path("uid"))
     public void SignIn(UserID uid)
     {
         Get("Default.aspx");
-        string dir = Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + SessionId);
-        Directory.CreateDirectory(dir);
-        using (var f = File.Create(Path.Combine(dir, "uid")))
+        Directory.CreateDirectory(SessionDir);
+        using (var f = File.Create(Path.Combine(SessionDir, "uid")))
             new BinaryFormatter().Serialize(f, uid);
     }
 }
