@@ -24,30 +24,18 @@ namespace WebDKS
         }
 
         /// <summary>
-        /// Перенос правок отфильтрованных таблиц в полные (кеш приложения, как EditReport) и скрипты сохранения отчета (Document.Save)
+        /// Перенос правок отфильтрованных таблиц в полные (EditReport.refreshNoFilteredTable) и скрипты сохранения отчета (Document.Save)
         /// </summary>
-        static partial void PrepareAutoSave(string rn)
+        static void PrepareAutoSave(string rn)
         {
             Document document = WSCache.Get("ER" + rn) as Document;
             if (document == null)
                 return;
             foreach (WebTab tab in document.report.Tabs)
             {
-                if (tab.type != WebTab.TYPE.GRID)
-                    continue;
                 DataTable full = TabData(tab);
-                DataTable filtered = TabData_f(tab);
-                if (full == null || filtered == null || !full.Columns.Contains("link_close_code"))
-                    continue;
-                foreach (DataRow row in filtered.Rows)
-                {
-                    DataRow[] rows = full.Select(string.Format("link_close_code={0}", row["link_close_code"]));
-                    if (rows.Length == 0)
-                        full.Rows.Add(row.ItemArray);
-                    else
-                        rows[0].ItemArray = row.ItemArray;
-                }
-                System.Web.HttpContext.Current.Cache.Insert(tab.fileName, full);
+                if (tab.type == WebTab.TYPE.GRID && full != null && TabData_f(tab) != null && full.Columns.Contains("link_close_code"))
+                    EditReport.refreshNoFilteredTable(tab);
             }
             document.Save();
         }

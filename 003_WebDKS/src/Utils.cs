@@ -546,11 +546,6 @@ namespace WebDKS
         }
 
         /// <summary>
-        /// Подготовка скриптов сохранения отчета по его текущим данным (Utils.Pages.cs)
-        /// </summary>
-        static partial void PrepareAutoSave(string rn);
-
-        /// <summary>
         /// Сохранение всех отчетов из очереди автосохранения (Session_End): вне запроса - в контексте с сессией приложения
         /// </summary>
         public static void SaveAll(object application)

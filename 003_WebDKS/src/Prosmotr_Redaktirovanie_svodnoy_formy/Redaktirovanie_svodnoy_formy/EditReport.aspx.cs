@@ -378,7 +378,7 @@ namespace WebDKS
         /// Обновление негильтрованной таблицы
         /// </summary>
         /// <param name="tab">Собственно таблица</param>
-        private static void refreshNoFilteredTable(WebTab tab)
+        internal static void refreshNoFilteredTable(WebTab tab)
         {
             try
             {
