@@ -9,7 +9,11 @@ site="$here/site"
 port=${WEBDKS_PORT:-8080}
 fcgi=${WEBDKS_FCGI_PORT:-9000}
 run=${WEBDKS_RUN:-/tmp/webdks-run}
-mkdir -p "$run/tmp" "$site/TEMP" "$site/LOGS"
+mkdir -p "$run/tmp" "$site"/{TEMP/DATA/SESSIONS,TEMP/Report,TEMP/Protocols,LOGS,DBF,Maps,bin,eod,out,ks_scripts,new_rep}
+# the folders the code names in two cases (temp\data\sessions, dbf, logs, maps) are one folder, as on Windows
+for l in temp:TEMP logs:LOGS dbf:DBF maps:Maps TEMP/data:DATA TEMP/report:Report TEMP/protocols:Protocols TEMP/DATA/sessions:SESSIONS; do
+    [ -e "$site/${l%%:*}" ] || ln -s "${l#*:}" "$site/${l%%:*}"
+done
 export TMPDIR="$run/tmp"    # ASP.NET's compiled pages of this run
 pids=()
 cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null || true; done; wait 2>/dev/null || true; }
@@ -25,9 +29,10 @@ if ! (echo > /dev/tcp/127.0.0.1/$sqlport) 2>/dev/null; then
 fi
 
 # Windows programs the pages start (arj32) come from stubs/Windows; Mono's OleDbConnection throws from its
-# finalizer ("not implemented"), which must not end the server: the legacy unhandled-exception policy
+# finalizer ("not implemented"), which must not end the server: the legacy unhandled-exception policy;
+# the code's Windows paths (TEMP\\DATA\SESSIONS\<id>, \DBF\<id>\) are nested folders here as there: MONO_IOMAP
 sed 's|</configuration>|<legacyUnhandledExceptionPolicy enabled="1"/></configuration>|' /etc/mono/config > "$run/mono.config"
-PATH="$root/stubs/Windows:$PATH" MONO_CONFIG="$run/mono.config" \
+PATH="$root/stubs/Windows:$PATH" MONO_CONFIG="$run/mono.config" MONO_IOMAP=all \
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$fcgi /loglevels=Standard > "$run/fastcgi.log" 2>&1 &
 pids+=($!)
 

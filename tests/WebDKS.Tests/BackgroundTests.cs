@@ -45,28 +45,35 @@ public class BackgroundTests : IDisposable
         Db.Exec(Delete);
     }
 
+    // очистка на папках сайта, как их кладет start.sh: сессии - там, где их держит WSCache, DBF - там, где их пишет печать;
+    // код сайта - в своем домене над папкой сайта
     [Fact]
-    public void CleanerRemovesFoldersOlderThanThreeDaysAtNineteen()
+    public void CleanerRemovesSiteFoldersOlderThanThreeDaysAtNineteen()
     {
-        Assert.Equal((DateTime.Now.Hour != 19) + " dbf/old:False eod/new:True out/.svn:True temp/data/old:False temp/data/sessions/old:False",
-            InProcess.Run(Clean));
+        string[] dirs = { "TEMP/DATA/SESSIONS/w1old", "TEMP/DATA/SESSIONS/w1new", "DBF/w1old", "DBF/w1new", "out/.svn" };
+        foreach (string d in dirs)
+            Directory.CreateDirectory(Path.Combine(Site.Dir, d));
+        foreach (string d in dirs.Where(d => !d.EndsWith("new")))
+            Directory.SetLastAccessTime(Path.Combine(Site.Dir, d), DateTime.Now.AddDays(-4));
+        AppDomain site = AppDomain.CreateDomain("site", null, new AppDomainSetup { ApplicationBase = Site.Dir, PrivateBinPath = "bin", ConfigurationFile = Path.Combine(Site.Dir, "web.config") });
+        string res = ((SiteCleaner)site.CreateInstanceFromAndUnwrap(typeof(SiteCleaner).Assembly.Location, typeof(SiteCleaner).FullName)).Clean();
+        AppDomain.Unload(site);
+        Assert.Equal((DateTime.Now.Hour != 19) + " True", res);
+        Assert.Equal("False True False True True", string.Join(" ", dirs.Select(d => Directory.Exists(Path.Combine(Site.Dir, d)))));
     }
 
-    static string Clean()
+    public class SiteCleaner : MarshalByRefObject
     {
-        string b = AppDomain.CurrentDomain.BaseDirectory;
-        string[] dirs = { "dbf/old", "eod/new", "out/.svn", "temp/data/old", "temp/data/sessions/old" };
-        foreach (string d in new[] { "ks_scripts", "logs", "maps", "LOGS" }.Concat(dirs))
-            Directory.CreateDirectory(Path.Combine(b, d));
-        foreach (string d in dirs.Where(d => !d.EndsWith("new")))
-            Directory.SetLastAccessTime(Path.Combine(b, d), DateTime.Now.AddDays(-5));
-        // таймер вне 19 часов только отмечается в журнале; затем - сама очистка, за проверкой часа
-        GarbageCleaner.CleanTimerCallback(null);
-        string res = Directory.Exists(Path.Combine(b, "dbf/old")).ToString();
-        typeof(GarbageCleaner).GetMethod("DoClean", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        foreach (string d in dirs)
-            res += " " + d + ":" + Directory.Exists(Path.Combine(b, d));
-        return File.ReadAllText(Path.Combine(b, "LOGS", "__CleanerLog.txt")).Contains("Cleaner timer called") ? res : "no log";
+        // таймер вне 19 часов только отмечается в журнале; затем - проверка папок и сама очистка, за проверкой часа
+        public string Clean()
+        {
+            GarbageCleaner.CleanTimerCallback(null);
+            string res = Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBF/w1old")).ToString();
+            var run = (Func<string, object>)(m => typeof(GarbageCleaner).GetMethod(m, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+            res += " " + run("checkDir");
+            run("DoClean");
+            return res;
+        }
     }
 
     [Fact]

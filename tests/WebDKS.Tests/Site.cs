@@ -123,7 +123,7 @@ public class Client
     // файловый кеш сессии (CACHE_MODE 1, WSCache.Path)
     public string SessionDir
     {
-        get { return Path.Combine(Site.Dir, @"TEMP\\DATA\SESSIONS\" + SessionId); }
+        get { return Path.Combine(Site.Dir, "TEMP", "DATA", "SESSIONS", SessionId); }
     }
 
     // Пользователь за проверкой регистрации: UserID в файловом кеше сессии (CACHE_MODE 1, WSCache.Path("uid"))
