@@ -117,8 +117,7 @@ public class AnalysisAdminTests
     public void SettingsPageStopsAtLicenceButItsHandlersWork()
     {
         var c = SignedIn();
-        c.Get("SettingsWorkPeriod.aspx");
-        Assert.Contains("Error.aspx?number=", c.Location);
+        SelectionTests.StopsAtLicence(c, "SettingsWorkPeriod.aspx", "WebNumericEdit");
         Db.Exec("delete from s_objects where link between 9181801 and 9181804 delete from s_object_values where object like 'BOSS18_%' "
             + "delete from dict_print where dep_link = 9181810 delete from dictionary_department where link = 9181810 "
             + "insert into dictionary_department (link, name) values (9181810, 'Район 18') insert into dict_print (dep_link, post, fio) values (9181810, 'Глава', 'Петров П.П.') "

@@ -54,20 +54,26 @@ public class SelectionTests
 
     static string NewDynSelection() { return Serialized(new DynSelection("1341")); }
 
-    // страница ставит WebTextEdit/WebNumericEdit: их создание останавливается на проверке лицензии, запрос уходит на Error.aspx
-    static void StopsAtLicence(Client c, string page)
+    // страница ставит WebTextEdit/WebNumericEdit: их создание останавливается на проверке лицензии, запрос уходит на Error.aspx,
+    // которая показывает исключение с именем элемента
+    internal static void StopsAtLicence(Client c, string page, string control)
     {
         c.Get(page);
         Assert.Contains("Error.aspx?number=", c.Location);
+        string error = c.Get(c.Location.Substring(c.Location.IndexOf("Error.aspx")));
+        Assert.Contains("System.ComponentModel.LicenseException", error);
+        Assert.Contains(control, error);
     }
 
     [Fact]
     public void SelectionIsSavedWithItsColumnsAndPrintedToCsv()
     {
         Client c = DictionaryTests.SignIn();
-        StopsAtLicence(c, "FormSelection.aspx?link=1331");
-        PutInSession(c, "Selection", NewSelection);
+        StopsAtLicence(c, "FormSelection.aspx?link=1331", "WebNumericEdit");
         const string args = "{\"name\":\"Выборка W12\",\"period_type\":1,\"year\":2026,\"period_number\":1,\"svod\":0,\"mask\":2,\"links\":";
+        // выборки, которую кладет Page_Load, нет - метод отвечает своей ошибкой
+        Assert.Contains("Object reference not set", c.Ajax(typeof(FormSelection), "SaveSelection", args + "\"1301,1311,1321|@1311,@1301,@@\"}"));
+        PutInSession(c, "Selection", NewSelection);
         Assert.Contains("\"OK\"", c.Ajax(typeof(FormSelection), "SaveSelection", args + "\"1301,1311,1321|1301,1311,1322|@1311,@1301,@@\"}"));
         Assert.Equal("Выборка W12|2", Db.Scalar("select name + '|' + cast((select count(*) from report_selection_links where link_up = 1331) as varchar) from report_selection where link = 1331"));
         string url = c.Ajax(typeof(FormSelection), "PrintSelection", args + "\"1301,1311,1321|1301,1311,1322|@1311,@1301,@@\"}");
@@ -82,7 +88,8 @@ public class SelectionTests
     public void DynamicSelectionSavesItsLinksAndFiltersFromDictionary()
     {
         Client c = DictionaryTests.SignIn();
-        StopsAtLicence(c, "DynamicSelection.aspx?link=1341");
+        StopsAtLicence(c, "DynamicSelection.aspx?link=1341", "WebTextEdit");
+        Assert.Contains("\"Нет выборки\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12\"," + Period + Ajax));
         PutInSession(c, "DynamicSelection", NewDynSelection);
         Assert.Contains("\"OK\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12\"," + Period + Ajax));
         // повторное сохранение - в ту же выборку (ссылка из @new_link)

@@ -131,7 +131,7 @@ namespace WebDKS
                 if (Server.GetLastError() != null)
                 {
                     // Извлекаем возникшее исключение
-                    raisedException = Server.GetLastError().InnerException;
+                    raisedException = Server.GetLastError().InnerException ?? Server.GetLastError();
                     if (raisedException != null) // В случае если иск-е доходит до нашего уровня
                     {
                         try
