@@ -428,6 +428,8 @@ create or replace procedure dks.rn_save_data_from_excel_client(tmp_table varchar
 declare r record; f text[]; n int := 0; bad text := ''; c refcursor := 'excel_protocol';
 begin
     for r in execute format('select orders, data from %I order by orders', lower(tmp_table)) loop
+        -- the empty line after the client's last CRLF (on Mono Request.Form.ToString() ends it with "=")
+        continue when trim(coalesce(r.data, ''), '=') = '';
         f := string_to_array(r.data, E'\t');
         if array_length(f, 1) < 5 or not exists (select 1 from dks.report_saved_forms s join dks.report_tables t on t.link_form = s.link_form
             where s.link_saved_form::text = f[1] and t.link_table::text = f[2]) then

@@ -17,7 +17,7 @@ public class InstallerTests
             p.StandardInput.Close();
             string o = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            return o;
+            return p.ExitCode + "\n" + o;
         }
     }
 
@@ -37,10 +37,11 @@ public class InstallerTests
         File.Copy(Path.Combine(src, "install.cmd"), site + "install.cmd");
         try
         {
-            Run(Path.Combine(stubs, "installutil"),
+            Func<string> install = () => Run(Path.Combine(stubs, "installutil"),
                 "/ServerName=127.0.0.1,14330 /DatabaseName=DKS_Inst /ReportDir=/srv/Reports /targetpath=" + site + " " + site + "bin/InstClass.dll",
-                "PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"),
+                "PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"), "DISPLAY", "",
                 "WEBDKS_NGINX_SITES", tmp + "/nginx", "MONO_EVENTLOG_TYPE", "local:" + tmp + "/eventlog");
+            Assert.StartsWith("0\n", install());
 
             var doc = new XmlDocument();
             doc.Load(site + "Settings/ProjectSettings.xml");
@@ -51,6 +52,9 @@ public class InstallerTests
             Assert.Contains("default:user:www-data:rwx", Run("getfacl", "-p " + site + "eod"));
             Assert.Contains("root " + site.TrimEnd('/') + ";", File.ReadAllText(tmp + "/nginx/WebDKS"));
             Assert.True(Directory.Exists(tmp + "/eventlog/KS_WDKS Log/KS_WDKS"));
+            // без файла настроек установка падает; ее сообщение об ошибке без дисплея не показать - installutil кончается с ошибкой
+            File.Delete(site + "Settings/ProjectSettings.xml");
+            Assert.StartsWith("1\n", install());
         }
         finally
         {

@@ -181,10 +181,16 @@ public class PrintExportTests
         Assert.NotNull(zip.GetEntry("Excel-web.xlt"));
         string text = new StreamReader(zip.GetInputStream(zip.GetEntry("text.txt")), Encoding.GetEncoding(1251)).ReadToEnd();
         Assert.Equal("8106101\t8106101\t010\t1\t100\r8106101\t8106101\tИТОГО\t1\t100\r", text);
+        // строки - как их шлет клиент: через CRLF, и после последней тоже; строка не своей таблицы отклоняется
+        string head = Db.Login + "\r\n" + Db.Password + "\r\n1\r\n#KS#1\r\n8106101\t8106101\t020\t1\t70\r\n";
         string res = Send(c, "FormExcelClientRecive.aspx", "application/x-www-form-urlencoded; charset=windows-1251", Encoding.UTF8.GetBytes(
-            Db.Login + "\r\n" + Db.Password + "\r\n1\r\n#KS#1\r\n8106101\t8106101\t020\t1\t70\r\n8106101\t9\t010\t1\t5\r\n"));
-        Assert.EndsWith("#KS#Сохранено значений: 1. Отклонены строки не своих таблицENDMESSAGEEXCELCLIENT", res);
+            head + "8106101\t8106101\t030\t1\t20\r\n"));
+        Assert.EndsWith("Сохранено значений: 2ENDMESSAGEEXCELCLIENT", res);
         Assert.Equal("70", Db.Scalar("select value from report_values where link_saved_form = 8106101 and row_code = '020'"));
+        Db.Exec("delete from report_values where link_saved_form = 8106101 and row_code in ('020', '030')");
+        res = Send(c, "FormExcelClientRecive.aspx", "application/x-www-form-urlencoded; charset=windows-1251", Encoding.UTF8.GetBytes(
+            head + "8106101\t9\t010\t1\t5\r\n"));
+        Assert.EndsWith("#KS#Сохранено значений: 1. Отклонены строки не своих таблицENDMESSAGEEXCELCLIENT", res);
         Db.Exec("delete from report_values where link_saved_form = 8106101 and row_code = '020'");
         Assert.EndsWith("Нет данных для сохраненияENDMESSAGEEXCELCLIENT", new Client().Get("FormExcelClientRecive.aspx"));
     }
