@@ -373,7 +373,7 @@ namespace WebDKS
 
 				if (ds == null) return "ERR1";
 
-                DirectoryInfo dir = new DirectoryInfo(UserID.TempFolder + "/selection/" + this.Session.SessionID);
+                DirectoryInfo dir = new DirectoryInfo(UserID.TempFolder + "\\selection\\" + this.Session.SessionID);
 
                 try
                 {
@@ -389,7 +389,7 @@ namespace WebDKS
 			   DateTime dt_now = DateTime.Now;
 			   string short_file_name = dt_now.Ticks + ".csv";// временное имя файла в папке пользователя
 			   //--- Полное имя файла.
-			   string cur_file = dir.FullName + "/" + short_file_name;
+			   string cur_file = dir.FullName + "\\" + short_file_name;
 
                 ds.Tables.Add("Title");
                 ds.Tables["Title"].Columns.Add("Text");

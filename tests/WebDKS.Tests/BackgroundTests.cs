@@ -55,7 +55,7 @@ public class BackgroundTests : IDisposable
             Directory.CreateDirectory(Path.Combine(Site.Dir, d));
         foreach (string d in dirs.Where(d => !d.EndsWith("new")))
             Directory.SetLastAccessTime(Path.Combine(Site.Dir, d), DateTime.Now.AddDays(-4));
-        AppDomain site = AppDomain.CreateDomain("site", null, new AppDomainSetup { ApplicationBase = Site.Dir, PrivateBinPath = "bin", ConfigurationFile = Path.Combine(Site.Dir, "web.config") });
+        AppDomain site = AppDomain.CreateDomain("site", null, new AppDomainSetup { ApplicationBase = Site.Dir + "/", PrivateBinPath = "bin", ConfigurationFile = Path.Combine(Site.Dir, "web.config") });
         string res = ((SiteCleaner)site.CreateInstanceFromAndUnwrap(typeof(SiteCleaner).Assembly.Location, typeof(SiteCleaner).FullName)).Clean();
         AppDomain.Unload(site);
         Assert.Equal((DateTime.Now.Hour != 19) + " True", res);

@@ -117,11 +117,7 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         Seed();
         Db.Exec("update s_object_values set value = '1' where object = 'w10_10050col2' and field = 'EDITABLE'");
         var a = User();
-        a.Get("EditReport.aspx?rn=805&" + Open);
-        Assert.Contains("Error.aspx?number=", a.Location);
-        string error = a.Get(a.Location.Substring(a.Location.IndexOf("Error.aspx")));
-        Assert.Contains("System.ComponentModel.LicenseException", error);
-        Assert.Contains("WebNumericEdit", error);
+        SelectionTests.StopsAtLicence(a, "EditReport.aspx?rn=805&" + Open, "WebNumericEdit");
     }
 
     [Fact]

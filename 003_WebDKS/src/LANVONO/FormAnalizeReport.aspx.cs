@@ -294,7 +294,7 @@ namespace PelvaVo
             ws.Rows[2].Cells[j].Value = "Таблица : " + m_textTableName;
             ws.Rows[3].Cells[j].Value = "Строка : " + m_textCodeRow;
 
-            Infragistics.Documents.Excel.BIFF8Writer.WriteWorkbookToFile(myXLWorkbook, string.Format("{0}/{1}", dirname, filename));
+            Infragistics.Documents.Excel.BIFF8Writer.WriteWorkbookToFile(myXLWorkbook, string.Format("{0}\\{1}", dirname, filename));
 
             //прорисовываем скрытую ссылку на указание, откуда грузить этот экселевский файл
             {

@@ -775,7 +775,7 @@ namespace WebDKS {
                     }
                     
                     System.IO.DirectoryInfo di = 
-                        new DirectoryInfo(UserID.TempFolder + "/selection/" + 
+                        new DirectoryInfo(UserID.TempFolder + @"\selection\" + 
                         Session.SessionID);
                         
                     if (!di.Exists)
@@ -784,7 +784,7 @@ namespace WebDKS {
                     DateTime dt = DateTime.Now;
                     string filename = ((DateTime)dt).Ticks + ".xls";
                     
-                    string fullpath = di.FullName + "/" + 
+                    string fullpath = di.FullName + @"\" + 
                         ((DateTime)dt).Ticks + ".xls";
                     
                     Infragistics.Documents.Excel.Workbook wb = 

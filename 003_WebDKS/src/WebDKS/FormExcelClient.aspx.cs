@@ -50,14 +50,14 @@ public partial class FormExcelClient : System.Web.UI.Page
         try
         {
             string baseDir = HttpContext.Current.Server.MapPath("");
-            string sessionFolder = string.Format("{0}/out/{1}/{2}/", baseDir, HttpContext.Current.Session.SessionID, nowTicks);
+            string sessionFolder = string.Format(@"{0}\out\{1}\{2}\", baseDir, HttpContext.Current.Session.SessionID, nowTicks);
 
             if (!Directory.Exists(sessionFolder)) Directory.CreateDirectory(sessionFolder);
 
             string data = PrepareTextData(lsf);
             DocumentFiles.SaveTextToFile("text.txt", sessionFolder, data, Encoding.GetEncoding(1251));
 
-            File.Copy(Path.Combine(UserID.Current.ReportDir, "Excel-web.xlt"), sessionFolder + "Excel-web.xlt", true);
+            File.Copy(UserID.Current.ReportDir + @"\Excel-web.xlt", sessionFolder + "Excel-web.xlt", true);
 
             Zipper.compress(sessionFolder + "text.zip", sessionFolder, false, "((Excel-web.xlt)|(text.txt))");
         }

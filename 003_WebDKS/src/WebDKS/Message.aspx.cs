@@ -375,7 +375,7 @@ public partial class Message : System.Web.UI.Page
             ws.Rows[rowIndexForTitle].Cells[colIndexForTitle].CellFormat.FillPatternForegroundColor = System.Drawing.Color.Green;
         }
         ws.Rows[1].Cells[colIndexForTitle].Value = "Протокол контроля на: " + DateTime.Now.ToShortDateString();
-        Infragistics.Documents.Excel.BIFF8Writer.WriteWorkbookToFile(wb, string.Format("{0}/{1}", stPath, fileName));
+        Infragistics.Documents.Excel.BIFF8Writer.WriteWorkbookToFile(wb, string.Format("{0}\\{1}", stPath, fileName));
         string urlProtocol = string.Format(@"{0}{1}{2}", uid.RealServerAddress, "TEMP/Protocols/", fileName);
 
         Utils.CreateHiddenField("urlProtocol", urlProtocol, Page.Controls);

@@ -112,7 +112,7 @@ namespace WebDKS
     {
         DataSet ds = SqlHelper.ExecuteDataset(UserID.Current.ConnectionString, CommandType.Text, String.Format("exec RN_PRINT_SVOD    {0},{1},1,0", link, delEmptyRow), UserID.Current.CommandTimeout);
         Repmaker rm = new Repmaker();
-        string reportPath = HttpContext.Current.Server.MapPath("")  + "/temp/report/";
+        string reportPath = HttpContext.Current.Server.MapPath("")  + "\\temp\\report\\";
         string reportUrl = UserID.Current.RealServerAddress + "temp/report/";
         DataTable nastr = SqlHelper.ExecuteDataset(UserID.Current.ConnectionString, CommandType.Text,
                                                        String.Format("exec RN_PRINT_SVOD    {0},{1},0,0", link,
@@ -125,7 +125,7 @@ namespace WebDKS
         try
         {
             cConv = new CellConvert();
-            rmt = cConv.ConvertToDataSet(UserID.Current.ReportDir.Trim(new char[] { '\\' }) + Path.DirectorySeparatorChar + reportName);
+            rmt = cConv.ConvertToDataSet(UserID.Current.ReportDir.Trim(new char[] { '\\' }) + "\\" + reportName);
         }
         catch (Exception ex)
         {
@@ -182,19 +182,19 @@ namespace WebDKS
                 Logger.DEBUG("Формат генерируемых отчётов - Excel.");
                 rm.reportType = 1;
                
-                DirectoryInfo di = new DirectoryInfo(reportPath + "excel/");
+                DirectoryInfo di = new DirectoryInfo(reportPath + "excel\\");
                 if (!di.Exists)
                 {
                     di.Create();
                 }
                 try
                 {
-                    resList = rm.ReportGenerate(rmt, ds, nastr, reportPath + "excel/", reportUrl + "excel/", reportName);
+                    resList = rm.ReportGenerate(rmt, ds, nastr, reportPath + "excel\\", reportUrl + "excel/", reportName);
                     Logger.DEBUG(rm.protocol.ToString());
                 }
                 catch (Exception ex)
                 {
-                    Logger.ERROR(string.Format("Ошибка при вызове генератора отчетов.Физический путь:{0}; Виртуальный путь:{1}.", reportPath + "excel/", reportUrl + "excel/"), ex);
+                    Logger.ERROR(string.Format("Ошибка при вызове генератора отчетов.Физический путь:{0}; Виртуальный путь:{1}.", reportPath + "excel\\", reportUrl + "excel/"), ex);
                     Logger.ERROR(string.Format("Протокол:{0}", rm.protocol));
                     Response.Write(rm.protocol.ToString());
                     return;

@@ -14,7 +14,7 @@ namespace WebDKS
         {
             get
             {
-                return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/') + @"\";
+                return AppDomain.CurrentDomain.BaseDirectory;
             }
         }
         
@@ -22,14 +22,8 @@ namespace WebDKS
         {
             get
             {
-                return P(BaseDir + @"\LOGS\__CleanerLog.txt");
+                return BaseDir + @"\LOGS\__CleanerLog.txt";
             }
-        }
-
-        // путь с \ - путь этой системы (на Windows без изменений)
-        static string P(string path)
-        {
-            return path.Replace('\\', Path.DirectorySeparatorChar);
         }
 
         static IEnumerable<string> SubDirsForClean
@@ -102,7 +96,7 @@ namespace WebDKS
             bool ok = true;
             foreach (string subDir in NeededSubDirs)
             {
-                DirectoryInfo di = new DirectoryInfo(P(BaseDir + subDir));
+                DirectoryInfo di = new DirectoryInfo(BaseDir + subDir);
                 if (!di.Exists)
                 {
                     ok = false;
@@ -117,7 +111,7 @@ namespace WebDKS
         {
             foreach (string subFolder in SubDirsForClean)
             {
-                DirectoryInfo dirInfo = new DirectoryInfo(P(BaseDir + subFolder));
+                DirectoryInfo dirInfo = new DirectoryInfo(BaseDir + subFolder);
                 DirectoryInfo[] dirs = dirInfo.GetDirectories();
                 writeLogString(string.Format("Cleaning {0} ({1} files total)", subFolder, dirs.Length));
                 int nDel = 0;
@@ -130,7 +124,7 @@ namespace WebDKS
                         !String.Equals(di.Name.ToLower(), "sessions"))
                     {
                         writeLogString(string.Format("Deleting {0} ({1} days old) ({2} deleted)", di.FullName, ts.Days, ++nDel));
-                        Directory.Delete(P(BaseDir + subFolder + @"\" + di.Name), true);
+                        Directory.Delete(BaseDir + subFolder + @"\" + di.Name, true);
                     }
                 }
             }

@@ -243,7 +243,7 @@ namespace WebDKS
 
         public string MapUserPhisical(string subFolder)
         {
-            string folder = string.Format(@"{0}\{1}", UserPhisical, subFolder).Replace('\\', Path.DirectorySeparatorChar);
+            string folder = string.Format(@"{0}\{1}", UserPhisical, subFolder);
             try
             {
                 if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);

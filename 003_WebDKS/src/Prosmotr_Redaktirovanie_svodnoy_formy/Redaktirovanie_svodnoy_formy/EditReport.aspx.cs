@@ -1255,13 +1255,13 @@ namespace WebDKS
                 // Создав директорию
                 DateTime dt = DateTime.Now;
                 string folder = dt.ToString("dd MMM HH-mm");
-                DirectoryInfo dir = new DirectoryInfo(UserID.TempFolder + "/selection/" + folder);
+                DirectoryInfo dir = new DirectoryInfo(UserID.TempFolder + @"\selection\" + folder);
                 if (!dir.Exists) { dir.Create(); }
 
                 // генерация файла
                 DateTime dtFile = DateTime.Now;
                 string fileName = dtFile.Ticks + ".xls";
-                string pathSave = dir.FullName + "/" + fileName;
+                string pathSave = dir.FullName + @"\" + fileName;
                 Workbook workbook = new Workbook();
                 Worksheet sheet = workbook.Worksheets.Add("Sheet1");
 

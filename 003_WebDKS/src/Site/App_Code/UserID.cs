@@ -287,7 +287,7 @@ namespace WebDKS
         {
             try
             {
-                string d = string.Format("{0}/{1}", TempFolder, subFulder);
+                string d = string.Format("{0}\\{1}", TempFolder, subFulder);
                 if (!Directory.Exists(d))
                 {
                     Directory.CreateDirectory(d);

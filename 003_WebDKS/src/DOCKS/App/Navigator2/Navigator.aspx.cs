@@ -313,7 +313,7 @@ namespace WebDKS
 					msgBuilder.AppendLine(dr[0].ToString());
 				}
 
-				string pathToDir = UserID.TempFolder + "/data/rro/" + UserID.Current.Name;
+				string pathToDir = UserID.TempFolder + "\\data\\rro\\" + UserID.Current.Name;
 				string pathToFile = pathToDir + "/rro_dictionary_" + year + ".txt";
 
 				DirectoryInfo directory = new DirectoryInfo(pathToDir);
