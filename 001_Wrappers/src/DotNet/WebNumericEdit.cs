@@ -851,7 +851,7 @@ namespace Infragistics.WebUI.WebDataInput
 			}
 			decimal dec = default(decimal);
 
-			if (d < 7.922816251426434E+28 && d > 0.001 || d < -7.922816251426434E+28 && d > -0.001)
+			if (d < 7.922816251426434E+28 && d > 0.001 || d > -7.922816251426434E+28 && d < -0.001)
 			{
 				try
 				{
@@ -872,7 +872,7 @@ namespace Infragistics.WebUI.WebDataInput
 				switch (type)
 				{
 					case NumericDataMode.Double:
-						return d;
+						return (double)dec;
 					case NumericDataMode.Float:
 						return (float)dec;
 					case NumericDataMode.Long:
