@@ -410,10 +410,8 @@ namespace Infragistics.WebUI.WebDataInput
 		/// </summary>
 		public void Reset () 
 		{
-			if ( this.viewState == null )
-				return;
-
-			this.viewState.Clear();
+			if ( this.viewState != null )
+				this.viewState.Clear();
 
 			if(this.buttonStyle != null)
 				this.buttonStyle.Reset(true);		
