@@ -20,7 +20,7 @@ namespace WebDKS
 
         protected void Page_Load(object sender, System.EventArgs e)
         {
-        	lbMessage.Text = Encoding.UTF8.GetString(Encoding.Convert(Encoding.UTF8, Encoding.GetEncoding(1251),Encoding.UTF8.GetBytes(Request.QueryString["m"])));
+        	lbMessage.Text = HttpUtility.HtmlEncode(Encoding.UTF8.GetString(Encoding.Convert(Encoding.UTF8, Encoding.GetEncoding(1251),Encoding.UTF8.GetBytes(Request.QueryString["m"]))));
             btNO.Attributes["onclick"] = "window.returnValue = 0; self.close(); return false;";
             btOK.Attributes["onclick"] = "window.returnValue = 1; self.close(); return false;";
         }
