@@ -207,7 +207,7 @@ namespace WebDKS
                         myCommand.Parameters["@tADEMode"].Value = 1;
                     }
 
-                    myCommand.CommandTimeout = conn.ConnectionTimeout;
+                    myCommand.CommandTimeout = UserID.CmdTimeout;
 
                     SqlDataAdapter myDataAdapter = new SqlDataAdapter(myCommand);
                     try
