@@ -306,7 +306,7 @@ namespace WebDKS
 
             try
             {
-                using (FileStream fs = new FileStream(objFilename, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(objFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     Object data;
                     if (Utils.IsStringsEqual(objType, "dt"))
