@@ -118,6 +118,11 @@ public class DocumentListTests : IDisposable
         Assert.Contains("<span id=\"cptFilter\">Применен фильтр</span>", page);
         Assert.Contains("data-link=\"8112\"", page);
         Assert.DoesNotContain("data-link=\"8111\"", page);
+        // пустое значение в числовой колонке: null или 0
+        Ajax(c, "SaveFilter", "{\"filterSettings\":\"isro#_empty_;\",\"rn\":\"81\"}");
+        page = c.Get(Page);
+        Assert.Contains("data-link=\"8113\"", page);
+        Assert.DoesNotContain("data-link=\"8112\"", page);
         Ajax(c, "SaveFilter", "{\"filterSettings\":\"name#Нет такой;\",\"rn\":\"81\"}");
         page = c.Get(Page);
         Assert.DoesNotContain("data-link=", page);

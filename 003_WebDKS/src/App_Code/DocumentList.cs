@@ -384,7 +384,7 @@ namespace WebDKS
                     if (type == typeof (decimal))
                     {
                         decimal q;
-                        if (!decimal.TryParse((string)pair.Value, out q)) continue;
+                        if (pair.Value.ToString() != "_empty_" && !decimal.TryParse((string)pair.Value, out q)) continue;
                         if (pair.Value.ToString() == "_empty_")
                             sqlFilterValue.AppendFormat("({0} is null OR {0} = '0') AND ", pair.Key, pair.Value);
                         else
@@ -395,7 +395,7 @@ namespace WebDKS
                     if (type == typeof (short))
                     {
                         short q;
-                        if (!short.TryParse((string) pair.Value, out q)) continue;
+                        if (pair.Value.ToString() != "_empty_" && !short.TryParse((string) pair.Value, out q)) continue;
                         if (pair.Value.ToString() == "_empty_")
                             sqlFilterValue.AppendFormat("({0} is null OR {0} = '0') AND ", pair.Key, pair.Value);
                         else
@@ -406,7 +406,7 @@ namespace WebDKS
                     if (type == typeof(byte))
                     {
                         byte q;
-                        if (!byte.TryParse((string)pair.Value, out q)) continue;
+                        if (pair.Value.ToString() != "_empty_" && !byte.TryParse((string)pair.Value, out q)) continue;
                         if (pair.Value.ToString() == "_empty_")
                             sqlFilterValue.AppendFormat("({0} is null OR {0} = '0') AND ", pair.Key, pair.Value);
                         else
@@ -417,7 +417,7 @@ namespace WebDKS
                     if (type == typeof(int))
                     {
                         int q;
-                        if (!int.TryParse((string)pair.Value, out q)) continue;
+                        if (pair.Value.ToString() != "_empty_" && !int.TryParse((string)pair.Value, out q)) continue;
                         if (pair.Value.ToString() == "_empty_")
                             sqlFilterValue.AppendFormat("({0} is null OR {0} = '0') AND ", pair.Key, pair.Value);
                         else
@@ -428,7 +428,7 @@ namespace WebDKS
                     if (type == typeof(long))
                     {
                         long q;
-                        if (!long.TryParse((string)pair.Value, out q)) continue;
+                        if (pair.Value.ToString() != "_empty_" && !long.TryParse((string)pair.Value, out q)) continue;
                         if (pair.Value.ToString() == "_empty_")
                             sqlFilterValue.AppendFormat("({0} is null OR {0} = '0') AND ", pair.Key, pair.Value);
                         else
