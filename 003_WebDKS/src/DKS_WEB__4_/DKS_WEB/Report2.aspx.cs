@@ -471,7 +471,7 @@ namespace WebDKS
             strNastrVal = periodBeg.ToShortDateString();
             insertIntoCNastr1("date_BEG", strNastrVal, ref dtC_nastr);
 
-            strNastrVal = periodEnd.AddDays(-1).ToShortDateString();
+            strNastrVal = periodEnd.ToShortDateString();
             insertIntoCNastr1("date_END", strNastrVal, ref dtC_nastr);
 
             strNastrVal = periodEnd.ToShortDateString();
@@ -1074,7 +1074,7 @@ namespace WebDKS
             strNastrVal = periodBeg.ToShortDateString();
             insertIntoCNastr("date_BEG", strNastrVal);
 
-            strNastrVal = periodEnd.AddDays(-1).ToShortDateString();
+            strNastrVal = periodEnd.ToShortDateString();
             insertIntoCNastr("date_END", strNastrVal);
 
             strNastrVal = periodEnd.ToShortDateString();
@@ -1173,8 +1173,8 @@ namespace WebDKS
 
                     byte[] header = new byte[32];
                     fs.Read(header, 0, 31);
-                    int poz_b = Convert.ToInt32(header[8] + 255 * header[9]) - 32;
-                    int poz_o = Convert.ToInt32(header[10] + 255 * header[11]);
+                    int poz_b = Convert.ToInt32(header[8] + 256 * header[9]) - 32;
+                    int poz_o = Convert.ToInt32(header[10] + 256 * header[11]);
 
                     if (header[29] != 201)
                     {
@@ -1506,8 +1506,8 @@ namespace WebDKS
 
                     byte[] header = new byte[32];
                     fs.Read(header, 0, 31);
-                    int poz_b = Convert.ToInt32(header[8] + 255 * header[9]) - 32;
-                    int poz_o = Convert.ToInt32(header[10] + 255 * header[11]);
+                    int poz_b = Convert.ToInt32(header[8] + 256 * header[9]) - 32;
+                    int poz_o = Convert.ToInt32(header[10] + 256 * header[11]);
 
                     if (header[29] != 201) // не для дбф написанный fox
                     {
@@ -1612,7 +1612,7 @@ namespace WebDKS
 
             try
             {
-                File.Delete(aFileName);
+                File.Delete(m_pathDbf + aFileName);
                 if (aSqlCommand.Connection.State != ConnectionState.Open)
                     aSqlCommand.Connection.Open();
                 aSqlCommand.CommandTimeout = 600;
@@ -1680,8 +1680,8 @@ namespace WebDKS
 
                 byte[] header = new byte[32];
                 fs.Read(header, 0, 31);
-                int poz_b = Convert.ToInt32(header[8] + 255 * header[9]) - 32;
-                int poz_o = Convert.ToInt32(header[10] + 255 * header[11]);
+                int poz_b = Convert.ToInt32(header[8] + 256 * header[9]) - 32;
+                int poz_o = Convert.ToInt32(header[10] + 256 * header[11]);
 
                 header[29] = 201; // флаг что дбф в русской кодировке
                 fst.Write(header, 0, 31);
@@ -1707,7 +1707,7 @@ namespace WebDKS
 
         public void SqlToDbf(DataTable dt, string aFileName)
         {
-            File.Delete(aFileName);
+            File.Delete(m_pathDbf + aFileName);
             using (DataTable dt1 = dt.Copy())
             {
                 string lvCreateTableQuery = "CREATE TABLE [" + Path.GetFileName(aFileName) + "] (";
@@ -1767,8 +1767,8 @@ namespace WebDKS
 
                     byte[] header = new byte[32];
                     fs.Read(header, 0, 31);
-                    int poz_b = Convert.ToInt32(header[8] + 255 * header[9]) - 32;
-                    int poz_o = Convert.ToInt32(header[10] + 255 * header[11]);
+                    int poz_b = Convert.ToInt32(header[8] + 256 * header[9]) - 32;
+                    int poz_o = Convert.ToInt32(header[10] + 256 * header[11]);
 
                     header[29] = 201; // флаг что дбф в русской кодировке
                     fst.Write(header, 0, 31);
@@ -2005,8 +2005,8 @@ namespace WebDKS
 
                 byte[] header = new byte[32];
                 fs.Read(header, 0, 31);
-                int poz_b = Convert.ToInt32(header[8] + 255 * header[9]) - 32;
-                int poz_o = Convert.ToInt32(header[10] + 255 * header[11]);
+                int poz_b = Convert.ToInt32(header[8] + 256 * header[9]) - 32;
+                int poz_o = Convert.ToInt32(header[10] + 256 * header[11]);
 
                 header[29] = 201;
                 fst.Write(header, 0, 31);
@@ -2117,8 +2117,8 @@ namespace WebDKS
 
                     byte[] header = new byte[32];
                     fs.Read(header, 0, 31);
-                    int poz_b = Convert.ToInt32(header[8] + 255 * header[9]) - 32;
-                    int poz_o = Convert.ToInt32(header[10] + 255 * header[11]);
+                    int poz_b = Convert.ToInt32(header[8] + 256 * header[9]) - 32;
+                    int poz_o = Convert.ToInt32(header[10] + 256 * header[11]);
 
                     if (header[29] != 201) // не для дбф написанный fox
                     {
@@ -2287,7 +2287,7 @@ namespace WebDKS
                                 sqlType = "DateTime";
                                 break;
                         }
-                        fields = fields + "[" + curColnew + "] " + sqlType + "null,";
+                        fields = fields + "[" + curColnew + "] " + sqlType + " null,";
                         sb.AppendFormat("[{0}],", curColnew);
                     }
                     
