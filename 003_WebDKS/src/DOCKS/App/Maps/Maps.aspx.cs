@@ -123,9 +123,9 @@ namespace WebDKS
 
 			//Поля в гриде.
 			DataTable dtGridFields = new DataTable();
-			string[] NameRaion = new string[100];
-			int[] ColorRaion = new int[100];
-			int[] CloseCodes = new int[100];
+			string[] NameRaion = new string[Math.Max(100, dtSelect.Rows.Count + 1)];
+			int[] ColorRaion = new int[NameRaion.Length];
+			int[] CloseCodes = new int[NameRaion.Length];
 			int Number_Records = dtSelect.Rows.Count;
 			int num_url = dtSelect.Columns.IndexOf("NAME_ORG");
 			int num_color = dtSelect.Columns.IndexOf(FieldColor);
