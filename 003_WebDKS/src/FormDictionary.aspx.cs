@@ -21,7 +21,7 @@ namespace WebDKS
         protected override object LoadPageStateFromPersistenceMedium()
         {
             //восстановка
-            object obj = Session["GridState"];
+            object obj = Session["GridState_" + Request.QueryString["rn"]];
             return obj;
         }
         /// <summary>
@@ -31,7 +31,7 @@ namespace WebDKS
         protected override void SavePageStateToPersistenceMedium(object viewState)
         {
             //сохранение
-            Session.Add("GridState", viewState);
+            Session.Add("GridState_" + Request.QueryString["rn"], viewState);
         }
         /// <summary>
         /// Подготовка параметров для работы со справочником
@@ -318,10 +318,10 @@ namespace WebDKS
             {
                 DictionaryParameters param = WSCache.Get(
                     String.Format("dictionaryParameters_{0}", rn)) as DictionaryParameters;
-                string fileName = String.Format("{0}_{1}", param.m_dictionaryCode, UserID.Current.Name);
+                string fileName = String.Format("{0}_{1}", System.IO.Path.GetFileName(param.m_dictionaryCode), UserID.Current.Name);
                 if (string.Equals(param.m_dictionaryCode, "dynsel"))
                 {
-                    fileName += String.Format("_{0}", param.m_code);
+                    fileName += String.Format("_{0}", System.IO.Path.GetFileName(param.m_code));
                 }
                 DocumentFiles.SaveTextToFile(fileName,
                     UserID.TempFolder + "/DICTIONARY/FILTER", sFilter);
