@@ -335,7 +335,49 @@ namespace WebDKS
 
 		private static string SurrondWithQuote(string data)
 		{
-			return "\"" + data + "\"";
+			return "\"" + EscapeJson(data) + "\"";
+		}
+
+		private static string EscapeJson(string data)
+		{
+			if (data == null)
+			{
+				return string.Empty;
+			}
+
+			var builder = new StringBuilder(data.Length);
+			foreach (var c in data)
+			{
+				switch (c)
+				{
+					case '"':
+						builder.Append("\\\"");
+						break;
+					case '\\':
+						builder.Append("\\\\");
+						break;
+					case '\n':
+						builder.Append("\\n");
+						break;
+					case '\r':
+						builder.Append("\\r");
+						break;
+					case '\t':
+						builder.Append("\\t");
+						break;
+					default:
+						if (c < ' ')
+						{
+							builder.AppendFormat("\\u{0:x4}", (int)c);
+						}
+						else
+						{
+							builder.Append(c);
+						}
+						break;
+				}
+			}
+			return builder.ToString();
 		}
 
 		private static string EscapeFilterValue(string value)
@@ -383,7 +425,7 @@ namespace WebDKS
 			{
 				foreach (DataColumn column in table.Tables[0].Columns)
 				{
-					jsonOrg += string.Format(@"""{0}"":""{1}"",", column.ColumnName, table.Tables[0].Rows[0][column]);
+					jsonOrg += string.Format(@"""{0}"":""{1}"",", EscapeJson(column.ColumnName), EscapeJson(table.Tables[0].Rows[0][column].ToString()));
 				}
 			}
 

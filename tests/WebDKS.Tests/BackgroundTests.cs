@@ -21,7 +21,7 @@ public class BackgroundTests : IDisposable
 
     public BackgroundTests()
     {
-        Db.Exec(Delete + @"insert report_forms values (93701, '0503317M', 'Отчет об исполнении бюджета')
+        Db.Exec(Delete + @"insert report_forms values (93701, '0503317M', 'Отчет об исполнении бюджета ""М""')
             insert report_tables (link_table, link_form, name, orders) values (93711, 93701, 'Доходы', 1)
             insert report_tables (link_table, link_form, name, orders) values (93712, 93701, 'Расходы', 2)
             insert report_coloumns (link_col, link_table, orders) values (93721, 93711, 5)
@@ -99,7 +99,7 @@ public class BackgroundTests : IDisposable
     public void GetFormDataListsReportsAndSumsSavedForm()
     {
         string res = InProcess.Run(FormData);
-        Assert.Contains("{\"reportGroup\":\"[0503317M] - Отчет об исполнении бюджета\", \"period\":{\"year\":2024, \"periodType\":4, \"periodNumber\":4}", res);
+        Assert.Contains("{\"reportGroup\":\"[0503317M] - Отчет об исполнении бюджета \\\"М\\\"\", \"period\":{\"year\":2024, \"periodType\":4, \"periodNumber\":4}", res);
         Assert.Contains("\"1\":{ \"name\":\"Суммарно (Конс. бюджет)\", \"type\":\"0503317M - Суммарно (Конс. бюджет)\" }", res);
         Assert.Contains("|Доходы,1000,900;Расходы,800,700|2024/4|", res);
         Assert.Contains("\"code\":\"T20\",\"name\":\"Район T20\",\"budg\":\"9374100\"", res);
