@@ -98,12 +98,12 @@ namespace PelvaVo
             {
                 //получаем таблицы которые для отсмотра
 
-                DataSet ds;
+                DataSet ds = null;
                 if (m_redirect)
                 {
                     ds = WSCache.Get("RA_DataRows" + m_rn) as DataSet;
                 }
-                else
+                if (ds == null)
                 {
                     string cmdText = string.Format("RN_WEB_GET_ANALIZ @lsf='{0}'", SqlText(m_link));
                     ds = SQLCommon.ExecuteDataSet(cmdText);
