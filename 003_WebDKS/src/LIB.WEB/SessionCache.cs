@@ -54,7 +54,11 @@ namespace WebDKS
                     break;
                 case 2:
                     //Кэшируем только в Cache и в файл на сервер
-                    HttpContext.Current.Cache[cacheKey] = obj;
+                    string sessionCacheKey = GetFullCacheKey(HttpContext.Current, cacheKey);
+                    if (obj == null)
+                        HttpContext.Current.Cache.Remove(sessionCacheKey);
+                    else
+                        HttpContext.Current.Cache[sessionCacheKey] = obj;
                     SerializeObjectToFile(cacheKey, obj);
                     break;
                 case 3:
@@ -86,7 +90,17 @@ namespace WebDKS
                     return context.Session[cacheKey] ?? (context.Session[cacheKey] = DeserializedObjectFromFile(cacheKey));
                 case 2:
                     //Кэшируем только в Cache и в файл на сервер
-                    return context.Cache[cacheKey] ?? (context.Cache[cacheKey] = DeserializedObjectFromFile(cacheKey));
+                    {
+                        string sessionCacheKey = GetFullCacheKey(context, cacheKey);
+                        object cached = context.Cache[sessionCacheKey];
+                        if (cached == null)
+                        {
+                            cached = DeserializedObjectFromFile(cacheKey);
+                            if (cached != null)
+                                context.Cache[sessionCacheKey] = cached;
+                        }
+                        return cached;
+                    }
                 case 3:
                     //Кэшируем только в file на сервер
                     return DeserializedObjectFromFile(cacheKey);
@@ -130,7 +144,12 @@ namespace WebDKS
         public static void SerializeObjectToFile(string fileName, object obj)
         {
             if (obj == null)
+            {
+                File.Delete(Path(fileName));
+                File.Delete(Path(string.Format("dt_{0}", fileName)));
+                File.Delete(Path(string.Format("ds_{0}", fileName)));
                 return;
+            }
             if (obj.GetType() == typeof(DataTable) || obj.GetType() == typeof(DataSet))
             {
                 SerializerData.SerializeData(fileName, obj);
