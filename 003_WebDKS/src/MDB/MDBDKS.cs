@@ -273,20 +273,23 @@ namespace WebDKS
             {
                 if (!Utils.IsStringEmpty(linksMDKS))
                     linksMDKS = linksMDKS.Replace("_sep_", ",").TrimEnd(',').Replace("'", "''");
+                link = (link ?? "").Replace("'", "''");
+                nodeTag = (nodeTag ?? "").Replace("'", "''");
+                isHeader = (isHeader ?? "").Replace("'", "''");
                 if (Utils.IsNumber(code))
                 {
                     if (delEmptyRow == -1)
-                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink={1},@iNodeTag={2},@cParam='{3}'", code, link, nodeTag, linksMDKS);
+                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink='{1}',@iNodeTag='{2}',@cParam='{3}'", code, link, nodeTag, linksMDKS);
                     else
-                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink={1},@iNodeTag={2},@bDeleteEmptyRows={3},@cParam='{4}'", code, link, nodeTag, delEmptyRow, linksMDKS);
+                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink='{1}',@iNodeTag='{2}',@bDeleteEmptyRows={3},@cParam='{4}'", code, link, nodeTag, delEmptyRow, linksMDKS);
                 }
                 else
                 {
                     string v_code = SQLCommon.ExecuteScalar(string.Format("select link from s_objects where code='{0}'", (code ?? "").Replace("'", "''")));
                     if (delEmptyRow == -1)
-                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink={1},@iNodeTag={2},@bNavLink=0,@bIsHeader={3},@cParam='{4}'", v_code, link, nodeTag, isHeader, linksMDKS);
+                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink='{1}',@iNodeTag='{2}',@bNavLink=0,@bIsHeader='{3}',@cParam='{4}'", v_code, link, nodeTag, isHeader, linksMDKS);
                     else
-                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink={1},@iNodeTag={2},@bNavLink=0,@bIsHeader={3},@bDeleteEmptyRows={4},@cParam='{5}'", v_code, link, nodeTag, isHeader, delEmptyRow, linksMDKS);
+                        execScriptForData = string.Format("DOC_EDIT @iCode={0},@biLink='{1}',@iNodeTag='{2}',@bNavLink=0,@bIsHeader='{3}',@bDeleteEmptyRows={4},@cParam='{5}'", v_code, link, nodeTag, isHeader, delEmptyRow, linksMDKS);
                 }
             }
             catch (Exception ex)
@@ -621,8 +624,7 @@ namespace WebDKS
                                 sbColName.AppendFormat("\"{0}\",", dcData.ColumnName);
                                 Type t = dcData.DataType;
                                 string value = drData[cNameData].ToString().TrimEnd(' ');
-                                // Замена ' на ''
-                                 value = value.Replace("'", "''");
+
                                 if (t == typeof(bool))
                                 {
                                     value = (Utils.IsStringEmpty(drData[cNameData]))
@@ -657,10 +659,13 @@ namespace WebDKS
                                     }
                                 }
 
+                                // Замена ' на ''
+                                value = (t != typeof(DateTime)) ? value.Replace("'", "''") : value;
                                 value = (t == typeof(DBNull)) ? "'" + value + "'" : value;
                                 value = (t == typeof(string)) ? "'" + value + "'" : value;
                                 value = (t == typeof(decimal)) ? "'" + value + "'" : value;
                                 value = (t == typeof(decimal)) ? value.Replace(',', '.') : value;
+                                value = (t == typeof(double) || t == typeof(float)) ? value.Replace(',', '.') : value;
                                 if (value.IndexOf("null") != -1)
                                 {
                                     value = value.Replace("'", "");
