@@ -398,7 +398,7 @@ namespace WebDKS
                 }
 
                 int m1 = sd.Month;
-                int m2 = sd.Month;
+                int m2 = ed.Month;
                 switch (period)
                 {
                     case 1: m1 = m2 = 1; break;
@@ -615,6 +615,7 @@ namespace WebDKS
         {
             try
             {
+                if (Path.GetFileName(name) != name) { throw new Exception("Недопустимое имя сохранения"); }
                 string path = string.Format("{0}/SAVES/{1}_{2}.mst", UserID.TempFolder, UserID.Current.Name, name);
                 if (!File.Exists(path))
                 {
@@ -702,6 +703,7 @@ namespace WebDKS
                     throw new Exception("Directory SAVES do not exists.");
                 }
 
+                if (Path.GetFileName(name) != name) { throw new Exception("Недопустимое имя сохранения"); }
                 string fileName = string.Format("{0}/SAVES/{1}_{2}.mst", UserID.TempFolder, UserID.Current.Name, name);
                 if (!File.Exists(fileName))
                 {
