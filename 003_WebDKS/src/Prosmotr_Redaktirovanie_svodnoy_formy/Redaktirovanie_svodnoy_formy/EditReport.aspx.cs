@@ -555,6 +555,10 @@ namespace WebDKS
         {
             try
             {
+                if (IsServerSessionEntry(varName))
+                {
+                    return -1;
+                }
                 WSCache.Set(varVal, varName);
             }
             catch (Exception e)
@@ -564,6 +568,20 @@ namespace WebDKS
             } 
         
             return 0;
+        }
+
+        /// <summary>
+        /// Записи сессии, которые формирует сервер (документы отчета, ссылки, состояние страницы)
+        /// </summary>
+        private static bool IsServerSessionEntry(string varName)
+        {
+            object current = WSCache.Get(varName);
+            if (current is Document || current is ObjectProperties)
+            {
+                return true;
+            }
+            return varName.StartsWith("ER") || varName.StartsWith("iLinkSF") || varName.StartsWith("Properties_")
+                || varName == "KonsLinkSF" || varName == "ReportState";
         }
 
         /// <summary>
