@@ -175,7 +175,14 @@ namespace WebDKS
             if (uid == null) throw new ArgumentNullException("uid");
             try
             {
-                string nconstr = string.Format("server = {0}; uid = {1}; pwd = {2}; database = {3}; Pooling = False; Connect Timeout=200", UserID.Current.DataServer, uid, pwd, UserID.Current.DataBase);
+                SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder();
+                csb.DataSource = UserID.Current.DataServer;
+                csb.UserID = uid;
+                csb.Password = pwd;
+                csb.InitialCatalog = UserID.Current.DataBase;
+                csb.Pooling = false;
+                csb.ConnectTimeout = 200;
+                string nconstr = csb.ConnectionString;
 
                 SendCustomSQLQueryResult result = new SendCustomSQLQueryResult();
 
