@@ -619,22 +619,27 @@ namespace WebDKS
         public static DataSetInfo ExecuteDataSetByDataReader(SqlConnection sqlConnection, string queryString, bool useTableIdx)
         {
             SqlDataReader dr;
+            SqlCommand sc = new SqlCommand(queryString, sqlConnection);
 
             try
             {
-                SqlCommand sc = new SqlCommand(queryString, sqlConnection);
                 sc.CommandType = CommandType.Text;
                 dr = sc.ExecuteReader();
             }
             catch (SqlException ex)
             {
+                sc.Dispose();
                 CheckSQLUserError(ex);
                 Logger.ERROR(string.Format("SQL-ошибка при выполнении ExecuteDataSetByDataReader [{0} :: {1}]", ex.Procedure, ex.Number), ex);
                 CorrectSqlExceptionHelpLink(ex);
                 throw ex;
             }
 
-            return ExecuteDataSetByDataReader(dr, useTableIdx);
+            using (sc)
+            using (dr)
+            {
+                return ExecuteDataSetByDataReader(dr, useTableIdx);
+            }
         }
 
         /// <summary>
