@@ -10,8 +10,8 @@ port=${WEBDKS_PORT:-8080}
 fcgi=${WEBDKS_FCGI_PORT:-9000}
 run=${WEBDKS_RUN:-/tmp/webdks-run}
 mkdir -p "$run/tmp" "$site"/{TEMP/DATA/SESSIONS,TEMP/Report,TEMP/Protocols,LOGS,DBF,Maps,bin,eod,out,ks_scripts,new_rep}
-# the folders the code names in two cases (temp\data\sessions, dbf, logs, maps) are one folder, as on Windows
-for l in temp:TEMP logs:LOGS dbf:DBF maps:Maps TEMP/data:DATA TEMP/report:Report TEMP/protocols:Protocols TEMP/DATA/sessions:SESSIONS; do
+# the folders the code names in two or three cases (temp\data\sessions, dbf, logs, Logs, maps) are one folder, as on Windows
+for l in temp:TEMP logs:LOGS Logs:LOGS dbf:DBF maps:Maps TEMP/data:DATA TEMP/report:Report TEMP/protocols:Protocols TEMP/DATA/sessions:SESSIONS; do
     [ -e "$site/${l%%:*}" ] || ln -s "${l#*:}" "$site/${l%%:*}"
 done
 export TMPDIR="$run/tmp"    # ASP.NET's compiled pages of this run

@@ -1,5 +1,7 @@
+using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using WebDKS;
 using Xunit;
 
@@ -25,9 +27,12 @@ public class DatabaseTests
     public void WrongPasswordGivesAccessMessage()
     {
         Db.AddLogin("sidorov", "верный");
+        string log = Path.Combine(Site.Dir, "LOGS", DateTime.Now.ToString("yyyy.MM.dd") + ".log");
+        File.Delete(log);
         string res = Authorize("sidorov", "неверный");
         Assert.Contains("Ошибка доступа для пользователя: sidorov.", res);
         Assert.DoesNotContain("не зарегистрирована", res);
+        Assert.Contains("Неудачная попытка авторизации: sidorov", File.ReadAllText(log));
     }
 
     [Fact]

@@ -124,12 +124,12 @@ namespace WebDKS
                 log.Source = SYSTEM_LOG_SOURCE;
                 log.Log = SYSTEM_LOG_NAME;
                 log.WriteEntry(message, entryType);
-                WriteLogLine(name, message);
             }
             catch (Exception e)
             {
                 Utils.TraceEx(e.Message);
             }
+            WriteLogLine(name, message);
         }
 
         public static void WriteLogLine(string name, string sLogLine)
@@ -147,7 +147,7 @@ namespace WebDKS
             string fileName = string.Format("{0:yyyy.MM.dd}.log", DateTime.Now);
             try
             {
-                StreamWriter f = new StreamWriter(HttpContext.Current.Server.MapPath(LOG_FOLDER + fileName), true);
+                StreamWriter f = new StreamWriter(HttpContext.Current.Server.MapPath(LOG_FOLDER + "/" + fileName), true);
                 f.WriteLine(String.Format("[{0:T}] {1}  {2}", DateTime.Now, sUser, sLogLine));
                 f.Close();
             }
