@@ -162,7 +162,7 @@ namespace WebDKS
         public override string ToString()
         {
             return string.Format("user:[{0}] password:[{1}] server:[{2}] database:[{3}] timeout:[{4}] pooling:[{5}]",
-                                  m_name, m_password, m_dataServer, m_dataBase, m_connectionTimeout, m_poolingEnabled);
+                                  m_name, "********", m_dataServer, m_dataBase, m_connectionTimeout, m_poolingEnabled);
         }
         #endregion
 
