@@ -22,7 +22,7 @@ namespace WebDKS
                 {
                     if (objs[i].GetType() == typeof(DataTable) || objs[i].GetType() == typeof(DataSet))
                     {
-                        string addr = string.Format("{0}_{1}", fieldName, System.DateTime.Now.Ticks);
+                        string addr = string.Format("{0}_{1}", fieldName, System.Guid.NewGuid().ToString("N"));
                         WebDKS.SerializerData.SerializeData(addr, (object)objs[i]);
                         info.AddValue(fieldName, addr);
                         continue;
@@ -57,7 +57,7 @@ namespace WebDKS
                     else
                     {
                         value = info.GetValue(mems[i].Name, fi.FieldType);
-                        objs[i] = System.Convert.ChangeType(value, fi.FieldType);
+                        objs[i] = fi.FieldType.IsInstanceOfType(value) ? value : System.Convert.ChangeType(value, fi.FieldType);
                     }
                 }
                 return System.Runtime.Serialization.FormatterServices.PopulateObjectMembers(obj, mems, objs);
