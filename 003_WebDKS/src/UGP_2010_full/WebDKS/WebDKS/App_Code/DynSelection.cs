@@ -395,7 +395,7 @@ namespace WebDKS
               cmd2.Parameters["@Status"].Direction = ParameterDirection.Input;  cmd2.Parameters["@Status"].Value = status;
               cmd2.Parameters.Add(new SqlParameter("@comments", SqlDbType.VarChar, 1000));
               cmd2.Parameters["@comments"].Direction = ParameterDirection.Input;cmd2.Parameters["@comments"].Value = comment;
-              cmd2.ExecuteReader();
+              cmd2.ExecuteNonQuery();
 
               String newS = cmd2.Parameters["@new_link"].Value.ToString();
               if (String.IsNullOrEmpty(newS))
