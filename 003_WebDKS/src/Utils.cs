@@ -385,7 +385,7 @@ namespace WebDKS
                     cols.AppendFormat("{0}[{1}]", cols.Length == 0 ? "" : ",", col.ColumnName);
                 pre.Add(string.Format("create table #PRINT_OPTIONS ({0})", cols.ToString().Replace("]", "] varchar(254)")));
                 foreach (DataRow row in options.Rows)
-                    pre.Add(string.Format("insert into #PRINT_OPTIONS ({0}) values ('{1}')", cols, string.Join("','", Array.ConvertAll(row.ItemArray, Convert.ToString))));
+                    pre.Add(string.Format("insert into #PRINT_OPTIONS ({0}) values ('{1}')", cols, string.Join("','", Array.ConvertAll(row.ItemArray, v => Convert.ToString(v).Replace("'", "''")))));
             }
             DataSetInfo info = SQLCommon.ExecuteDataSetByDataReader(UserID.ConnString, query, true, pre);
             for (int i = 0; i < info.Data.Tables.Count; i++)
