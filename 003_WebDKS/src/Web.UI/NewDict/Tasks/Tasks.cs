@@ -180,11 +180,11 @@ namespace WebDKS
                 }
             }
 
-            public static TaskSettings settings;
+            public TaskSettings settings;
             private bool disposed;
-            private static bool isRunning;
-            private static Tasks.ITask task;
-            private static Timer timer;
+            private bool isRunning;
+            private Tasks.ITask task;
+            private Timer timer;
             private Type taskType;
 
             public Type TaskType
@@ -215,7 +215,7 @@ namespace WebDKS
             {
                 this.taskType = Type.GetType(task.Type);
                 settings = task;
-                TaskLauncher.task = (Tasks.ITask)Activator.CreateInstance(this.taskType);
+                this.task = (Tasks.ITask)Activator.CreateInstance(this.taskType);
             }
 
             public virtual void RunTask()
@@ -304,6 +304,10 @@ namespace WebDKS
                 settings.Enabled = bool.Parse(section.Attributes["enabled"].Value);
                 foreach (XmlNode node in section.ChildNodes)
                 {
+                    if (node.NodeType != XmlNodeType.Element)
+                    {
+                        continue;
+                    }
                     Tasks.TaskSettings item = new Tasks.TaskSettings();
                     item.Name = node.Attributes["name"].Value;
                     item.Type = node.Attributes["type"].Value;
