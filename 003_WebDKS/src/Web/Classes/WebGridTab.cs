@@ -595,7 +595,7 @@ namespace WebDKS
                     uwgc.AllowUpdate = AllowUpdate.Yes;
                     //берем прилепленный textEdit
                     string dict = docList.Dictionary(curCol);
-                    if (!Utils.IsStringEmpty(dict))
+                    if (!Utils.IsStringEmpty(dict) && !Utils.IsStringsEqual(docList.ColumnAspType(curCol), "CustomImage"))
                     {
                         string idTextEditor = string.Format("dict_{0}_{1}", tab.index, curCol);
 
@@ -608,7 +608,7 @@ namespace WebDKS
                         uwgc.CellStyle.BackColor = Color.Bisque;
                         uwgc.DataType = "Decimal";
                     }
-                    else if (docList.ColumnValType(curCol) == DocumentList.FieldValType.dpDecimal)
+                    else if (Utils.IsStringEmpty(dict) && docList.ColumnValType(curCol) == DocumentList.FieldValType.dpDecimal)
                     {
                         // берем прилелененый WebNumericEdit.
                         string idNumericEditor = string.Format("wne_{0}_{1}", tab.index, curCol);
