@@ -83,7 +83,7 @@ namespace WebDKS
 					if (startIdx != -1) {
 						startIdx = startIdx + counter.Tags[i].Length;
 						int stopIdx = action.Message.IndexOf(counter.Tags[i], startIdx);
-						tagValue = action.Message.Substring(startIdx, stopIdx - startIdx);
+						if (stopIdx != -1) tagValue = action.Message.Substring(startIdx, stopIdx - startIdx);
 					}
 					break;
 			}
