@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using System.Web;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using WebDKS;
@@ -47,7 +48,7 @@ public class NewsTests
         Db.Exec("delete from web_news delete from report_must" + (news
             ? " insert web_news values (81001, '20261201', 'Сдача годового отчета', 'До 20 января', 'instr.doc, form1.xls')" : "") + (reports
             ? " insert report_must values (81011, 'report_forms_tables', 81012, '0503127', 'Исполнение бюджета', 'Финуправление', 'Бюджет района', 'Сбор', 'Месяц', '20261225', 1)"
-            + " insert report_must values (81013, 'form14_edit', 81014, 'F14', 'Форма 14', 'Школа', 'Бюджет района', 'Сбор', 'Год', '20270120', 0)" : ""));
+            + " insert report_must values (81013, 'form14_edit', 81014, 'F14', 'Форма 14', 'Школа & сад', 'Бюджет района', 'Сбор', 'Год', '20270120', 0)" : ""));
     }
 
     [Fact]
@@ -83,7 +84,7 @@ public class NewsTests
         c.Get("Calendar.aspx");
         string tasks = c.Ajax(typeof(Calendar), "GetTasks", "{\"year\":2026,\"month\":12}");
         Assert.Contains("\"Date\":\"2026-12-25T00:00:00\",\"FormCode\":\"0503127\"", tasks);
-        Assert.Contains("\"HyperLink\":\"javascript:OpenNewWindow('EditTree.aspx?link=form14_edit&LinkSF=81013&code=81014&fc=F14&rn=1000001&ac=255&nm=", tasks);
+        Assert.Contains("\"HyperLink\":\"javascript:OpenNewWindow('EditTree.aspx?link=form14_edit&LinkSF=81013&code=81014&fc=F14&rn=1000001&ac=255&nm=" + HttpUtility.UrlEncode("Школа & сад") + "');\"", tasks);
     }
 
     static void Put(Client c, string key, object value)

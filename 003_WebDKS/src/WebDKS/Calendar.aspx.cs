@@ -84,12 +84,12 @@ namespace WebDKS
         {
             int activLink = 1000000;
             string obj = taskRow["obj"].ToString().Replace(" ", "").ToLower();
-            string link = taskRow["link"].ToString().Replace(" ", "");
-            string orgName = taskRow["nm"].ToString();
-            string formCode = taskRow["code_form"].ToString().Replace(" ", "");
+            string link = HttpUtility.UrlEncode(taskRow["link"].ToString().Replace(" ", ""));
+            string orgName = HttpUtility.UrlEncode(taskRow["nm"].ToString());
+            string formCode = HttpUtility.UrlEncode(taskRow["code_form"].ToString().Replace(" ", ""));
             if (taskRow["nodelink"] == null)
                 return null;
-            string nodeLink = taskRow["nodelink"].ToString().Replace(" ", "");
+            string nodeLink = HttpUtility.UrlEncode(taskRow["nodelink"].ToString().Replace(" ", ""));
 
             activLink += 1;
 
@@ -122,7 +122,7 @@ namespace WebDKS
                     break;
             }
 
-            return string.Format("javascript:OpenNewWindow('{0}');", hyperLink);
+            return string.Format("javascript:OpenNewWindow('{0}');", hyperLink.Replace("\\", "\\\\").Replace("'", "\\'"));
         }
 
 
