@@ -639,7 +639,7 @@ namespace WebDKS
 					}
 					if ( ThisControl is WebDateChooser )
 					{
-						formText = ((WebDateChooser)ThisControl).Value.ToString();
+						formText = ((WebDateChooser)ThisControl).Value == null ? null : ((WebDateChooser)ThisControl).Value.ToString();
 					}
 					if (ThisControl is HtmlInputHidden )
 					{
@@ -808,7 +808,7 @@ namespace WebDKS
 
 					if ( ThisControl is WebDateChooser )
 					{
-						formValue = ((WebDateChooser)ThisControl).Value.ToString();
+						formValue = ((WebDateChooser)ThisControl).Value == null ? null : ((WebDateChooser)ThisControl).Value.ToString();
 					}
 					if (ThisControl is HtmlInputHidden )
 					{
@@ -839,6 +839,7 @@ namespace WebDKS
 						{
 							if(li.Value == val)
 							{
+								((DropDownList)ThisControl).ClearSelection();
 								li.Selected = true;
 								break;
 							}
@@ -917,7 +918,7 @@ namespace WebDKS
 						value : val; 
 
 					val = type == typeof( int ) && value != null ?
-						Convert.ToInt32( value ) : val; 
+						( value.Trim().Length == 0 ? (object)DBNull.Value : Convert.ToInt32( value ) ) : val; 
 
 					val = type == typeof( decimal ) && value != null ?
 						Convert.ToDecimal( value ) : val; 
@@ -974,10 +975,8 @@ namespace WebDKS
 						dtValues.Rows.Add( dr );
 					}				
 
-					Type type = dtValues.Rows[ 0 ][ this._fieldData ].GetType();
-
 					// Если поля нет (как для кнопок), выходим
-					if ( Utils.IsStringEmpty( _fieldKey == null ) )
+					if ( Utils.IsStringEmpty( _fieldKey ) )
 						return;
 
 					if ( Utils.IsStringEmpty(value) )
@@ -985,10 +984,12 @@ namespace WebDKS
 						return;
 					}
 
+					Type type = dtValues.Rows[ 0 ][ this._fieldKey ].GetType();
+
 					object val = null;
 
 					val = type == typeof( DateTime ) ?
-						Convert.ToInt32( value ) : val; 
+						Convert.ToDateTime( value ) : val; 
 
 					val = type == typeof( DBNull ) ?
 						value : val; 
