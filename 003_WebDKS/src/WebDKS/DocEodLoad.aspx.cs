@@ -57,7 +57,9 @@ namespace WebDKS
         {
             if (UserID.Current == null)
             {
-                UserID.Current = UID;
+                Response.StatusCode = 403;
+                Response.End();
+                return;
             }
 
             Page.Response.Cache.SetCacheability(HttpCacheability.NoCache);
