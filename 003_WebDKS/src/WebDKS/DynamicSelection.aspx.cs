@@ -210,7 +210,7 @@ namespace WebDKS {
                                     ((Leaf)column).Checked = true;
                                     
                                     m_apChecks.Add(vals2[3] + "|" + ((Leaf)column).Text + "|" + ((Leaf)table).Text + 
-                                        "|" + ((Leaf)form).Text.Substring(0, 15).Trim());
+                                        "|" + ((Leaf)form).Text.Substring(0, Math.Min(15, ((Leaf)form).Text.Length)).Trim());
                                 }
                             }
                         }
@@ -832,7 +832,7 @@ namespace WebDKS {
                                 DataTable dtColors = ds.Tables[ds.Tables.Count - 1];
                                 
                                 Worksheet curws = wb.Worksheets.Add("Лист" + worksheetcounter++);
-                                BuildSelectionSheet(dsDes, curws, colNum, (lscounter < colPages-1)?251:colSet%251, rowNum, 
+                                BuildSelectionSheet(dsDes, curws, colNum, (lscounter < colPages-1)?251:(colSet-1)%251+1, rowNum, 
                                     (psCounter < rowPages-1)?10000:rowSet%10000, dtUpHeader, dtLeftHeader, dtValues, dtColors);
                             }
                         }
