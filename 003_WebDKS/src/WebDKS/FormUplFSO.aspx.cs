@@ -46,6 +46,12 @@ namespace WebDKS
         }
 
         #region Вспомогательные функции
+        private static bool IsInUploadsFolder(string path)
+        {
+            string root = Path.GetFullPath(Path.Combine(UserID.TempFolder, "Uploads"))
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
         /// <summary>
         /// Записывает данные в файл. После того как пользователем  
         /// была передана последняя порция, запускается обработка загруженного файла
@@ -61,6 +67,10 @@ namespace WebDKS
         {
             // Полный путь к файлу
             string fullPath = string.Format("{0}/{1}", wsFolderName, fileName);
+            if (fileName != Path.GetFileName(fileName) || !IsInUploadsFolder(fullPath))
+            {
+                throw new Exception("Недопустимый путь к файлу");
+            }
 
             if (!isEOF)
             {
@@ -114,6 +124,10 @@ namespace WebDKS
             {
                 // параметры объекта на клиентском сервере начиная с кода объекта
                 // играет роль кэша объекта (собираем один раз т к доставлять будут много раз)
+                if (!IsInUploadsFolder(filePath))
+                {
+                    throw new Exception("Недопустимый путь к файлу");
+                }
                 ObjectProperties op = (WSCache.Get("Properties") as ObjectProperties);
                 if (op == null)
                 {

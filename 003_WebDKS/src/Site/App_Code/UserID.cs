@@ -254,7 +254,7 @@ namespace WebDKS
             {
                 try
                 {
-                    string d = HttpContext.Current.Server.MapPath(TEMP_DIR_NAME).Replace(@"\ajaxpro\", @"\");
+                    string d = HttpContext.Current.Server.MapPath(TEMP_DIR_NAME).Replace(@"\ajaxpro\", @"\").Replace("/ajaxpro/", "/");
                     if (!Directory.Exists(d))
                     {
                         Directory.CreateDirectory(d);
