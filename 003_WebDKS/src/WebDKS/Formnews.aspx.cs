@@ -138,8 +138,8 @@ namespace WebDKS
 
                             string linkLink = string.Format("{0}new_rep/{1}", UserID.Current.RealServerAddress, strTrimed.Trim('\\'));
 
-                            smallResult += @"<span onclick=window.open('" + linkLink + @"') style='cursor: hand;color: #0000FF; font-weight: bold; text-decoration: underline' tooltip='Присоединенный файл'>" +
-                                strTrimed + @"</span>";
+                            smallResult += @"<span onclick=""window.open('" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(linkLink)) + @"')"" style='cursor: hand;color: #0000FF; font-weight: bold; text-decoration: underline' tooltip='Присоединенный файл'>" +
+                                HttpUtility.HtmlEncode(strTrimed) + @"</span>";
                             smallResult += " , ";
                         }
                     }
@@ -184,12 +184,12 @@ namespace WebDKS
             foreach (UltraGridRow row in uwg.Rows)
             {
                 string obj = row.Cells.FromKey("obj").Value.ToString().Replace(" ", "").ToLower();
-                string link = row.Cells.FromKey("link").Value.ToString().Replace(" ", "");
-                string orgName = row.Cells.FromKey("nm").Value.ToString();
-                string formCode = row.Cells.FromKey("code_form").Value.ToString().Replace(" ", "");
+                string link = HttpUtility.UrlEncode(row.Cells.FromKey("link").Value.ToString().Replace(" ", ""));
+                string orgName = HttpUtility.UrlEncode(row.Cells.FromKey("nm").Value.ToString());
+                string formCode = HttpUtility.UrlEncode(row.Cells.FromKey("code_form").Value.ToString().Replace(" ", ""));
                 if (row.Cells.FromKey("nodelink").Value != null)
                 {
-                    string nodeLink = row.Cells.FromKey("nodelink").Value.ToString().Replace(" ", "");
+                    string nodeLink = HttpUtility.UrlEncode(row.Cells.FromKey("nodelink").Value.ToString().Replace(" ", ""));
 
                     activLink += 1;
 
@@ -223,7 +223,7 @@ namespace WebDKS
                     }
 
                     row.Cells.FromKey("hyperlink")
-                       .TargetURL = string.Format("javascript:OpenNewWindow('{0}');x();", hyperLink);
+                       .TargetURL = string.Format("javascript:OpenNewWindow('{0}');x();", hyperLink.Replace("\\", "\\\\").Replace("'", "\\'"));
                    
                 }
             }
