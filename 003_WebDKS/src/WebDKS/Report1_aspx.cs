@@ -544,8 +544,8 @@ namespace WebDKS
                 FileStream TmpFS = File.Open(psPath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
                 Byte[] b = new Byte[32];
                 psFS.Read(b, 0, 31);
-                Int32 len1 = (Int32)(b[8] + 255 * b[9]) - 32;
-                Int32 len2 = (Int32)(b[10] + 255 * b[11]);
+                Int32 len1 = (Int32)(b[8] + 256 * b[9]) - 32;
+                Int32 len2 = (Int32)(b[10] + 256 * b[11]);
                 if (b[29] != 201)
                 {
                     isEDU866 = false;
@@ -691,7 +691,7 @@ namespace WebDKS
         insertIntoCNastr("dep_name1", value);
         value = beg.ToShortDateString();
         insertIntoCNastr("date_BEG", value);
-        DateTime tmpTime = end.AddDays(-1);
+        DateTime tmpTime = end;
         value = tmpTime.ToShortDateString();
         insertIntoCNastr("date_END", value);
         value = end.ToShortDateString();
@@ -781,8 +781,8 @@ namespace WebDKS
             System.IO.FileStream TmpFS = System.IO.File.Open(m_pathDbf + "\\c_nastr.tmp", System.IO.FileMode.CreateNew, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
             Byte[] b = new Byte[32];
             psFS.Read(b, 0, 31);
-            Int32 len1 = (Int32)(b[8] + 255 * b[9]) - 32;
-            Int32 len2 = (Int32)(b[10] + 255 * b[11]);
+            Int32 len1 = (Int32)(b[8] + 256 * b[9]) - 32;
+            Int32 len2 = (Int32)(b[10] + 256 * b[11]);
             if (b[29] != 201)
             {
                 flag = false;
@@ -1017,9 +1017,14 @@ namespace WebDKS
                     val = String.Format("'{0}'", ds.Tables["c_data"].Rows[0][dc.ColumnName].ToString().Replace("'", "''"));
                 else if (dc.DataType.ToString() == "System.DateTime")
                 {
-                    System.DateTime tmpDate = System.Convert.ToDateTime(ds.Tables["c_data"].Rows[0][dc.ColumnName]);
-                    val = tmpDate.ToShortDateString();
-                    val = val.Replace('.', '/');
+                    if (ds.Tables["c_data"].Rows[0][dc.ColumnName] != DBNull.Value)
+                    {
+                        System.DateTime tmpDate = System.Convert.ToDateTime(ds.Tables["c_data"].Rows[0][dc.ColumnName]);
+                        val = tmpDate.ToShortDateString();
+                        val = val.Replace('.', '/');
+                    }
+                    else
+                        val = "null";
                 }
                 else
                     val = ds.Tables["c_data"].Rows[0][dc.ColumnName].ToString();
@@ -1065,7 +1070,7 @@ namespace WebDKS
                 {
                     var cmd = new SqlCommand("dbo.RO_VIEW_FORM14_NASTR @link, NULL, 1, 1", new SqlConnection(UserID.GetUID().ConnectionString));
                     cmd.Parameters.AddWithValue("@link", link);
-                    SqlToDbf(cmd, "c_data.dbf");
+                    SqlToDbf(cmd, "c_data2.dbf");
                 }
                 
                 
@@ -1153,7 +1158,7 @@ namespace WebDKS
                         ss = "DateTime";
                         break;
                 }
-                sCreate += "[" + s + "] " + ss + "null,";
+                sCreate += "[" + s + "] " + ss + " null,";
                 colsname.AppendFormat("[{0}],", s);
             }
             sCreate = sCreate.Substring(0, sCreate.Length - 1);
@@ -1202,8 +1207,8 @@ namespace WebDKS
                 FileStream TmpFS = File.Open(psPath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
                 Byte[] b = new Byte[32];
                 psFS.Read(b, 0, 31);
-                Int32 len1 = (Int32)(b[8] + 255 * b[9]) - 32;
-                Int32 len2 = (Int32)(b[10] + 255 * b[11]);
+                Int32 len1 = (Int32)(b[8] + 256 * b[9]) - 32;
+                Int32 len2 = (Int32)(b[10] + 256 * b[11]);
                 if (b[29] != 201)
                 {
                     flag = false;
@@ -1267,7 +1272,7 @@ namespace WebDKS
         System.Data.ConnectionState sqlConnectionState = aSqlCommand.Connection.State;
         try
         {
-            File.Delete(aFileName);
+            File.Delete(m_pathDbf + aFileName);
             if (aSqlCommand.Connection.State != ConnectionState.Open)
                 aSqlCommand.Connection.Open();
             aSqlCommand.CommandTimeout = 600;
@@ -1334,8 +1339,8 @@ namespace WebDKS
             FileStream TmpFS = File.Open(psPath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
             Byte[] b = new Byte[32];
             psFS.Read(b, 0, 31);
-            Int32 len1 = (Int32)(b[8] + 255 * b[9]) - 32;
-            Int32 len2 = (Int32)(b[10] + 255 * b[11]);
+            Int32 len1 = (Int32)(b[8] + 256 * b[9]) - 32;
+            Int32 len2 = (Int32)(b[10] + 256 * b[11]);
             b[29] = 201;
             TmpFS.Write(b, 0, 31);
             b = new byte[len1 + 1];
@@ -1359,7 +1364,7 @@ namespace WebDKS
 
     public void SqlToDbf(DataTable dt, string aFileName)
     {
-        File.Delete(aFileName);
+        File.Delete(m_pathDbf + aFileName);
         using (DataTable dt1 = dt.Copy())
         {
 
@@ -1417,8 +1422,8 @@ namespace WebDKS
             FileStream TmpFS = File.Open(psPath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
             Byte[] b = new Byte[32];
             psFS.Read(b, 0, 31);
-            Int32 len1 = (Int32)(b[8] + 255 * b[9]) - 32;
-            Int32 len2 = (Int32)(b[10] + 255 * b[11]);
+            Int32 len1 = (Int32)(b[8] + 256 * b[9]) - 32;
+            Int32 len2 = (Int32)(b[10] + 256 * b[11]);
             b[29] = 201;
             TmpFS.Write(b, 0, 31);
             b = new byte[len1 + 1];
@@ -1658,8 +1663,8 @@ namespace WebDKS
             FileStream TmpFS = File.Open(psPath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
             Byte[] b = new Byte[32];
             psFS.Read(b, 0, 31);
-            Int32 len1 = (Int32)(b[8] + 255 * b[9]) - 32;
-            Int32 len2 = (Int32)(b[10] + 255 * b[11]);
+            Int32 len1 = (Int32)(b[8] + 256 * b[9]) - 32;
+            Int32 len2 = (Int32)(b[10] + 256 * b[11]);
             b[29] = 201;
             TmpFS.Write(b, 0, 31);
             b = new byte[len1 + 1];
@@ -1737,8 +1742,8 @@ namespace WebDKS
             FileStream TmpFS = File.Open(psPath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
             Byte[] b = new Byte[32];
             psFS.Read(b, 0, 31);
-            Int32 len1 = (Int32)(b[8] + 255 * b[9]) - 32;
-            Int32 len2 = (Int32)(b[10] + 255 * b[11]);
+            Int32 len1 = (Int32)(b[8] + 256 * b[9]) - 32;
+            Int32 len2 = (Int32)(b[10] + 256 * b[11]);
             if (b[29] != 201)
             {
                 isEDU866 = false;
