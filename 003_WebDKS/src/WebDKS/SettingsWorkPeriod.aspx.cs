@@ -152,10 +152,10 @@ namespace WebDKS
 
                     foreach (UltraGridRow row in uwg.Rows)
                     {
-                        if (row.DataChanged == DataChanged.Added)
+                        if (row.DataChanged == DataChanged.Added || row.DataChanged == DataChanged.Modified)
                         {
                             string columnNames = "link, ";
-                            string columnsValues = row.Cells.FromKey("link") + ",";
+                            string columnsValues = string.Format("'{0}',", GetCellValue(row, "link").Replace("'", "''"));
                             foreach (string visibleField in visibleFieldNames)
                             {
                                 columnNames += visibleField + ",";
@@ -243,12 +243,14 @@ namespace WebDKS
 
         protected void BtnUpClick(object sender, EventArgs e)
         {
-            ddlPrd.SelectedIndex -= 1;
+            if (ddlPrd.SelectedIndex > 0)
+                ddlPrd.SelectedIndex -= 1;
         }
 
         protected void BtnDownClick(object sender, EventArgs e)
         {
-            ddlPrd.SelectedIndex += 1;
+            if (ddlPrd.SelectedIndex < ddlPrd.Items.Count - 1)
+                ddlPrd.SelectedIndex += 1;
         }
 
         protected void UwgUpdateRow(object sender, RowEventArgs e)
