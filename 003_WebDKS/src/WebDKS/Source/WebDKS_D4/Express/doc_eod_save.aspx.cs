@@ -271,6 +271,7 @@ namespace WebDKS
 					myProcess.StartInfo.CreateNoWindow = true;
 
 					myProcess.Start();
+					myProcess.StandardOutput.ReadToEnd();
 					myProcess.WaitForExit();
 					myProcess.Close();
 				}
@@ -675,7 +676,7 @@ namespace WebDKS
 					array[i] = new string[3];
 					array[i][0] = DS.Tables[0].Rows[i]["link"].ToString();
 					array[i][1] = DS.Tables[0].Rows[i]["text"].ToString();
-					array[i][2] = (DateTime.Now.Hour + DateTime.Now.Minute + DateTime.Now.Second + DateTime.Now.Millisecond + i) + ".dat";
+					array[i][2] = Guid.NewGuid().ToString("N") + ".dat";
 					StreamWriter sw = new StreamWriter(
 						string.Format("{0}/{1}", phisicalPath, array[i][2])
                         , false, Encoding.GetEncoding("windows-1251"));
