@@ -23,8 +23,8 @@ public class OperNews : System.Web.UI.Page
     {
         string rn = Request.Form["rn"];
         object msg = WebDKS.WSCache.Get("opermsg_" + rn);
-        lbAuthor.Text = "<h1>" + Request.Form["auth"] + "</h1>";
-        lbDate.Text = "<h2>" + Request.Form["date"] + "</h2>";
+        lbAuthor.Text = "<h1>" + HttpUtility.HtmlEncode(Request.Form["auth"]) + "</h1>";
+        lbDate.Text = "<h2>" + HttpUtility.HtmlEncode(Request.Form["date"]) + "</h2>";
         lBody.Text = Request.Form["text"];
     }
 }
