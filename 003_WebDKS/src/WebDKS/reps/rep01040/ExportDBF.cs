@@ -372,8 +372,8 @@ namespace WebDKS
                 FileStream fsTemp = File.Open(@"c:\client\c_data.tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
                 byte[] head = new byte[32];
                 fsDbf.Read(head, 0, 31);
-                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 255 * head[9]) - 32;
-                int iDataRecordSize = Convert.ToInt32(head[10] + 255 * head[11]);
+                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 256 * head[9]) - 32;
+                int iDataRecordSize = Convert.ToInt32(head[10] + 256 * head[11]);
                 //Если кодировка – не 201, то меняем на 201
                 if (head[29] != 201)
                 {
@@ -415,7 +415,7 @@ namespace WebDKS
             {
                 foreach (DataTable dt in ds.Tables)
                 {
-                    if (fii.Name == dt.TableName) fii.Delete();
+                    if (string.Equals(Path.GetFileNameWithoutExtension(fii.Name), dt.TableName, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileNameWithoutExtension(fii.Name), "c_" + dt.TableName, StringComparison.OrdinalIgnoreCase)) fii.Delete();
                 }
             }
 
@@ -593,9 +593,11 @@ namespace WebDKS
                 strTableColumns1 = "";
                 sb = new StringBuilder(500);
                 u_DataTableName[t] = dt.TableName;
-                foreach (DataColumn dc in dt.Columns)
+                DataColumn[] cols = new DataColumn[dt.Columns.Count];
+                dt.Columns.CopyTo(cols, 0);
+                foreach (DataColumn dc in cols)
                 {
-                    if (dc.DataType == typeof(System.Guid)) dt.Rows[0][dc] = DBNull.Value; //DataType.Guid - для этого параметра в fox-таблицу никак нельзя записать значение.
+                    if (dc.DataType == typeof(System.Guid)) dt.Columns.Remove(dc); //DataType.Guid - для этого параметра в fox-таблицу никак нельзя записать значение.
                     else
                     {
                         strTableColumns += dc.ColumnName + ":" + dc.DataType.ToString() + ",";
@@ -783,8 +785,8 @@ namespace WebDKS
                 FileStream fsTemp = File.Open(filepath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
                 byte[] head = new byte[32];
                 fs.Read(head, 0, 31);
-                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 255 * head[9]) - 32;
-                int iDataRecordSize = Convert.ToInt32(head[10] + 255 * head[11]);
+                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 256 * head[9]) - 32;
+                int iDataRecordSize = Convert.ToInt32(head[10] + 256 * head[11]);
                 if (head[29] != 201)
                 {
                     makeAscii = false;
@@ -969,8 +971,8 @@ namespace WebDKS
                         }
                     }
                 }
-                catch (OleDbException ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); }
-                catch (Exception ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); }
+                catch (OleDbException ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); oleDBConnection1.Close(); File.Delete(pathDbf + tablename + ".dbf"); throw; }
+                catch (Exception ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); oleDBConnection1.Close(); File.Delete(pathDbf + tablename + ".dbf"); throw; }
             }
             catch (Exception ex) { throw (ex); }
 
@@ -981,8 +983,8 @@ namespace WebDKS
                 FileStream fsTemp = File.Open(filepath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
                 byte[] head = new byte[32];
                 fs.Read(head, 0, 31);
-                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 255 * head[9]) - 32;
-                int iDataRecordSize = Convert.ToInt32(head[10] + 255 * head[11]);
+                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 256 * head[9]) - 32;
+                int iDataRecordSize = Convert.ToInt32(head[10] + 256 * head[11]);
                 if (head[29] != 201)
                 {
                     head[29] = 201;
@@ -1056,8 +1058,8 @@ namespace WebDKS
                 FileStream fsTemp = File.Open(filepath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
                 byte[] head = new byte[32];
                 fs.Read(head, 0, 31);
-                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 255 * head[9]) - 32;
-                int iDataRecordSize = Convert.ToInt32(head[10] + 255 * head[11]);
+                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 256 * head[9]) - 32;
+                int iDataRecordSize = Convert.ToInt32(head[10] + 256 * head[11]);
                 if (head[29] != 201)
                 {
                     head[29] = 201;
@@ -1151,8 +1153,8 @@ namespace WebDKS
                     oleDBConnection1.Close();
                 }
             }
-            catch (OleDbException ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); }
-            catch (Exception ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); }
+            catch (OleDbException ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); throw; }
+            catch (Exception ex) { Logger.ERROR("Ошибка при выгрузке дбф", ex); throw; }
             string filepath = pathDbf + tablename + ".dbf";
             if (File.Exists(filepath))
             {
@@ -1160,8 +1162,8 @@ namespace WebDKS
                 FileStream fsTemp = File.Open(filepath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
                 byte[] head = new byte[32];
                 fs.Read(head, 0, 31);
-                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 255 * head[9]) - 32;
-                int iDataRecordSize = Convert.ToInt32(head[10] + 255 * head[11]);
+                int iFieldDescriptorSize = Convert.ToInt32(head[8] + 256 * head[9]) - 32;
+                int iDataRecordSize = Convert.ToInt32(head[10] + 256 * head[11]);
                 if (head[29] != 201)
                 {
                     head[29] = 201;
@@ -1208,8 +1210,8 @@ namespace WebDKS
             FileStream fsTemp = File.Open(filepath + "tmp", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.ReadWrite);
             byte[] head = new byte[32];
             fs.Read(head, 0, 31);
-            int iFieldDescriptorSize = Convert.ToInt32(head[8] + 255 * head[9]) - 32;
-            int iDataRecordSize = Convert.ToInt32(head[10] + 255 * head[11]);
+            int iFieldDescriptorSize = Convert.ToInt32(head[8] + 256 * head[9]) - 32;
+            int iDataRecordSize = Convert.ToInt32(head[10] + 256 * head[11]);
             if (head[29] != 201)
             {
                 head[29] = 201;
