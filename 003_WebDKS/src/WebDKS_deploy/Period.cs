@@ -1,5 +1,6 @@
 using System;
 using Microsoft.ApplicationBlocks.Data;
+using System.Globalization;
 
 namespace WebDKS
 {
@@ -23,7 +24,13 @@ namespace WebDKS
         /// </summary>
         public DateTime DateAsDateTime
         {
-            get { return DateTime.Parse(Date); }
+            get
+            {
+                DateTime result;
+                if (DateTime.TryParseExact(Date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+                    return result;
+                return DateTime.Parse(Date);
+            }
         }
         /// <summary>
         /// Год
