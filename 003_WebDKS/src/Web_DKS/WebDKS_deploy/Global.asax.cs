@@ -140,7 +140,7 @@ namespace WebDKS
                         }
                         catch
                         {
-                            Response.Write(raisedException.Message);
+                            Response.Write(HttpUtility.HtmlEncode(raisedException.Message));
                             return;
                         }
                     }
@@ -167,8 +167,8 @@ namespace WebDKS
                 Response.Write("К сожалению, произошла критическая ошибка. Нажмите кнопку 'Назад' в браузере и попробуйте ещё раз. <br><hr><br>");
 
                 Response.Write(String.Format("{0}\r\n--------------------\r\n{1}",
-                                              outerException.Message,
-                                              (raisedException != null ? raisedException.Message : "")));
+                                              HttpUtility.HtmlEncode(outerException.Message),
+                                              HttpUtility.HtmlEncode(raisedException != null ? raisedException.Message : "")));
             }
         }
 
