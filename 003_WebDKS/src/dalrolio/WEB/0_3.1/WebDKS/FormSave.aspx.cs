@@ -30,7 +30,9 @@ namespace WebDKS
         protected System.Web.UI.WebControls.DataGrid uwgCheckOutput;
         protected System.Web.UI.HtmlControls.HtmlForm Form1;
         private string m_rn;
+        [ThreadStatic]
         private static string m_calcTotals = null;
+        [ThreadStatic]
         private static string m_calcTotalsAutofill = null;
         #endregion
 
@@ -97,7 +99,7 @@ namespace WebDKS
         {
             try
             {
-                Logger.DEBUG(string.Format("Начало CreateAdditionalButtons [{0}]", buttons));
+                Logger.DEBUG(string.Format("Начало CreateAdditionalButtons [{0}]", (object)buttons));
                 if (buttons == null)
                 {
                     return;
@@ -124,7 +126,7 @@ namespace WebDKS
                             btn.ID, btn.Text, btn.CommandName));
                     PlaceHolder1.Controls.Add(lb);
                 }
-                Logger.DEBUG(string.Format("Конец CreateAdditionalButtons [{0}]", buttons));
+                Logger.DEBUG(string.Format("Конец CreateAdditionalButtons [{0}]", (object)buttons));
             }
             catch (Exception ex)
             {
