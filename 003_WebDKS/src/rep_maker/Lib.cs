@@ -55,7 +55,7 @@ namespace ReportMaker
               public static string replaceCsIS(string source, string oldVal, string newVal)
               {
                   string source2 = source;
-                  for (int index = source2.ToUpper().IndexOf(oldVal.ToUpper()); index > -1; index = source2.ToUpper().IndexOf(oldVal.ToUpper()))
+                  for (int index = source2.ToUpper().IndexOf(oldVal.ToUpper()); index > -1; index = source2.ToUpper().IndexOf(oldVal.ToUpper(), index + newVal.Length))
                       source2 = source2.Substring(0, index) + newVal + source2.Substring(index + oldVal.Length);
                   return source2.ToString();
               }
@@ -188,7 +188,7 @@ namespace ReportMaker
 						s4=s4+ razriad3[n3,2];
 					}
 				}
-				if ((s4!="") || (n1==0))
+				if ((s4.Trim()!="") || (n1==1))
 				{
 					if (n2==1)
 					{
@@ -375,6 +375,7 @@ namespace ReportMaker
 
           if (Convert.ToInt32(i1)<21)
               {
+              if ((Convert.ToInt32(i1)>0) || (n1==0) || ((s2.Length>0) && (s2[s2.Length-1]!='0')))
               s0=(Razriad[n1, Convert.ToInt32(i1)])+ s0;
               }
               else
@@ -403,7 +404,7 @@ namespace ReportMaker
 
           	}
            n1=n1+1;
-            if (s2.Length>0)
+            if ((s2.Length>0) && (s0[0]!=' '))
             {
               s0=" "+ s0;
             }
@@ -726,10 +727,11 @@ namespace ReportMaker
 
 		string s00=sRes;
 		string s01=sRes;
+		string tempStr="";
       		//проверка на наличие &
   	      if (s01.IndexOf("&")>-1)
 	      {
-		    string tempStr="";
+		    tempStr="";
 		    for (int i=0; i<Lib.Comm.occurs(s00,"&")+1; i++)
 		    {
   		        int n3=s01.IndexOf("&");
@@ -752,11 +754,11 @@ namespace ReportMaker
 	      }
 	      if (s01.IndexOf("+")>-1)
 	      {
-                    sRes=arifmetic(s01);
+                    sRes=tempStr+ arifmetic(s01);
 	      }
 	      if (s01.IndexOf("-")>-1)
 	      {
-                    sRes=arifmetic(s01);
+                    sRes=tempStr+ arifmetic(s01);
 	      }
 	      if (s01.IndexOf("=")>-1)
 	      {
@@ -1028,7 +1030,7 @@ namespace ReportMaker
    if (i>-1)
    {
     int j=1;
-    int m=i+9;
+    int m=i+10;
      while ((j>0) & (m<res.Length-1))
      {
       m=m+1;
@@ -1063,7 +1065,7 @@ namespace ReportMaker
      s1=s1.Substring(4,s1.Length-5);
      string s2=a_get_param(s1,1,";");
      string s3=a_get_param(s1+";",2,";");
-     res=res.Replace(s1,INN(s2,s3));
+     res=res.Replace("ИНН("+s1+")",INN(s2,s3));
    }
    return res;
    }
@@ -1101,7 +1103,16 @@ namespace ReportMaker
                                                     }
                                                     else
                                                     {
-                                                        n1 += clst.Substring(n1 + 1).IndexOf(cSeparator) + 1;
+                                                        if (clst.Substring(n1 + 1).IndexOf(cSeparator) == -1)
+                                                        {
+                                                            Result += clst.Substring(0, n1);
+                                                            clst = clst.Substring(n1);
+                                                            n1 = clst.IndexOf(cSeparator);
+                                                        }
+                                                        else
+                                                        {
+                                                            n1 += clst.Substring(n1 + 1).IndexOf(cSeparator) + 1;
+                                                        }
                                                     }
                                                 }
                                                 if(ind == -1 && ind1 > -1 && ind0 == -1)
@@ -1614,6 +1625,10 @@ public static string grabFunc( string str,string fName,char Delim1,char Delim2,s
                      n3=n3-1;
                   }
 	      }
+               if (!bln1)
+               {
+                  n3=n3+1;
+               }
                string str1 = str0.Substring(n3,n5-n3);
                n4 = n5+1;
                bln1=true;
@@ -1814,7 +1829,7 @@ public static string grabFunc( string str,string fName,char Delim1,char Delim2,s
                }
              }
           }
-          return str0;
+          return bln ? str0 : data;
        }
     }
 }
