@@ -1,6 +1,6 @@
 <%@ Page Language="C#" Inherits="WebDKS.FormSelection" %>
 <%@ Register TagPrefix="ignav" Namespace="Infragistics.WebUI.UltraWebNavigator" Assembly="Infragistics.WebUI.Controls" %>
-<%@ Register TagPrefix="igtxt" Namespace="Infragistics.WebUI.WebDataInput" Assembly="Midenix.WebUI.WebDataInput.v11.1" %>
+<%@ Register TagPrefix="igtxt" Namespace="Infragistics.WebUI.WebDataInput" Assembly="Infragistics.WebUI.WebDataInput.v11.1" %>
 <html>
 <head><title>Выборка</title></head>
 <body>

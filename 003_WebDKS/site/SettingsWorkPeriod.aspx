@@ -1,7 +1,7 @@
 <%@ Page Language="C#" Inherits="WebDKS.SettingsWorkPeriod" %>
 <%@ Register TagPrefix="igtbl" Namespace="Infragistics.WebUI.UltraWebGrid" Assembly="Infragistics.WebUI.Controls" %>
 <%@ Register TagPrefix="igtab" Namespace="Infragistics.WebUI.UltraWebTab" Assembly="Infragistics.WebUI.Controls" %>
-<%@ Register TagPrefix="igtxt" Namespace="Infragistics.WebUI.WebDataInput" Assembly="Midenix.WebUI.WebDataInput.v11.1" %>
+<%@ Register TagPrefix="igtxt" Namespace="Infragistics.WebUI.WebDataInput" Assembly="Infragistics.WebUI.WebDataInput.v11.1" %>
 <html>
 <head><title>Настройки</title></head>
 <body>

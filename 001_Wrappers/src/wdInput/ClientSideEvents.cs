@@ -32,7 +32,7 @@ namespace Infragistics.WebUI.WebDataInput
 		private const string MouseMoveID			= "S";
 		private const string MouseOutID				= "T";
 
-		private const string ClientSideEventEditor = "Infragistics.WebUI.Design.ClientSideEventEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb";
+		private const string ClientSideEventEditor = "Infragistics.WebUI.Design.ClientSideEventEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb";
 
 
 		bool isTrackingViewState = false;

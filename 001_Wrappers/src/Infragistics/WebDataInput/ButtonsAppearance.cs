@@ -48,7 +48,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// <summary>
 		/// Gets or sets custom button image url
 		/// </summary>
-		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[DefaultValue("")]
 		[UrlProperty]
 		[NotifyParentProperty(true)]
@@ -63,7 +63,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// Gets or sets custom button hover image url
 		/// </summary>
 		[DefaultValue("")]
-		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[UrlProperty]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_ButtonsAppearance_CustomButtonHoverImageUrl")]		 
@@ -77,7 +77,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// Gets or sets custom button pressed image url
 		/// </summary> 
 		[DefaultValue("")]		    
-		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[UrlProperty]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_ButtonsAppearance_CustomButtonPressedImageUrl")]		 
@@ -91,7 +91,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// Gets or sets custom button disabled image url
 		/// </summary>
 		[DefaultValue("")]
-		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[UrlProperty]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_ButtonsAppearance_CustomButtonDisabledImageUrl")]		 
@@ -117,7 +117,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// Gets a <see cref="Style"/> object that controls the appearance of the button.
 		/// </summary>
 		[TypeConverter(typeof(ExpandableObjectConverter))]
-		[Editor("Infragistics.WebUI.Design.StyleEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.StyleEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[NotifyParentProperty(true)]
 		[PersistenceMode (PersistenceMode.InnerProperty)]
 		[LocalizedDescription("LD_ButtonsAppearance_ButtonStyle")]
@@ -156,7 +156,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// <summary>
 		/// Gets a <see cref="Style"/> object that controls the appearance of the button on hover.
 		/// </summary> 
-		[Editor("Infragistics.WebUI.Design.StyleEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.StyleEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[TypeConverter(typeof(ExpandableObjectConverter))]
 		[NotifyParentProperty(true)]
 		[PersistenceMode (PersistenceMode.InnerProperty)]
@@ -197,7 +197,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// <summary>
 		/// Gets a <see cref="Style"/> object that controls the appearance of the button when pressed.
 		/// </summary> 
-		[Editor("Infragistics.WebUI.Design.StyleEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.StyleEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[TypeConverter(typeof(ExpandableObjectConverter))]
 		[NotifyParentProperty(true)]
 		[PersistenceMode (PersistenceMode.InnerProperty)]
@@ -238,7 +238,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// <summary>
 		/// Gets a <see cref="Style"/> object that controls the appearance of the button when disabled.
 		/// </summary> 
-		[Editor("Infragistics.WebUI.Design.StyleEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.StyleEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		[TypeConverter(typeof(ExpandableObjectConverter))]
 		[NotifyParentProperty(true)]
 		[PersistenceMode (PersistenceMode.InnerProperty)]

@@ -27,7 +27,7 @@ namespace Infragistics.WebUI.WebDataInput
 	Infragistics.WebUI.Shared.UltraLicenseAttribute("WebDataInput.WebTextEdit"),
 	ValidationProperty("Text"),
 	ControlValueProperty("Value"),
-	Designer ("Infragistics.WebUI.WebDataInput.Design.WebTextEditDesigner, Midenix.WebUI.WebDataInput.v11.1.Design, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb"),
+	Designer ("Infragistics.WebUI.WebDataInput.Design.WebTextEditDesigner, Infragistics.WebUI.WebDataInput.v11.1.Design, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb"),
 	DefaultProperty("Text"), DefaultEvent("ValueChange")
 	]
 	public class WebTextEdit : WebControl, IPostBackDataHandler, IPostBackEventHandler, Infragistics.WebUI.Shared.IProvidesEmbeddableEditor, Infragistics.WebUI.Design.IGetClientSideEvents, Infragistics.WebUI.Shared.IGlobalCssRegistration, ISupportPresetSerialization, Infragistics.WebUI.Shared.IUltraLicensedComponent, System.Web.UI.WebControls.WebParts.IWebPartField, Infragistics.WebUI.Shared.IProvideAppStyling		
@@ -241,7 +241,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[ LocalizedDescription("LD_TextEdit_About"), LocalizedCategory("LC_Design"), DesignOnly(true),
 		EditorBrowsable(EditorBrowsableState.Never), ParenthesizePropertyName(true),
 		DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden),
-		Editor("Infragistics.WebUI.Shared.AboutDialogEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor)) ]
+		Editor("Infragistics.WebUI.Shared.AboutDialogEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor)) ]
 		public object About
 		{
 			get
@@ -860,7 +860,7 @@ namespace Infragistics.WebUI.WebDataInput
 		/// Gets/sets the name of the set of named styles that this control will use for rendering
 		/// </summary>
 		[ LocalizedDescription("LD_TextEdit_StyleSetName"), LocalizedCategory("LC_AppStyling"), DefaultValue("") ]
-		[Editor("Infragistics.WebUI.Design.StyleSetNameEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+		[Editor("Infragistics.WebUI.Design.StyleSetNameEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string StyleSetName
 		{
 			get

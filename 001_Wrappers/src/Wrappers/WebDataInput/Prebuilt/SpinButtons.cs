@@ -77,7 +77,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_LowerButtonImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string LowerButtonImageUrl
 		{
 			get
@@ -100,7 +100,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_LowerButtonHoverImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string LowerButtonHoverImageUrl
 		{
 			get
@@ -123,7 +123,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_LowerButtonPressedImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string LowerButtonPressedImageUrl
 		{
 			get
@@ -146,7 +146,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_LowerButtonDisabledImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string LowerButtonDisabledImageUrl
 		{
 			get
@@ -168,7 +168,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_UpperButtonImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string UpperButtonImageUrl
 		{
 			get
@@ -191,7 +191,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_UpperButtonHoverImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string UpperButtonHoverImageUrl
 		{
 			get
@@ -214,7 +214,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_UpperButtonPressedImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string UpperButtonPressedImageUrl
 		{
 			get
@@ -237,7 +237,7 @@ namespace Infragistics.WebUI.WebDataInput
 		[UrlProperty()]
 		[NotifyParentProperty(true)]
 		[LocalizedDescription("LD_SpinButtons_UpperButtonDisabledImageUrl")]
-        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Midenix.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
+        [Editor("Infragistics.WebUI.Design.FilePathUIEditor, Infragistics.WebUI.Design.v11.1, Version=11.1.20111.2238, Culture=neutral, PublicKeyToken=7dd5c3163f2cd0cb", typeof(System.Drawing.Design.UITypeEditor))]
 		public string UpperButtonDisabledImageUrl
 		{
 			get
