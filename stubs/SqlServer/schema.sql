@@ -1,5 +1,5 @@
 -- Stand-in for the WebDKS SQL Server databases: their objects as PostgreSQL objects, each in the plainest
--- form that its callers in 003_WebDKS/src imply. Each database is a schema (DKS -> dks, master; the maps'
+-- form that its callers in WebDKS/src imply. Each database is a schema (DKS -> dks, master; the maps'
 -- mcub later); the stand-in's own objects (logins, T-SQL built-ins) are in public. No rows: tests and tries
 -- insert them. run.sh loads this file at every start, so each statement must be re-runnable.
 -- Procedures (Tsql.cs, Call): a T-SQL procedure is a PostgreSQL procedure (its OUTPUT parameters INOUT)

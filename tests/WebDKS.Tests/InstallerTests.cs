@@ -27,7 +27,7 @@ public class InstallerTests
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "WebDKS.sln")))
             root = Path.GetDirectoryName(root);
-        string stubs = Path.Combine(root, "stubs", "Windows"), src = Path.Combine(root, "003_WebDKS", "site");
+        string stubs = Path.Combine(root, "stubs", "Windows"), src = Path.Combine(root, "WebDKS", "site");
         string tmp = Path.Combine(Path.GetTempPath(), "instclass-" + Guid.NewGuid().ToString("N"));
         string site = Path.Combine(tmp, "WebDKS") + "/";
         foreach (string d in new[] { "bin", "Settings", "TEMP", "LOGS", "eod", "nginx", "eventlog" })

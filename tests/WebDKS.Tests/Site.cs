@@ -7,12 +7,12 @@ using System.Text;
 using WebDKS;
 using Xunit;
 
-// Сайт, запущенный как у пользователя: 003_WebDKS/start.sh на своих портах
+// Сайт, запущенный как у пользователя: WebDKS/start.sh на своих портах
 public class Site : IDisposable
 {
     public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("WEBDKS_TEST_PORT") ?? "18080");
     public static readonly string Root = FindRoot();
-    public static readonly string Dir = Path.Combine(Root, "003_WebDKS", "site");
+    public static readonly string Dir = Path.Combine(Root, "WebDKS", "site");
     readonly Process start;
 
     static string FindRoot()
@@ -25,7 +25,7 @@ public class Site : IDisposable
 
     public Site()
     {
-        var si = new ProcessStartInfo(Path.Combine(Root, "003_WebDKS", "start.sh")) { UseShellExecute = false, RedirectStandardOutput = true };
+        var si = new ProcessStartInfo(Path.Combine(Root, "WebDKS", "start.sh")) { UseShellExecute = false, RedirectStandardOutput = true };
         si.EnvironmentVariables["WEBDKS_PORT"] = Port.ToString();
         si.EnvironmentVariables["WEBDKS_FCGI_PORT"] = (Port + 1000).ToString();
         si.EnvironmentVariables["WEBDKS_RUN"] = Path.Combine(Path.GetTempPath(), "webdks-test-run-" + Port);

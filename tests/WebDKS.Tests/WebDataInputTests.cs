@@ -5,7 +5,7 @@ using System.Web.UI;
 using Infragistics.WebUI.WebDataInput;
 using Xunit;
 
-// WebDataInput (001_Wrappers): лицензия и правила, работающие без лицензированного элемента
+// WebDataInput (Wrappers): лицензия и правила, работающие без лицензированного элемента
 public class WebDataInputTests
 {
     private static T RoundTrip<T>(T source, T target) where T : IStateManager

@@ -19,7 +19,7 @@ pids=()
 cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null || true; done; wait 2>/dev/null || true; }
 trap cleanup EXIT INT TERM
 
-[ -f "$site/bin/WebDKS.dll" ] || dotnet build "$root/003_WebDKS/WebDKS.csproj" -v q -nologo
+[ -f "$site/bin/WebDKS.dll" ] || dotnet build "$root/WebDKS/WebDKS.csproj" -v q -nologo
 
 sqlport=${WEBDKS_SQLPORT:-14330}
 if ! (echo > /dev/tcp/127.0.0.1/$sqlport) 2>/dev/null; then
