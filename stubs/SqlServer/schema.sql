@@ -75,7 +75,7 @@ create or replace function dks.get_val(obj varchar, field varchar, usr int) retu
 create or replace function dks.obj_id(code varchar) returns int language sql stable as
     'select link from dks.s_objects where upper(s_objects.code) = upper(obj_id.code)';
 
--- W8, W9: ProcessDocumentList (DocumentList, Toolbar), EditTree (DocumentTree)
+-- ProcessDocumentList (DocumentList, Toolbar), EditTree (DocumentTree)
 -- obj <code or link>: the object's row (ObjectProperties)
 create or replace function dks.obj(id varchar) returns table (link int, code varchar, name varchar, link_class int) language sql stable as
     'select link, code, name, link_class from dks.s_objects where upper(code) = upper(trim(id)) or link::text = trim(id)';
@@ -187,7 +187,7 @@ begin
     return a;
 end$$;
 
--- W5-W7 (issues 6, 7): Navigator, DocTypeChooser, Proxy, DictionaryChooser; FormNews, Message, Calendar
+-- Navigator, DocTypeChooser, Proxy, DictionaryChooser; FormNews, Message, Calendar
 -- navigator: node image code (FOLDER, REPORT, 1..16), tag: the key a special node gives instead of its link
 -- (WEB_RRO_DICT_EXPORT, REPORT_SVOD_STATIC); a login sees the nodes granted to it (s_navigator_users).
 -- web_navigator @link (-1: the root nodes), @version: one xml row <navigator><node link name image children/></navigator>
@@ -240,7 +240,7 @@ begin
     cText := 'Ссылка&Документ&Результат контроля';
 end$$;
 
--- W10, W11: EditReport (report editor: Document, Report, WebTab), FormSave
+-- EditReport (report editor: Document, Report, WebTab), FormSave
 -- the tables of a form as the editor's tabs: table_type 0/1 grid, 2 controls (the form's head), 3 tree of organisations
 alter table dks.report_tables add column if not exists table_type int not null default 1;
 alter table dks.report_tables add column if not exists alias varchar(50);
@@ -380,7 +380,7 @@ begin
     open c for select * from save_protocol;
 end$$;
 
--- W14-W16: Report1, Report2, ExportDBF, CallExcl, FormExcelClient, FormExcelClientRecive, DownloadDocs, doc_eod_save, FormCheckReportDemo
+-- Report1, Report2, ExportDBF, CallExcl, FormExcelClient, FormExcelClientRecive, DownloadDocs, doc_eod_save, FormCheckReportDemo
 -- values of saved forms: table, row code, column; printing: the form's generator (0 - Excel template and DBF, 1 - xls,
 -- 2 - ods, 3 - html by Repmaker) and its template in the report folder; rows of the printed report
 create table if not exists dks.report_values (link_saved_form int, link_table int, row_code varchar(50), col int, value varchar(254));
@@ -631,11 +631,11 @@ create or replace function dks.printdoc_getdepdata() returns table ("LONGNAME" v
 create or replace function dks.get_kadr_order_header_data() returns table ("ORD_HEAD" varchar, "TOWN" varchar) language sql stable as $$
     select (select value from dks.r_options where code = 'ORD_HEAD'), (select value from dks.r_options where code = 'TOWN')$$;
 
--- W13, W18, W19: Maps, Maps2 (and the mcub database), FormAnalizeReport, Maintenance, SettingsWorkPeriod
+-- Maps, Maps2 (and the mcub database), FormAnalizeReport, Maintenance, SettingsWorkPeriod
 -- DropTempTable '#x': drops the connection's temp table #x if there is one
 create or replace procedure dks.droptemptable(name varchar) language plpgsql as
     $$begin execute format('drop table if exists pg_temp.%I', lower(name)); end$$;
--- RN_SET_VIEW_PERIOD: sets the login's view period (the W5 section's user_view_period)
+-- RN_SET_VIEW_PERIOD: sets the login's view period (the Navigator section's user_view_period)
 create or replace procedure dks.rn_set_view_period(iYear int, iPeriod int, bAllPeriod boolean) language sql as
     $$insert into dks.user_view_period values (suser_sname(), iYear, iPeriod, bAllPeriod) on conflict (login) do update
     set yr = excluded.yr, period = excluded.period, all_periods = excluded.all_periods$$;
@@ -664,7 +664,7 @@ create or replace function dks.rt_armruk_get_status(cOrgs varchar, cFormCode var
     $$select s.status from dks.armruk_status s where position(s.dep in cOrgs) > 0 and s.form_code = cFormCode and s.period_type = iPeriodType order by s.dep$$;
 -- RT_REPORT_ANALITICS over #analitics_links (forms), #analitics_filters (DEP - organisations, type 1 - rows) in the dates: the counts
 -- (row_lists, col_lists), the header (rows PERIOD, DEP, NAME_DEP, ORD_COL, COL; a column each), the sidewall (tab, kbk), the data
--- (a row per sidewall row, a column per header column), the periods; with iPrint 1 (DynamicSelection) the W12 section's print shape
+-- (a row per sidewall row, a column per header column), the periods; with iPrint 1 (DynamicSelection) the FormDictionary section's print shape
 create or replace function dks.rt_report_analitics(iPeriodType int, cBeginDate varchar, iBeginNumber int, cEndDate varchar, iEndNumber int,
     iStatus int, cLinkPoints varchar, iFlag int, iMode int, iPrint int default null) returns refcursor language plpgsql as $$
 declare a refcursor := 'analitics_1'; h refcursor := 'analitics_2'; s refcursor := 'analitics_3'; d refcursor := 'analitics_4';
@@ -720,7 +720,7 @@ begin
     end if;
     return a;
 end$$;
--- RO_SAVE_NEWS_FOR_WEB @link output, text, type, begin, end, file, 'uid,...': an operative message (the W10 section's ro_news_oper)
+-- RO_SAVE_NEWS_FOR_WEB @link output, text, type, begin, end, file, 'uid,...': an operative message (the EditReport section's ro_news_oper)
 -- to the users; @link - its number
 alter table dks.ro_news_oper add column if not exists users varchar(4000);
 create or replace procedure dks.ro_save_news_for_web(inout link int, cText varchar, iType int, cBegin varchar, cEnd varchar, cFile varchar,
@@ -734,7 +734,7 @@ create or replace procedure dks.rt_web_save_dict_print() language plpgsql as
     $$begin insert into dks.dict_print (dep_link, post, fio) select (select d.link from dks.dictionary_department d where d.name = b.name_org), b.post, b.fio
     from "#rt_view_web_boss" b; end$$;
 
--- W11, W12 (issues 12, 13): FormDictionary, TreeDictionaryInput, DictionaryInput (ActXDict); FormSelection, DynamicSelection, FilterList
+-- FormDictionary, TreeDictionaryInput, DictionaryInput (ActXDict); FormSelection, DynamicSelection, FilterList
 -- dictionaries: an object code ("FORM.DICTIONARY_X;dap" - the part after the last dot before ';') names the dictionary's table;
 -- get_CallDictInfo gives its properties TITLE, DICTIONARY_COLUMNS_SHOW, DICTIONARY_HEADERS_SHOW (comma lists), the columns
 -- returned to the form DICTIONARY_COLUMNS_LIST and the form's fields they go into DICTIONARY_FIELDS_LIST
@@ -760,7 +760,7 @@ create or replace function dks.web_tree_dictionary(nLink varchar, cDap varchar d
     returns table (link int, name varchar, code varchar, "OBJ_CODE" varchar, "HasChildren" int) language sql stable as $$
     select t.link, t.name, t.code, t.obj_code, (select count(*) from dks.dictionary_tree c where c.parent = t.link)::int
     from dks.dictionary_tree t where coalesce(t.parent, 0)::text = trim(nLink) order by t.code$$;
--- selections: link buffers BufferClear/BufferPush are the W17 section's (dks.buffer of the connection)
+-- selections: link buffers BufferClear/BufferPush are the DocEodLoad section's (dks.buffer of the connection)
 -- report columns' names; data of the filled reports by column, organisation and period (status: 2 entered .. 16 approved)
 alter table dks.report_coloumns add column if not exists name varchar(255);
 create table if not exists dks.report_selection_data (link_col int, dep_code varchar(50), name_dep varchar(255), period_year int,
@@ -806,7 +806,7 @@ begin
     return c;
 end$$;
 
--- W17, W20 (issues 17, 19): DocEodLoad, ImportFile, FormUplFSO; GetFormData, GetSvodTree
+-- DocEodLoad, ImportFile, FormUplFSO; GetFormData, GetSvodTree
 -- report forms, their tables (orders: the table's number in the form) and columns (orders: the column's number, the col of
 -- report_values); organisations (budg: the budget recipient's code), budget types; the svod tree of organisation/budget
 -- pairs and the login's access to its nodes; saved forms' period; report_dinamics: the numeric values by column link
@@ -839,7 +839,7 @@ create or replace procedure dks.bufferclear(name varchar default null) language 
     'delete from dks.buffer b where b.spid = pg_backend_pid() and (bufferclear.name is null or b.name = bufferclear.name)';
 create or replace procedure dks.bufferpush(link int, name varchar default null) language sql as
     'insert into dks.buffer values (pg_backend_pid(), bufferpush.name, bufferpush.link)';
--- The text report file (lines; 866, or 1251 if the first line is '#%' or the W16 section's ra_get_coding_by_filename
+-- The text report file (lines; 866, or 1251 if the first line is '#%' or the Report1 section's ra_get_coding_by_filename
 -- says so): ФОРМА=<report_forms.code>, ОРГ=<departments.code>, ДАТА=<dd.mm.yyyy>, ПЕРИОД=<1 year, 2 quarter,
 -- 4 month (default)>, then per table ТАБЛИЦА=<its orders in the form> and its rows <code_row>|<column 1>|<column 2>|...
 create or replace function dks.ra_import_field(lines text[], key text) returns text language sql immutable as
@@ -985,7 +985,7 @@ create or replace function dks.rt_analitics_init_filter_grid(link int) returns t
     code varchar, period_type int, period_number int, period_date varchar) language sql stable as $$
     select f.code_ap, f.type_ap, f.outcode, f.value, f.code, f.period_type, f.period_number, f.period_date from dks.report_analitics_filters f
     where f.link_up = link$$;
--- save points (the W13 section's web_save_points): the saved selections of the login, with their names
+-- save points (the Maps section's web_save_points): the saved selections of the login, with their names
 alter table dks.web_save_points add column if not exists name varchar(254);
 -- the login's work date in its task (a new selection starts from it)
 create table if not exists dks.user_date (sid bytea, link_task int, begindate timestamp);
@@ -1043,7 +1043,7 @@ begin
     return a;
 end$$;
 
--- W12 (issue 13): DynamicSelection Print - RT_REPORT_ANALITICS with the 10th argument 1 (the W13 section's function hands it here): the values
+-- DynamicSelection Print - RT_REPORT_ANALITICS with the 10th argument 1 (the Maps section's function hands it here): the values
 -- of the chosen columns (#analitics_links) of the period type between the dates' years and numbers (only #analitics_periods if any) and the
 -- statuses, filtered (#analitics_filters: an attribute's values; DEP, NAME_DEP by code or name), laid out by the attributes (#analitics_ap:
 -- row_col 0 - rows, 1 - columns, in their order; PERIOD, DEP, NAME_DEP, TAB, COL, ORD_COL; hidden ones only filter), with totals ('Итого')

@@ -9,7 +9,7 @@ using WebDKS;
 using WebDKS.Data.Sql;
 using Xunit;
 
-// W1, W20: очистка по таймеру, планировщик задач; открытые классы без вызовов (GetFormData, GetSvodTree, PeriodUtils,
+// очистка по таймеру, планировщик задач; открытые классы без вызовов (GetFormData, GetSvodTree, PeriodUtils,
 // SqlParameters, OutFormsContext)
 [Collection("site")]
 public class BackgroundTests : IDisposable
@@ -50,7 +50,7 @@ public class BackgroundTests : IDisposable
     [Fact]
     public void CleanerRemovesSiteFoldersOlderThanThreeDaysAtNineteen()
     {
-        string[] dirs = { "TEMP/DATA/SESSIONS/w1old", "TEMP/DATA/SESSIONS/w1new", "DBF/w1old", "DBF/w1new", "out/.svn" };
+        string[] dirs = { "TEMP/DATA/SESSIONS/cleanold", "TEMP/DATA/SESSIONS/cleannew", "DBF/cleanold", "DBF/cleannew", "out/.svn" };
         foreach (string d in dirs)
             Directory.CreateDirectory(Path.Combine(Site.Dir, d));
         foreach (string d in dirs.Where(d => !d.EndsWith("new")))
@@ -68,7 +68,7 @@ public class BackgroundTests : IDisposable
         public string Clean()
         {
             GarbageCleaner.CleanTimerCallback(null);
-            string res = Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBF/w1old")).ToString();
+            string res = Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBF/cleanold")).ToString();
             var run = (Func<string, object>)(m => typeof(GarbageCleaner).GetMethod(m, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
             res += " " + run("checkDir");
             run("DoClean");

@@ -5,7 +5,7 @@ using System.IO;
 using WebDKS;
 using Xunit;
 
-// W2, W3 с базой: вход до проверки регистрации, версия базы; SQLCommon через SQL Server stand-in
+// Вход с базой: вход до проверки регистрации, версия базы; SQLCommon через SQL Server stand-in
 [Collection("site")]
 public class DatabaseTests
 {

@@ -5,7 +5,7 @@ using System.Text;
 using WebDKS;
 using Xunit;
 
-// W11: справочники - FormDictionary (список, фильтр, страницы, отметка), TreeDictionaryInput, DictionaryInput (ActXDict)
+// справочники - FormDictionary (список, фильтр, страницы, отметка), TreeDictionaryInput, DictionaryInput (ActXDict)
 [Collection("site")]
 public class DictionaryTests
 {

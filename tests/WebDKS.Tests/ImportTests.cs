@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using WebDKS;
 using Xunit;
 
-// W17: загрузка отчета из файла (DocEodLoad), импорт процедурой объекта (ImportFile), загрузка порциями (FormUplFSO)
+// загрузка отчета из файла (DocEodLoad), импорт процедурой объекта (ImportFile), загрузка порциями (FormUplFSO)
 [Collection("site")]
 public class ImportTests : IDisposable
 {

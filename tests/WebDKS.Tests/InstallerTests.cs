@@ -4,7 +4,7 @@ using System.IO;
 using System.Xml;
 using Xunit;
 
-// I1: InstClass под installutil на копии сайта
+// InstClass под installutil на копии сайта
 public class InstallerTests
 {
     static string Run(string file, string args, params string[] env)

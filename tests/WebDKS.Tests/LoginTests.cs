@@ -3,7 +3,7 @@ using System.IO;
 using WebDKS;
 using Xunit;
 
-// W1-W4: старт приложения, вход, вход администратора, страница ошибки
+// старт приложения, вход, вход администратора, страница ошибки
 [Collection("site")]
 public class LoginTests
 {

@@ -6,7 +6,7 @@ using System.IO;
 using WebDKS;
 using Xunit;
 
-// W13: карта районов (Maps) и аналитика по описанию карты (Maps2) с сохраненными видами (.mst и база mcub)
+// карта районов (Maps) и аналитика по описанию карты (Maps2) с сохраненными видами (.mst и база mcub)
 [Collection("site")]
 public class MapsTests : IDisposable
 {

@@ -8,39 +8,39 @@ using NPOI.SS.UserModel;
 using WebDKS;
 using Xunit;
 
-// W7: новости (FormNews), оперативная новость, протокол (Message) с выгрузкой в Excel, календарь, подсказка, success
+// новости (FormNews), оперативная новость, протокол (Message) с выгрузкой в Excel, календарь, подсказка, success
 [Collection("site")]
 public class NewsTests
 {
     static NewsTests()
     {
         Db.Exec(@"delete from s_objects where link between 81050 and 81089 or code in ('REPORT_NEWS_1', 'REPORT_MUST', 'REPORT_NEWS')
-            delete from s_object_values where object in ('REPORT_NEWS_1', 'REPORT_MUST', 'REPORT_NEWS') or object like 'W7%'
-            insert s_objects (link, code, name, link_class) values (81056, 'W7_CLASS_LIST', 'Списки W7', null)
+            delete from s_object_values where object in ('REPORT_NEWS_1', 'REPORT_MUST', 'REPORT_NEWS') or object like 'NEWS%'
+            insert s_objects (link, code, name, link_class) values (81056, 'NEWS_CLASS_LIST', 'Списки NEWS', null)
             insert s_objects (link, code, name, link_class) values (81050, 'REPORT_NEWS_1', 'Новости', 81056)
             insert s_objects (link, code, name, link_class) values (81051, 'REPORT_MUST', 'Отчеты к сдаче', 81056)
-            insert s_objects (link, code, name, link_class) values (81053, 'W7_TB_NEWS', 'Панель новостей', 81056)
-            insert s_objects (link, code, name, link_up) values (81054, 'W7_BT_CAL', 'Календарь', 81053)
-            insert s_objects (link, code, name, link_up) values (81060, 'W7_NF_TITLE', null, 81050)
-            insert s_objects (link, code, name, link_up) values (81061, 'W7_NF_FILE', null, 81050)
-            insert s_objects (link, code, name, link_up) values (81070, 'W7_RF_LINK', null, 81051)
-            insert s_objects (link, code, name, link_up) values (81071, 'W7_RF_ORG', null, 81051)
+            insert s_objects (link, code, name, link_class) values (81053, 'NEWS_TB_NEWS', 'Панель новостей', 81056)
+            insert s_objects (link, code, name, link_up) values (81054, 'NEWS_BT_CAL', 'Календарь', 81053)
+            insert s_objects (link, code, name, link_up) values (81060, 'NEWS_NF_TITLE', null, 81050)
+            insert s_objects (link, code, name, link_up) values (81061, 'NEWS_NF_FILE', null, 81050)
+            insert s_objects (link, code, name, link_up) values (81070, 'NEWS_RF_LINK', null, 81051)
+            insert s_objects (link, code, name, link_up) values (81071, 'NEWS_RF_ORG', null, 81051)
             insert s_object_values (object, field, value) values ('REPORT_NEWS_1', 'SELECT_RECORDS_METHOD_SQL', 'exec web_news_list')
             insert s_object_values (object, field, value) values ('REPORT_MUST', 'SELECT_RECORDS_METHOD_SQL', 'exec web_report_must')
             insert s_object_values (object, field, value) select o, f, '' from (select 'REPORT_NEWS_1' o union all select 'REPORT_MUST') x, (select 'CLOSE_CODE' f union all select 'LINKED_OBJECT_CODE') y
-            insert s_object_values (object, field, value) values ('REPORT_NEWS', 'WEB_TOOLBAR', 'W7_TB_NEWS')
-            insert s_object_values (object, field, value) values ('W7_BT_CAL', 'ICON', 'calendar.gif')
-            insert s_object_values (object, field, value) values ('W7_BT_CAL', 'WEB_SCRIPT', 'window.open(''Calendar.aspx''); return false;')
-            insert s_object_values (object, field, value) values ('W7_BT_CAL', 'VISIBLE', '1')
-            insert s_object_values (object, field, value) values ('W7_NF_TITLE', 'FIELD_DATA', 'title')
-            insert s_object_values (object, field, value) values ('W7_NF_TITLE', 'TITLE', 'Заголовок')
-            insert s_object_values (object, field, value) values ('W7_NF_FILE', 'FIELD_DATA', 'add_file')
-            insert s_object_values (object, field, value) values ('W7_NF_FILE', 'TITLE', 'Файлы')
-            insert s_object_values (object, field, value) values ('W7_RF_LINK', 'FIELD_DATA', 'hyperlink')
-            insert s_object_values (object, field, value) values ('W7_RF_LINK', 'TITLE', 'Отчет')
-            insert s_object_values (object, field, value) values ('W7_RF_ORG', 'FIELD_DATA', 'nm')
-            insert s_object_values (object, field, value) values ('W7_RF_ORG', 'TITLE', 'Организация')
-            insert s_object_values (object, field, value) select object, 'VISIBLE', '1' from s_object_values where object in ('W7_NF_TITLE', 'W7_NF_FILE', 'W7_RF_LINK', 'W7_RF_ORG') and field = 'TITLE'");
+            insert s_object_values (object, field, value) values ('REPORT_NEWS', 'WEB_TOOLBAR', 'NEWS_TB_NEWS')
+            insert s_object_values (object, field, value) values ('NEWS_BT_CAL', 'ICON', 'calendar.gif')
+            insert s_object_values (object, field, value) values ('NEWS_BT_CAL', 'WEB_SCRIPT', 'window.open(''Calendar.aspx''); return false;')
+            insert s_object_values (object, field, value) values ('NEWS_BT_CAL', 'VISIBLE', '1')
+            insert s_object_values (object, field, value) values ('NEWS_NF_TITLE', 'FIELD_DATA', 'title')
+            insert s_object_values (object, field, value) values ('NEWS_NF_TITLE', 'TITLE', 'Заголовок')
+            insert s_object_values (object, field, value) values ('NEWS_NF_FILE', 'FIELD_DATA', 'add_file')
+            insert s_object_values (object, field, value) values ('NEWS_NF_FILE', 'TITLE', 'Файлы')
+            insert s_object_values (object, field, value) values ('NEWS_RF_LINK', 'FIELD_DATA', 'hyperlink')
+            insert s_object_values (object, field, value) values ('NEWS_RF_LINK', 'TITLE', 'Отчет')
+            insert s_object_values (object, field, value) values ('NEWS_RF_ORG', 'FIELD_DATA', 'nm')
+            insert s_object_values (object, field, value) values ('NEWS_RF_ORG', 'TITLE', 'Организация')
+            insert s_object_values (object, field, value) select object, 'VISIBLE', '1' from s_object_values where object in ('NEWS_NF_TITLE', 'NEWS_NF_FILE', 'NEWS_RF_LINK', 'NEWS_RF_ORG') and field = 'TITLE'");
     }
 
     static void Lists(bool news, bool reports)
@@ -58,7 +58,7 @@ public class NewsTests
         Client c = NavigatorTests.Open();
         string page = c.Get("FormNews.aspx");
         Assert.Contains("<span id=\"title\">Новости</span>", page);
-        Assert.Contains("id=\"W7_BT_CAL\" onclick=\"window.open(&#39;Calendar.aspx&#39;); return false;\"", page);
+        Assert.Contains("id=\"NEWS_BT_CAL\" onclick=\"window.open(&#39;Calendar.aspx&#39;); return false;\"", page);
         Assert.Contains("<td id=\"uwg_rc_0_2\">Сдача годового отчета</td>", page);
         Assert.Contains("window.open('http://127.0.0.1:" + Site.Port + "/new_rep/form1.xls')", page);
         c.Post("FormNews.aspx", "__VIEWSTATE=&page=0&btNext=1");
@@ -97,18 +97,18 @@ public class NewsTests
     public void MessageShowsProtocolOfSavedLinksAndExportsExcel()
     {
         Db.Exec(@"delete from ks_protocol where doc_link between 81000 and 81099
-            insert ks_protocol values (81001, 'Баланс W7', 'Контроль пройден') insert ks_protocol values (81002, 'Смета W7', '<B>Ошибка: 010 <> 020')
-            insert ks_protocol values (81003, 'Чужой W7', 'не выбран')");
+            insert ks_protocol values (81001, 'Баланс NEWS', 'Контроль пройден') insert ks_protocol values (81002, 'Смета NEWS', '<B>Ошибка: 010 <> 020')
+            insert ks_protocol values (81003, 'Чужой NEWS', 'не выбран')");
         Client c = NavigatorTests.Open();
         Put(c, "Links_81001", "81001, 81002,");
         Put(c, "Links_81002", "");
         string page = c.Get("Message.aspx?tipdoc=reporttable&random=81001&bt=&callerrn=1");
-        Assert.Contains("<td id=\"uwg_rc_1_1\">Смета W7</td><td id=\"uwg_rc_1_2\">Ошибка: 010 <> 020</td>", page);
-        Assert.DoesNotContain("Чужой W7", page);
+        Assert.Contains("<td id=\"uwg_rc_1_1\">Смета NEWS</td><td id=\"uwg_rc_1_2\">Ошибка: 010 <> 020</td>", page);
+        Assert.DoesNotContain("Чужой NEWS", page);
         Assert.Contains("onclick=\"OpenExcelFormat(); return false;\"", page);
         string url = System.Text.RegularExpressions.Regex.Match(page, "id=\"urlProtocol\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
         ISheet sheet = new HSSFWorkbook(new MemoryStream(new WebClient().DownloadData(url))).GetSheetAt(0);
-        Assert.Equal("Ссылка|Смета W7", sheet.GetRow(3).GetCell(0) + "|" + sheet.GetRow(5).GetCell(1));
+        Assert.Equal("Ссылка|Смета NEWS", sheet.GetRow(3).GetCell(0) + "|" + sheet.GetRow(5).GetCell(1));
         Assert.Null(sheet.GetRow(6));
 
         page = c.Get("Message.aspx?tipdoc=reporttable&random=81002&bt=&callerrn=1");

@@ -11,42 +11,42 @@ using System.Text.RegularExpressions;
 using WebDKS;
 using Xunit;
 
-// W14-W16: печать (Report1), Excel-клиент, выгрузка и отправка в минфин (DownloadDocs), doc_eod_save, проверка отчета
+// печать (Report1), Excel-клиент, выгрузка и отправка в минфин (DownloadDocs), doc_eod_save, проверка отчета
 [Collection("site")]
 public class PrintExportTests
 {
-    static readonly string Reports = Path.Combine(Path.GetTempPath(), "webdks-w14-reports");
+    static readonly string Reports = Path.Combine(Path.GetTempPath(), "webdks-prn-reports");
 
     static PrintExportTests()
     {
-        Db.Exec("delete from s_objects where link in (8106101, 8106102) delete from s_object_values where object = 'W14T'" +
+        Db.Exec("delete from s_objects where link in (8106101, 8106102) delete from s_object_values where object = 'PRNT'" +
             " delete from report_forms where link_form in (8106101, 8106102) delete from report_tables where link_table in (8106101, 8106102)" +
             " delete from report_rows where link_table = 8106101 delete from report_saved_forms where link_form in (8106101, 8106102)" +
             " delete from report_values where link_table in (8106101, 8106102) delete from report_documents where link_saved_form = 8106103" +
             " delete from dictionary_department where link = 8106101 delete from departments where link = 8106101" +
-            " delete from report_send_log where dep_code = 'ORG8106T' delete from doc_signatures where doc_code = 'W16T'" +
-            " insert into s_objects (link, code, name) values (8106102, 'W14T_CLASS', 'Класс W14')" +
-            " insert into s_objects (link, code, name, link_class) values (8106101, 'W14T', 'Свод W14', 8106102)" +
-            " insert into s_object_values (object, field, value) values ('W14T', 'WEB_EXPORT_PROC', 'web_export_docs')" +
-            " insert into report_forms (link_form, code, name, print_generator, print_template) values (8106101, 'W14T', 'Форма W14', 3, 'w14t.xls')" +
-            " insert into report_forms (link_form, code, name) values (8106102, 'W16T(86н)001', 'Сведения 86н')" +
+            " delete from report_send_log where dep_code = 'ORG8106T' delete from doc_signatures where doc_code = 'EXPT'" +
+            " insert into s_objects (link, code, name) values (8106102, 'PRNT_CLASS', 'Класс PRN')" +
+            " insert into s_objects (link, code, name, link_class) values (8106101, 'PRNT', 'Свод PRN', 8106102)" +
+            " insert into s_object_values (object, field, value) values ('PRNT', 'WEB_EXPORT_PROC', 'web_export_docs')" +
+            " insert into report_forms (link_form, code, name, print_generator, print_template) values (8106101, 'PRNT', 'Форма PRN', 3, 'prnt.xls')" +
+            " insert into report_forms (link_form, code, name) values (8106102, 'EXPT(86н)001', 'Сведения 86н')" +
             " insert into report_tables (link_table, link_form, name) values (8106101, 8106101, 'Таблица 1')" +
             " insert into report_tables (link_table, link_form, name) values (8106102, 8106102, 'Раздел 1')" +
             " insert into report_rows values (8106101, 1, '010', 'Доходы') insert into report_rows values (8106101, 2, '020', 'Расходы')" +
             " insert into report_rows values (8106101, 3, 'ИТОГО', 'Итого')" +
-            " insert into dictionary_department (link, name) values (8106101, 'Организация W14') insert into departments (link, code) values (8106101, 'ORG8106T')" +
+            " insert into dictionary_department (link, name) values (8106101, 'Организация PRN') insert into departments (link, code) values (8106101, 'ORG8106T')" +
             " insert into report_saved_forms (link_saved_form, link_form, link_organization) values (8106101, 8106101, 8106101)" +
             " insert into report_saved_forms (link_saved_form, link_form, link_organization) values (8106102, 8106101, 8106101)" +
             " insert into report_saved_forms (link_saved_form, link_form, link_organization, atr) values (8106103, 8106102, 8106101, 'A86')" +
             " insert into report_values values (8106101, 8106101, '010', 1, '100') insert into report_values values (8106101, 8106101, 'ИТОГО', 1, '100')" +
             " insert into report_values values (8106103, 8106102, '010', 1, '42')" +
             " insert into report_documents values (8106103, 'BUS_1_F_Q1.txt', '2026-10-12', 'F', 'aGVsbG8=')" +
-            // печать через Excel-клиент (генератор 0): узел навигатора объекта W14T, форма W14X с шаблоном xlt, параметр печати
+            // печать через Excel-клиент (генератор 0): узел навигатора объекта PRNT, форма PRNX с шаблоном xlt, параметр печати
             " delete from s_navigator where link = 8106101 delete from report_forms where link_form = 8106104 delete from report_tables where link_table = 8106104" +
             " delete from report_rows where link_table = 8106104 delete from report_saved_forms where link_saved_form = 8106104" +
             " delete from report_values where link_saved_form = 8106104 delete from report_print_options where link_form = 8106104" +
-            " insert into s_navigator (link, object, name) values (8106101, 8106101, 'Свод W14')" +
-            " insert into report_forms (link_form, code, name, print_xlt, print_template) values (8106104, 'W14X', 'Форма W14X', 'w14x.xlt', 'w14x.xls')" +
+            " insert into s_navigator (link, object, name) values (8106101, 8106101, 'Свод PRN')" +
+            " insert into report_forms (link_form, code, name, print_xlt, print_template) values (8106104, 'PRNX', 'Форма PRNX', 'prnx.xlt', 'prnx.xls')" +
             " insert into report_tables (link_table, link_form, name) values (8106104, 8106104, 'Таблица X')" +
             " insert into report_rows values (8106104, 1, '010', 'Доходы') insert into report_rows values (8106104, 2, '020', 'Расходы')" +
             " insert into report_saved_forms (link_saved_form, link_form, link_organization) values (8106104, 8106104, 8106101)" +
@@ -59,7 +59,7 @@ public class PrintExportTests
         for (int r = 0; r < rows.Length; r++)
             for (int c = 0; c < rows[r].Length; c++)
                 (sh.GetRow(r) ?? sh.CreateRow(r)).CreateCell(c).SetCellValue(rows[r][c]);
-        foreach (string name in new[] { "w14t.xls", "Excel-web.xlt" })
+        foreach (string name in new[] { "prnt.xls", "Excel-web.xlt" })
             using (var f = File.Create(Path.Combine(Reports, name)))
                 wb.Write(f);
     }
@@ -118,18 +118,18 @@ public class PrintExportTests
     [Fact]
     public void Report1WritesHtmlReportWithoutEmptyRows()
     {
-        var c = User("code", "W14T", "link", "8106101", "delEmptyRow", "1", "nodeLink", "-1000");
+        var c = User("code", "PRNT", "link", "8106101", "delEmptyRow", "1", "nodeLink", "-1000");
         c.Get("Report1.aspx");
-        Assert.Matches(@"/temp/report/w14t_\d+\.htm$", c.Location);
+        Assert.Matches(@"/temp/report/prnt_\d+\.htm$", c.Location);
         string report = new WebClient { Encoding = Encoding.UTF8 }.DownloadString(c.Location);
-        Assert.Contains("Форма W14: Организация W14", report);
+        Assert.Contains("Форма PRN: Организация PRN", report);
         Assert.Contains("<td>010</td><td>Доходы</td><td>100</td>", report);
         Assert.DoesNotContain("Расходы", report);
         // отчет без строк: только заголовок
-        c = User("code", "W14T", "link", "8106102", "delEmptyRow", "1", "nodeLink", "-1000");
+        c = User("code", "PRNT", "link", "8106102", "delEmptyRow", "1", "nodeLink", "-1000");
         c.Get("Report1.aspx");
         report = new WebClient { Encoding = Encoding.UTF8 }.DownloadString(c.Location);
-        Assert.Contains("Форма W14", report);
+        Assert.Contains("Форма PRN", report);
         Assert.DoesNotContain("Доходы", report);
     }
 
@@ -154,7 +154,7 @@ public class PrintExportTests
         using (var f = File.OpenRead(Path.Combine(c.SessionDir, "ds_8106101_8106104_-1000")))
             ds = SerializerData.DeserializeDataSet(f);
         DataRow head = ds.Tables["REP_HEAD"].Rows[0];
-        Assert.Equal("W14T|w14x.xlt|w14x.xls|Организация W14", string.Join("|", head["Object"], head["Query_Report"], head["Query_RepMaker"], head["dep_name"]));
+        Assert.Equal("PRNT|prnx.xlt|prnx.xls|Организация PRN", string.Join("|", head["Object"], head["Query_Report"], head["Query_RepMaker"], head["dep_name"]));
         Assert.Equal("010 Доходы 55;020 Расходы ;", string.Join("", Array.ConvertAll(ds.Tables["REP_TABLE_1"].Select(),
             r => r["code"] + " " + r["name"] + " " + r["col2"] + ";")));
         Assert.Equal("Петров", ds.Tables["REP_NASTR"].Rows[0]["podp"]);
@@ -198,23 +198,23 @@ public class PrintExportTests
     [Fact]
     public void DownloadDocsExportsAndSendsToMinistry()
     {
-        var minfin = Process.Start(new ProcessStartInfo(Path.Combine(Site.Root, "stubs", "Minfin", "run.sh"), "17090 w16:secret")
+        var minfin = Process.Start(new ProcessStartInfo(Path.Combine(Site.Root, "stubs", "Minfin", "run.sh"), "17090 exp:secret")
             { UseShellExecute = false, RedirectStandardOutput = true });
         try
         {
             minfin.StandardOutput.ReadLine();
             var c = User("Links_8106", "8106103");
-            const string page = "DownloadDocs.aspx?type=1&link=W14T&dep=0&sf=0&random=8106";
+            const string page = "DownloadDocs.aspx?type=1&link=PRNT&dep=0&sf=0&random=8106";
             string html = c.Get(page);
-            Assert.Contains("/eod/" + c.SessionId + "/W16T(86н)001_8106103.xml'>", html);
+            Assert.Contains("/eod/" + c.SessionId + "/EXPT(86н)001_8106103.xml'>", html);
             Assert.Contains("BUS_1_F_Q1.txt", html);
-            string bad = Post(c, page, html, new Dictionary<string, string> { { "tbUser", "w16" }, { "tbPassword", "x" }, { "btnSend", "Отправить" } });
-            Assert.Contains("Неверный логин или пароль: w16", bad);
-            string ok = Post(c, page, html, new Dictionary<string, string> { { "tbUser", "w16" }, { "tbPassword", "secret" }, { "btnSend", "Отправить" } });
+            string bad = Post(c, page, html, new Dictionary<string, string> { { "tbUser", "exp" }, { "tbPassword", "x" }, { "btnSend", "Отправить" } });
+            Assert.Contains("Неверный логин или пароль: exp", bad);
+            string ok = Post(c, page, html, new Dictionary<string, string> { { "tbUser", "exp" }, { "tbPassword", "secret" }, { "btnSend", "Отправить" } });
             Assert.Contains("Отчет успешно загружен", ok);
             Assert.EndsWith("документов 1 нарушений 1", minfin.StandardOutput.ReadLine());
             string got = minfin.StandardOutput.ReadLine();
-            Assert.StartsWith("w16 W16T(86н)001_8106103.xml ", got);
+            Assert.StartsWith("exp EXPT(86н)001_8106103.xml ", got);
             Assert.EndsWith(" документов 1 нарушений 0", got);
             Assert.Equal("2", Db.Scalar("select count(*) from report_send_log where dep_code = 'ORG8106T' and atr = 'A86'"));
         }
@@ -228,7 +228,7 @@ public class PrintExportTests
     public void DownloadDocsAddsAndDeletesAttachment()
     {
         var c = User("Links_8106", "8106103");
-        const string page = "DownloadDocs.aspx?type=1&link=W14T&dep=0&sf=0&random=8106";
+        const string page = "DownloadDocs.aspx?type=1&link=PRNT&dep=0&sf=0&random=8106";
         string html = c.Get(page);
         var add = new Dictionary<string, string> { { "btnAdd", "Добавить" } };
         Assert.Contains("Расширение exe не допустимо", Post(c, page, html, add, "BUS_2_E_Q2.exe", "x"));
@@ -248,19 +248,19 @@ public class PrintExportTests
     public void DocEodSaveWritesTextFileAndSavesSignatures()
     {
         var c = User();
-        string html = c.Get("doc_eod_save.aspx?nMode=4&stDocument=W16T&stLink=8106101");
-        Assert.Contains("href=\"http://127.0.0.1:" + Site.Port + "/eod/" + c.SessionId + "/W16T.txt\"", html);
+        string html = c.Get("doc_eod_save.aspx?nMode=4&stDocument=EXPT&stLink=8106101");
+        Assert.Contains("href=\"http://127.0.0.1:" + Site.Port + "/eod/" + c.SessionId + "/EXPT.txt\"", html);
         Assert.Equal("8106101|8106101|010|1|100\r\n8106101|8106101|ИТОГО|1|100\r\n",
-            File.ReadAllText(Path.Combine(Site.Dir, "eod", c.SessionId, "W16T.txt"), Encoding.GetEncoding(1251)));
-        html = c.Get("doc_eod_save.aspx?nMode=3&stDocument=W16T&stLink=8106101,8106103");
+            File.ReadAllText(Path.Combine(Site.Dir, "eod", c.SessionId, "EXPT.txt"), Encoding.GetEncoding(1251)));
+        html = c.Get("doc_eod_save.aspx?nMode=3&stDocument=EXPT&stLink=8106101,8106103");
         Assert.Contains("name='link8106103'", html);
         // тексты к подписи (.dat), которые XCrypt берет по адресу из CPGetSignature
         string dat = Regex.Match(html, @"CPGetSignature\('(http://[^']+\.dat)'").Groups[1].Value;
         Assert.Equal("8106101;010;1;100\r\n8106101;ИТОГО;1;100", new WebClient { Encoding = Encoding.GetEncoding(1251) }.DownloadString(dat));
-        string res = Post(c, "doc_eod_save.aspx?nMode=3&stDocument=W16T&stLink=8106101,8106103", html,
+        string res = Post(c, "doc_eod_save.aspx?nMode=3&stDocument=EXPT&stLink=8106101,8106103", html,
             new Dictionary<string, string> { { "passw", "x" }, { "link8106101", "SIG" }, { "link8106103", "" } });
         Assert.Contains("Подписано документов: 1", res);
-        Assert.Equal("SIG", Db.Scalar("select signature from doc_signatures where doc_code = 'W16T' and link = 8106101"));
+        Assert.Equal("SIG", Db.Scalar("select signature from doc_signatures where doc_code = 'EXPT' and link = 8106101"));
     }
 
     [Fact]
@@ -268,11 +268,11 @@ public class PrintExportTests
     {
         var c = User();
         string html = c.Get("FormCheckReportDemo.aspx");
-        string res = Post(c, "FormCheckReportDemo.aspx", html, new Dictionary<string, string> { { "btnHihSave", "x" } }, "w14.win",
-            "FORM=W14T\r\nORG=ORG8106T\r\n8106101|010|1|60\r\n8106101|ИТОГО|1|100\r\n");
+        string res = Post(c, "FormCheckReportDemo.aspx", html, new Dictionary<string, string> { { "btnHihSave", "x" } }, "prn.win",
+            "FORM=PRNT\r\nORG=ORG8106T\r\n8106101|010|1|60\r\n8106101|ИТОГО|1|100\r\n");
         Assert.Contains("Протокол внутридокументного контроля", res);
         Assert.Matches(@"<td>Таблица 1</td><td>1</td><td>100</td><td>60</td><td>Ошибка</td>", res);
-        res = Post(c, "FormCheckReportDemo.aspx", html, new Dictionary<string, string> { { "btnHihSave", "x" } }, "w14.win", "FORM=NONE\r\nORG=ORG8106T\r\n");
+        res = Post(c, "FormCheckReportDemo.aspx", html, new Dictionary<string, string> { { "btnHihSave", "x" } }, "prn.win", "FORM=NONE\r\nORG=ORG8106T\r\n");
         Assert.Contains("Не найдена форма \"NONE\"", res);
         Db.Exec("delete from report_values where link_saved_form in (select link_saved_form from report_saved_forms where link_form = 8106101 and demo = 1)" +
             " delete from report_saved_forms where link_form = 8106101 and demo = 1");

@@ -9,7 +9,7 @@ using NPOI.SS.UserModel;
 using WebDKS;
 using Xunit;
 
-// W12: выборки - FormSelection (Selection), DynamicSelection (DynSelection), FilterList; W11: справочник в режиме dynsel
+// выборки - FormSelection (Selection), DynamicSelection (DynSelection), FilterList; справочник в режиме dynsel
 [Collection("site")]
 public class SelectionTests
 {
@@ -19,7 +19,7 @@ public class SelectionTests
 
     static SelectionTests()
     {
-        Db.Exec("delete from report_forms where link_form = 1301 insert into report_forms (link_form, code, name) values (1301, 'W12F', 'Форма 12') "
+        Db.Exec("delete from report_forms where link_form = 1301 insert into report_forms (link_form, code, name) values (1301, 'SELF', 'Форма 12') "
             + "delete from report_tables where link_table = 1311 insert into report_tables (link_table, link_form, name) values (1311, 1301, 'Таблица 1') "
             + "delete from report_coloumns where link_col in (1321, 1322) "
             + "insert into report_coloumns (link_col, link_table, name) values (1321, 1311, 'Гр. 3 План'), (1322, 1311, 'Гр. 4 Факт') "
@@ -70,12 +70,12 @@ public class SelectionTests
     {
         Client c = DictionaryTests.SignIn();
         StopsAtLicence(c, "FormSelection.aspx?link=1331", "WebNumericEdit");
-        const string args = "{\"name\":\"Выборка W12\",\"period_type\":1,\"year\":2026,\"period_number\":1,\"svod\":0,\"mask\":2,\"links\":";
+        const string args = "{\"name\":\"Выборка SEL\",\"period_type\":1,\"year\":2026,\"period_number\":1,\"svod\":0,\"mask\":2,\"links\":";
         // выборки, которую кладет Page_Load, нет - метод отвечает своей ошибкой
         Assert.Contains("Object reference not set", c.Ajax(typeof(FormSelection), "SaveSelection", args + "\"1301,1311,1321|@1311,@1301,@@\"}"));
         PutInSession(c, "Selection", NewSelection);
         Assert.Contains("\"OK\"", c.Ajax(typeof(FormSelection), "SaveSelection", args + "\"1301,1311,1321|1301,1311,1322|@1311,@1301,@@\"}"));
-        Assert.Equal("Выборка W12|2", Db.Scalar("select name + '|' + cast((select count(*) from report_selection_links where link_up = 1331) as varchar) from report_selection where link = 1331"));
+        Assert.Equal("Выборка SEL|2", Db.Scalar("select name + '|' + cast((select count(*) from report_selection_links where link_up = 1331) as varchar) from report_selection where link = 1331"));
         string url = c.Ajax(typeof(FormSelection), "PrintSelection", args + "\"1301,1311,1321|1301,1311,1322|@1311,@1301,@@\"}");
         url = url.Substring(url.IndexOf("TEMP/selection/")).Split('"')[0];
         string csv = Encoding.GetEncoding(1251).GetString(Site.Download(url));
@@ -89,12 +89,12 @@ public class SelectionTests
     {
         Client c = DictionaryTests.SignIn();
         StopsAtLicence(c, "DynamicSelection.aspx?link=1341", "WebTextEdit");
-        Assert.Contains("\"Нет выборки\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12\"," + Period + Ajax));
+        Assert.Contains("\"Нет выборки\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ SEL\"," + Period + Ajax));
         PutInSession(c, "DynamicSelection", NewDynSelection);
-        Assert.Contains("\"OK\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12\"," + Period + Ajax));
+        Assert.Contains("\"OK\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ SEL\"," + Period + Ajax));
         // повторное сохранение - в ту же выборку (ссылка из @new_link)
-        c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ W12 б\"," + Period + Ajax);
-        Assert.Equal("Анализ W12 б", Db.Scalar("select name from report_analitics where link = 1341"));
+        c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"Анализ SEL б\"," + Period + Ajax);
+        Assert.Equal("Анализ SEL б", Db.Scalar("select name from report_analitics where link = 1341"));
         Assert.Equal("1321|NAME_DEP", Db.Scalar("select cast(link_c as varchar) + '|' + (select code from report_analitics_ap where link_up = 1341) from report_analitics_forms where link_up = 1341"));
         Assert.Contains("\"ERR\"", c.Ajax(typeof(DynamicSelection), "SaveSelection", "{\"name\":\"x\"," + Period + "\"links\":\"\",\"ap\":\"\"}"));
         // фильтр признака через справочник dict=dynsel: отмеченная строка - в фильтры выборки
