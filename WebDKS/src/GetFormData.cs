@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Web;
 
 namespace WebDKS
 {
@@ -335,49 +336,7 @@ namespace WebDKS
 
 		private static string SurrondWithQuote(string data)
 		{
-			return "\"" + EscapeJson(data) + "\"";
-		}
-
-		private static string EscapeJson(string data)
-		{
-			if (data == null)
-			{
-				return string.Empty;
-			}
-
-			var builder = new StringBuilder(data.Length);
-			foreach (var c in data)
-			{
-				switch (c)
-				{
-					case '"':
-						builder.Append("\\\"");
-						break;
-					case '\\':
-						builder.Append("\\\\");
-						break;
-					case '\n':
-						builder.Append("\\n");
-						break;
-					case '\r':
-						builder.Append("\\r");
-						break;
-					case '\t':
-						builder.Append("\\t");
-						break;
-					default:
-						if (c < ' ')
-						{
-							builder.AppendFormat("\\u{0:x4}", (int)c);
-						}
-						else
-						{
-							builder.Append(c);
-						}
-						break;
-				}
-			}
-			return builder.ToString();
+			return "\"" + HttpUtility.JavaScriptStringEncode(data) + "\"";
 		}
 
 		private static string EscapeFilterValue(string value)
@@ -425,7 +384,7 @@ namespace WebDKS
 			{
 				foreach (DataColumn column in table.Tables[0].Columns)
 				{
-					jsonOrg += string.Format(@"""{0}"":""{1}"",", EscapeJson(column.ColumnName), EscapeJson(table.Tables[0].Rows[0][column].ToString()));
+					jsonOrg += string.Format(@"""{0}"":""{1}"",", HttpUtility.JavaScriptStringEncode(column.ColumnName), HttpUtility.JavaScriptStringEncode(table.Tables[0].Rows[0][column].ToString()));
 				}
 			}
 
