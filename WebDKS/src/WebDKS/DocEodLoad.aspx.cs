@@ -34,17 +34,6 @@ namespace WebDKS
         protected UltraWebGrid uwgColumns;
         protected HtmlForm Save;
 
-        private UserID UID
-        {
-            get
-            {
-                UserID userId = Utils.DeserializeUserID(Context.Server.MapPath("Settings\\ProjectSettings.xml"));
-                userId.Name = "demo_user";
-                userId.Password = "";
-                return userId;
-            }
-        }
-
         protected string SiteUrl;
         protected string SitePath;
 
