@@ -11,7 +11,7 @@
 Кому <input id="to" /> Сообщение <input id="msg" />
 <button type="button" onclick="Show('SendOperMessage', WebDKS.Maintenance.SendOperMessage(val('to'), val('msg')))">Отправить</button><br />
 <textarea id="query" rows="4" cols="80"></textarea>
-<button type="button" onclick="Show('SendCustomSQLQuery', WebDKS.Maintenance.SendCustomSQLQuery(val('query'), val('uid'), val('pwd')))">Выполнить</button>
+<button type="button" onclick="Show('SendCustomSQLQuery', WebDKS.Maintenance.SendCustomSQLQuery(val('query'), val('uid'), null))">Выполнить</button>
 <button type="button" onclick="TestGrid()">Тестовый грид</button>
 <pre id="out"></pre>
 </form>

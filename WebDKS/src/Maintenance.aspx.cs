@@ -41,7 +41,6 @@ namespace WebDKS
             if (UserID.Current != null)
             {
                 ClientScript.RegisterHiddenField("uid", UserID.Current.Name);
-                ClientScript.RegisterHiddenField("pwd", UserID.Current.Password);
             }
         }
         #endregion
@@ -178,7 +177,7 @@ namespace WebDKS
                 SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder();
                 csb.DataSource = UserID.Current.DataServer;
                 csb.UserID = uid;
-                csb.Password = pwd;
+                csb.Password = pwd ?? UserID.Current.Password;
                 csb.InitialCatalog = UserID.Current.DataBase;
                 csb.Pooling = false;
                 csb.ConnectTimeout = 200;

@@ -67,7 +67,9 @@ public class AnalysisAdminTests
             "[03.02.2001 09:06:00] ERROR [sidorova18:10.0.0.6] Ошибка при расчете итогов" });
         Db.Exec("delete from db_users where login in ('petrov18', 'sidorova18') insert into db_users (login, uid) values ('petrov18', 91801), ('sidorova18', 91802)");
         var c = SignedIn();
-        Assert.Contains("id=\"hfCategories\" value=\"ВСЕ,Вход,Контроль,Редактирование,Ошибки\"", c.Get("Maintenance.aspx"));
+        string page = c.Get("Maintenance.aspx");
+        Assert.Contains("id=\"hfCategories\" value=\"ВСЕ,Вход,Контроль,Редактирование,Ошибки\"", page);
+        Assert.DoesNotContain("id=\"pwd\"", page);
         const string days = "\"startTime\":\"2001-02-01\",\"endTime\":\"2001-02-28\"";
         Assert.Contains("\"value\":\"ВСЕ,petrov18,sidorova18\"", c.Ajax(typeof(Maintenance), "GetUsersList", "{" + days + "}"));
         string counters = c.Ajax(typeof(Maintenance), "GetCountersValues", "{\"user\":\"ВСЕ\",\"category\":\"ВСЕ\"," + days + "}");
@@ -76,7 +78,7 @@ public class AnalysisAdminTests
         string link = Regex.Match(c.Ajax(typeof(Maintenance), "SendOperMessage", "{\"userNames\":\"petrov18, sidorova18,\",\"msgText\":\"Сдайте отчет\"}"), "\"value\":\"(\\d+)\"").Groups[1].Value;
         Assert.Equal("91801,91802|Сдайте отчет", Db.Scalar("select users + '|' + text from ro_news_oper where link = " + link));
         Assert.Contains("\"Result\":\"2\"", c.Ajax(typeof(Maintenance), "SendCustomSQLQuery",
-            "{\"query\":\"select count(*) from db_users where login in ('petrov18', 'sidorova18')\",\"uid\":\"" + Login + "\",\"pwd\":\"" + Password + "\"}"));
+            "{\"query\":\"select count(*) from db_users where login in ('petrov18', 'sidorova18')\",\"uid\":\"" + Login + "\",\"pwd\":null}"));
         Assert.Contains("\"StartTimeStamp\":null", c.Ajax(typeof(Maintenance), "SendCustomSQLQuery", "{\"query\":\"\",\"uid\":\"" + Login + "\",\"pwd\":\"" + Password + "\"}"));
         string grid = Post(c, "Maintenance.aspx?action=getDataPage&idxtab=0", "start=0&limit=2");
         Assert.StartsWith("{'total': 100, 'rows':[ {'LINK_SAVED_ROW':'0'", grid);
@@ -88,8 +90,9 @@ public class AnalysisAdminTests
         Db.Exec("delete from db_users where login = 'ivanov18' insert into db_users (login, uid) values ('ivanov18', 91803)");
         var c = SignedIn();
         DateTime now = DateTime.Now;
-        string query = "tbQuery=" + Uri.EscapeDataString("SELECT uid FROM db_users WHERE login = 'ivanov18'") + "&btExecute=Run&tbQuestion=";
-        Assert.Contains("<td>91803</td>", Post(c, "FormExecuteQuery.aspx", query + now.Hour * now.Day * DateTime.DaysInMonth(now.Year, now.Month)));
+        string query = "tbQuery=" + Uri.EscapeDataString("SELECT uid, 'Иванов' AS fio FROM db_users WHERE login = 'ivanov18'") + "&btExecute=Run&tbQuestion=";
+        string page = Post(c, "FormExecuteQuery.aspx", query + now.Hour * now.Day * DateTime.DaysInMonth(now.Year, now.Month));
+        Assert.Contains("<td>91803</td><td>Иванов</td>", page);
         string refused = Post(c, "FormExecuteQuery.aspx", query + "1");
         Assert.Contains("Не заполнено обязательное поле.", refused);
         Assert.DoesNotContain("91803", refused);

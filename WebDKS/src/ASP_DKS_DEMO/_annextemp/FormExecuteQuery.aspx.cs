@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;
@@ -35,7 +36,7 @@ namespace WebDKS
                     this.form1.Controls.Add(child);
                     return;
                 }
-                this.tbQuery.Text = this.tbQuery.Text.ToLower().Replace("drop", "nodrop").Replace("delete", "nodelete");
+                this.tbQuery.Text = Regex.Replace(Regex.Replace(this.tbQuery.Text, "drop", "nodrop", RegexOptions.IgnoreCase), "delete", "nodelete", RegexOptions.IgnoreCase);
                 DataSet set = SQLCommon.ExecuteDataSet(this.tbQuery.Text);
                 if ((set == null) || ((set.Tables == null) || (set.Tables.Count == 0)))
                 {
