@@ -119,9 +119,9 @@ public class NewsTests
     public void OperNewsHintAndSuccessPages()
     {
         Client c = NavigatorTests.Open();
-        string page = c.Post("OperNews.aspx", "__VIEWSTATE=&rn=1&auth=" + WebUtility.UrlEncode("Минфин") + "&date=10.12.2026&text=" + WebUtility.UrlEncode("<p>Остановка в 18:00</p>"));
+        string page = c.Post("OperNews.aspx", "__VIEWSTATE=&rn=1&auth=" + WebUtility.UrlEncode("Минфин") + "&date=10.12.2026&text=" + WebUtility.UrlEncode("<b>Остановка</b> в 18:00"));
         Assert.Contains("<span id=\"lbAuthor\"><h1>Минфин</h1></span>", page);
-        Assert.Contains("<p>Остановка в 18:00</p>", page);
+        Assert.Contains("&lt;b&gt;Остановка&lt;/b&gt; в 18:00", page);
 
         Db.Exec(@"delete from report_saved_forms where link_saved_form = 81090 delete from ro_web_hints where link_form = 81091
             delete from ro_web_hint_users where link_form = 81091 insert report_saved_forms (link_saved_form, link_form) values (81090, 81091)

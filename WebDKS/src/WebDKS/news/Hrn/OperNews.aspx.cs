@@ -25,6 +25,6 @@ public class OperNews : System.Web.UI.Page
         object msg = WebDKS.WSCache.Get("opermsg_" + rn);
         lbAuthor.Text = "<h1>" + HttpUtility.HtmlEncode(Request.Form["auth"]) + "</h1>";
         lbDate.Text = "<h2>" + HttpUtility.HtmlEncode(Request.Form["date"]) + "</h2>";
-        lBody.Text = Request.Form["text"];
+        lBody.Text = HttpUtility.HtmlEncode(Request.Form["text"]);
     }
 }
