@@ -75,7 +75,7 @@ namespace WebDKS
 
 			uid = UserID.Current;
 				
-			if (!Page.IsPostBack)
+			if (!Page.IsPostBack || uid == null)
 			{
                 if (uid == null)
                 {

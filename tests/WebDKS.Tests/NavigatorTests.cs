@@ -112,6 +112,9 @@ public class NavigatorTests
         Assert.False(File.Exists(Path.Combine(c.SessionDir, "uid")));
         c.Get("Navigator.aspx");
         Assert.EndsWith("/login.aspx", c.Location);
+        // раскрытие узла (postback) после выхода - тоже на вход
+        c.Post("Navigator.aspx", "__VIEWSTATE=&__EVENTTARGET=uwTree&__EVENTARGUMENT=0");
+        Assert.EndsWith("/login.aspx", c.Location);
     }
 
     [Fact]
