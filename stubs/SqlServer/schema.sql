@@ -282,7 +282,7 @@ begin
         elsif t.table_type = 3 then
             open c for select o.link, o.parent, o.name, 0 as image_id from dks.report_orgs(biLink) o;
         else
-            open c for execute 'select row_no, code, name, col1, col2, col3, 0 as checked, 0 as upd, 0 as del from dks.report_saved_rows
+            open c for execute 'select row_no, code, name, col1, col2, col3, false as checked, 0 as upd, 0 as del from dks.report_saved_rows
                 where link_saved_form = $1 and link_table = $2 order by row_no' using biLink, t.link_table;
         end if;
     end loop;

@@ -259,6 +259,8 @@ insert into s_object_values (object, field, value) values ('FORMRRO_EDIT', 'SAVE
         Assert.Contains("'name':'Новая'", DataPage(c, "810", "start=0&limit=50&sort=&dir="));
         // скелет таблицы (RO_CALC_SKELET) и сохранение без вопросов (SaveTable)
         Assert.Contains("\"name\":\"Строка 3\"", Ajax(c, "BuildSkelet", "{\"idxTab\":1,\"rn\":\"810\",\"cellsValues\":\"\",\"deletedLinks\":\"\"}"));
+        // добавленная строка без отметки (checked пусто) и при следующем пересчете без отметки
+        Assert.Contains("\"name\":\"Строка 3\",\"col1\":null,\"col2\":null,\"col3\":null,\"checked\":null", Ajax(c, "BuildSkelet", "{\"idxTab\":1,\"rn\":\"810\",\"cellsValues\":\"\",\"deletedLinks\":\"\"}"));
         save = save.Replace("809", "810");
         Ajax(c, "SaveReport", save);
         Assert.Contains("\"10020\"", Ajax(c, "SaveTable", "{\"mks\":0,\"fi\":0,\"rn\":\"810\"}"));

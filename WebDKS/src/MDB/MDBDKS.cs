@@ -629,7 +629,7 @@ namespace WebDKS
                                 {
                                     value = (Utils.IsStringEmpty(drData[cNameData]))
                                     ? value : drData[cNameData].ToString().Trim();
-                                    value = (Utils.IsStringsEqual(value, "false")) ? "0" : "1";
+                                    value = (value == "") ? value : (Utils.IsStringsEqual(value, "false")) ? "0" : "1";
                                 }
                                 if (t == typeof(DateTime))
                                 {
