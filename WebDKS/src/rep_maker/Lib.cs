@@ -1634,7 +1634,7 @@ public static string grabFunc( string str,string fName,char Delim1,char Delim2,s
                bln1=true;
                while ((n4<str0.Length-1) && (bln1))
                {
-                  if ((str0[n4]=='+') || (str0[n4]=='-') || (str0[n3]=='*') || (str0[n3]=='/'))
+                  if ((str0[n4]=='+') || (str0[n4]=='-') || (str0[n4]=='*') || (str0[n4]=='/'))
                   {
                      bln1=false;
                   }
