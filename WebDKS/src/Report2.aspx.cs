@@ -1992,10 +1992,16 @@ namespace WebDKS
 			catch (OleDbException o)
 			{
 				Logger.ERROR("Ошибка при выгрузке дбф", o);
+				oc.Close();
+				File.Delete(m_pathDbf + tablename + ".dbf");
+				throw;
 			}
 			catch (Exception e)
             {
                 Logger.ERROR("Ошибка при выгрузке дбф", e);
+                oc.Close();
+                File.Delete(m_pathDbf + tablename + ".dbf");
+                throw;
             }
             string fname = m_pathDbf + tablename + ".dbf";
             if (File.Exists(fname))

@@ -1650,10 +1650,16 @@ namespace WebDKS
         catch (OleDbException e)
         {
             Logger.ERROR("Ошибка при выгрузке дбф", e);
+            conn.Close();
+            File.Delete(m_pathDbf + tablename + ".dbf");
+            throw;
         }
         catch (Exception e)
         {
             Logger.ERROR("Ошибка при выгрузке дбф", e);
+            conn.Close();
+            File.Delete(m_pathDbf + tablename + ".dbf");
+            throw;
         }
         #region Перекодировка
         string psPath = m_pathDbf + tablename + ".dbf";
